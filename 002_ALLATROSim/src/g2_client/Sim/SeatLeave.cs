@@ -1,0 +1,6 @@
+namespace ALLATRO.Sim {
+    public sealed class SeatLeave {
+        public int Seat;
+        public LeaveReason Reason;
+    }
+}
