@@ -5,9 +5,6 @@ using UnityEngine.SceneManagement;
 
 namespace ALLATRO.Game
 {
-    /// <summary>Where the player means to go, kept across the scene load (G6).</summary>
-    public enum LaunchMode { Dev, World, Practice }
-
     public static class ServerConfig
     {
         const string Resource = "World/server";
@@ -49,9 +46,6 @@ namespace ALLATRO.Game
             return null;
         }
     }
-
-    /// <summary>Where a practice stage's Done and Exit go back to (G1.3, G7.5).</summary>
-    public enum WorkshopExit { None, Title, World }
 
     /// <summary>
     /// Hand-off from the scene that knows to the one that does: from the menu to
