@@ -88,7 +88,7 @@ public sealed class WebSocketTransport : IMatchTransport, IDisposable
     /// <inheritdoc/>
     public void Connect(string playerName, string resumeToken)
     {
-        Connect(playerName, resumeToken, BodyArchetype.Basher);
+        Connect(playerName, resumeToken, BodyArchetype.Standard);
     }
 
     /// <inheritdoc cref="IMatchTransport.Connect(string, string, BodyArchetype, bool)"/>

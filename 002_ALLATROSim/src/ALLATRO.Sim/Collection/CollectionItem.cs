@@ -76,6 +76,11 @@ namespace ALLATRO.Sim.Collection
             ? Card.Index
             : (int)Ecosystem * FigurinesPerEcosystem + (Number - 1);
 
+        /// <summary>Printable code that <see cref="TryParse"/> reads back.</summary>
+        public string Code => Kind == CollectionKind.Card
+            ? Card.Code
+            : Card.SuitLetter(Ecosystem) + "f" + Number.ToString(CultureInfo.InvariantCulture);
+
         /// <summary>How many slots a kind's keyspace has
         /// (<see cref="CardSlots"/> or <see cref="FigurineSlots"/>).</summary>
         public static int SlotsOf(CollectionKind kind) =>

@@ -10,11 +10,13 @@ public enum ShowcaseOp : byte {
 	Author = 2,
 	Publish = 3,
 	Unlist = 4,
-	Purchase = 5,
+	Buy = 5,
 	Like = 6,
 	Follow = 7,
 	WorkRank = 8,
 	AuthorRank = 9,
+	Wallet = 10,
+	Work = 11,
 }
 
 public enum ShowcaseFilter : byte { Recent = 0, Sales = 1, Likes = 2, Free = 3, Featured = 4 }
