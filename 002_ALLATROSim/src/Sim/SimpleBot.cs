@@ -27,7 +27,6 @@ namespace ALLATRO.Sim
         private readonly Direction[,] _first, _way;
         private readonly Queue<GridPos> _queue = new Queue<GridPos>();
         private readonly List<GridPos> _blast = new List<GridPos>();
-        private readonly List<int> _gone = new List<int>();
         private readonly Dictionary<int, int> _seenAt = new Dictionary<int, int>();
         private readonly Dictionary<int, int> _due = new Dictionary<int, int>();
         private readonly BombState _probe = new BombState();
@@ -42,9 +41,7 @@ namespace ALLATRO.Sim
         {
             _match = match ?? throw new ArgumentNullException(nameof(match));
             if (seat < 0 || seat >= match.Players.Count) throw new ArgumentOutOfRangeException(nameof(seat));
-            _seat = seat;
-            _skill = skill;
-            _rng = new Random(seed);
+            _seat = seat; _skill = skill; _rng = new Random(seed);
             (_wBox, _wPrize, _wTarget, _wRival, _wLoot, _leaveAt) = skill.Temper switch
             {
                 BotTemper.Aggressive => (6, 4, 50, 50, 6, 6),
@@ -97,17 +94,12 @@ namespace ALLATRO.Sim
         private void Perceive(PlayerState me, int now)
         {
             var bombs = _match.Bombs;
+            if (bombs.Count == 0) _seenAt.Clear();
             _due.Clear();
             foreach (var b in bombs)
             {
                 if (!_seenAt.TryGetValue(b.Id, out var seen)) _seenAt[b.Id] = seen = now;
                 if (b.Owner == _seat || (now - seen >= _skill.ReactionTicks && Noticed(me.Pos, b.Pos))) _due[b.Id] = b.Fuse;
-            }
-            if (_seenAt.Count > bombs.Count + 32)
-            {
-                _gone.Clear();
-                foreach (var id in _seenAt.Keys) if (_match.GetBomb(id) == null) _gone.Add(id);
-                foreach (var id in _gone) _seenAt.Remove(id);
             }
             for (var changed = true; changed;)
             {
@@ -146,8 +138,7 @@ namespace ALLATRO.Sim
         {
             if (!_match.Map.InBounds(q)) return false;
             ref readonly var c = ref _match.Grid[q.X, q.Y];
-            if (!c.IsWalkable) return false;
-            return !(c.Content == CellContent.Trap && c.TrapOwner != _seat && c.TrapRevealed && c.TrapRearm <= 0 && c.TrappedPlayer < 0);
+            return c.IsWalkable && !(c.Content == CellContent.Trap && c.TrapOwner != _seat && c.TrapRevealed && c.TrapRearm <= 0 && c.TrappedPlayer < 0);
         }
 
         // ---------------------------------------------------------------- paths
@@ -215,10 +206,8 @@ namespace ALLATRO.Sim
             return model > 0 ? _wLoot + _wPrize : _wLoot / 2;
         }
 
-        private bool Leaving(PlayerState me)
-        {
-            return me.TreasureCount >= _leaveAt || (_match.WorldMode && me.Haul.Contains(MapDefinition.AuthorModelId));
-        }
+        private bool Leaving(PlayerState me) =>
+            me.TreasureCount >= _leaveAt || (_match.WorldMode && me.Haul.Contains(MapDefinition.AuthorModelId));
 
         private int MeltIndex(PlayerState me)
         {
@@ -345,26 +334,18 @@ namespace ALLATRO.Sim
         private void Move(ref PlayerCommand cmd, Direction dir)
         {
             if (Roll(_skill.ErrorPercent)) dir = DirectionExt.All[_rng.Next(DirectionExt.All.Length)];
-            cmd.HasMove = true;
-            cmd.Move = dir;
+            cmd.HasMove = true; cmd.Move = dir;
         }
 
         private PlayerCommand Execute(PlayerState me, PlayerCommand cmd)
         {
             if (me.Pos == _goal)
             {
-                switch (_act)
-                {
-                    case Act.Stay:
-                        return cmd;
-                    case Act.Extract:
-                        cmd.Extract = true;
-                        break;
-                    case Act.Bomb:
-                        if (me.Facing != _aim && CanTurn(me, _aim)) { cmd.HasMove = true; cmd.Move = _aim; return cmd; }
-                        cmd.PlaceBomb = me.Bombs > 0 && BombScore(me, me.Pos, me.Facing) > 0;
-                        break;
-                }
+                // A world-mode bot stays on its door until the dwell takes it out.
+                if (_act == Act.Stay) return cmd;
+                if (_act == Act.Bomb && me.Facing != _aim && CanTurn(me, _aim)) { cmd.HasMove = true; cmd.Move = _aim; return cmd; }
+                cmd.Extract = _act == Act.Extract;
+                cmd.PlaceBomb = _act == Act.Bomb && me.Bombs > 0 && BombScore(me, me.Pos, me.Facing) > 0;
                 _planned = false;
                 return cmd;
             }
