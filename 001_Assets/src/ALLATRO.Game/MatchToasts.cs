@@ -70,7 +70,7 @@ public sealed partial class MatchToasts
         bool restocking = hud.WorldMode && hud.RestockSeconds > 0f;
 
         // Standing on a locked gate also names the suit that opens it.
-        Suit gateSuit = Suit.None;
+        Suit gateSuit = Suit.Joker;
         bool locked = alive && hud.WorldMode && OnLockedGate(view, hud, out gateSuit);
         // Standing on the revealed centre card while it is still locked.
         bool onTakenCard = alive && hud.WorldMode && hud.CentreLockSeconds > 0f && OnRevealedCard(view, hud.LocalSeat);
@@ -176,7 +176,7 @@ public sealed partial class MatchToasts
         if (m == null || seat < 0 || seat >= m.Players.Count) return false;
         var p = m.Players[seat];
         var c = m.Map.Target;
-        return p.InPlay && p.Pos == c && m.Grid[c.X, c.Y].Content == CellContent.KeyLayer;
+        return p.InPlay && p.Pos == c && m.Grid[c.X, c.Y].Content == CellContent.TargetRevealed;
     }
 
     /// <summary>The short card name of the board, or empty when the map name doesn't parse as one.</summary>
@@ -188,7 +188,7 @@ public sealed partial class MatchToasts
     static int SuitCards(MatchView view, Suit suit)
     {
         CollectionBook book = view?.Client != null && view.Client.Collection != null ? view.Client.Collection.Book : null;
-        if (book == null || suit == Suit.None) return 0;
+        if (book == null || suit == Suit.Joker) return 0;
         int n = 0;
         for (int v = 1; v <= 13; v++) if (book.CopiesOf(new Card(suit, v)) > 0) n++;
         return n;

@@ -183,7 +183,7 @@ namespace ALLATRO.Game
         private static AvatarId SeatAvatar(HudModel.SeatRow r, MatchClient link)
         {
             ulong look = link != null ? link.LookHashOf(r.Seat) : 0;
-            int body = link != null ? link.BodyOf(r.Seat) : -1;
+            int body = link != null ? (int)link.BodyOf(r.Seat) : -1;
             return AvatarId.Seat(r.Name, look, body);
         }
 
@@ -227,7 +227,7 @@ namespace ALLATRO.Game
                     : L("hud.clock_world");
             else
             {
-                string ph = h.Phase == MatchPhase.Lobby ? L("hud.phase_ready")
+                string ph = h.Phase == MatchPhase.Countdown ? L("hud.phase_ready")
                     : h.Phase == MatchPhase.Playing ? L("hud.phase_playing") : L("hud.phase_ended");
                 float limit = h.Phase == MatchPhase.Playing
                     ? h.PhaseSeconds : (m != null ? m.Rules.RoundTime : 0f);
@@ -408,20 +408,20 @@ namespace ALLATRO.Game
                 big = h.LinkNote;
                 sub = h.LinkNoteSub;
             }
-            else if (h.Phase != MatchPhase.Ended || m == null || m.Outcome != RoundOutcome.InProgress)
+            else if (h.Phase != MatchPhase.Ended || m == null || m.Outcome != RoundOutcome.None)
             {
                 if (h.Centre != null && h.Phase == MatchPhase.Ended && m != null)
                 {
                     switch (m.Outcome)
                     {
-                        case RoundOutcome.AllEscaped:
+                        case RoundOutcome.Captured:
                             big = WorldTopology.TryParseBoardName(m.Map.Name, out var winCard, out _)
                                 ? L("hud.outcome_captured", SeatName(m, m.WinnerId), UiIcons.CardSprite(winCard))
                                 : L("hud.outcome_captured_plain", SeatName(m, m.WinnerId));
                             winnerSeat = m.WinnerId;
                             break;
-                        case RoundOutcome.AllCaught: big = L("hud.outcome_allout"); break;
-                        case RoundOutcome.TimeExpired: big = L("hud.outcome_timeup"); break;
+                        case RoundOutcome.AllOut: big = L("hud.outcome_allout"); break;
+                        case RoundOutcome.TimeUp: big = L("hud.outcome_timeup"); break;
                         default: big = L("hud.outcome_over"); break;
                     }
                     sub = LaunchIntent.FromTitle && LaunchIntent.Mode == LaunchMode.Practice

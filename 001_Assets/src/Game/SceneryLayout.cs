@@ -51,9 +51,9 @@ namespace ALLATRO.Game
         {
             switch (inward)
             {
-                case Direction.N: return 0;
-                case Direction.E: return 1;
-                case Direction.S: return 2;
+                case Direction.Up: return 0;
+                case Direction.Right: return 1;
+                case Direction.Down: return 2;
                 default: return 3;
             }
         }

@@ -117,7 +117,7 @@ namespace ALLATRO.Game
             {
                 Transform a = Anchors[i];
                 if (a == null) continue;
-                CardView v = CardLibrary.Spawn(new Card((Suit)(i % 4), 1), a, MaterialGrade.None);
+                CardView v = CardLibrary.Spawn(new Card((Suit)(i % 4), 1), a, MaterialGrade.Wood);
                 if (v == null)
                 {
                     Debug.LogWarning("[Stage] no card prefab (G2/Setup/Build Cards); no card doors");
@@ -239,7 +239,7 @@ namespace ALLATRO.Game
             Card card = d.Pending ?? Card.FromIndex(Range(0, 54));
             if (d.Pending.HasValue) d.PendingShown = true;
             d.View.SetCard(card, CardLibrary.Face(card));
-            var grade = MaterialGrade.None;
+            var grade = MaterialGrade.Wood;
             if (!d.Pending.HasValue && Value < ShinyChance) grade = (MaterialGrade)(byte)Range(1, 3);
             d.View.SetMaterial(grade);
             FacesChanged++;

@@ -93,7 +93,7 @@ namespace ALLATRO.Game.Dye
             {
                 foreach (var r in rewards.Rewards)
                 {
-                    if (r.Kind == RewardKind.ColorChange && r.Hex != null && DyePresets.TryParseHex(r.Hex, out var c))
+                    if (r.Kind == RewardKind.Colour && r.Hex != null && DyePresets.TryParseHex(r.Hex, out var c))
                     {
                         _rewardColours.Add(r);
                         if (r.Id == GoldColourId) _gold = c;

@@ -14,7 +14,7 @@ namespace ALLATRO.Game
         // The ranks the author page shows, with the node names they sit under.
         static readonly LeaderboardMetric[] Metrics =
         {
-            LeaderboardMetric.CollectionPct, LeaderboardMetric.Rarity, LeaderboardMetric.Hands,
+            LeaderboardMetric.Completion, LeaderboardMetric.Rarity, LeaderboardMetric.Hands,
         };
         static readonly string[] MetricNodes = { "Completion", "Rarity", "Hands" };
         static readonly Color ViewBlank = new Color(0.17f, 0.19f, 0.23f, 1f);
@@ -233,7 +233,7 @@ namespace ALLATRO.Game
             UiNodes.OnClick(_back, () => _c.Back());
             UiNodes.OnClick(_recharge, () => Toast.Show(ToastKind.Soon, "soon.recharge"));
             UiNodes.OnClick(_draletro, () => { ShowSortMenu(false); _c.SetKind(WorkKind.Draletro); });
-            UiNodes.OnClick(_skins, () => { ShowSortMenu(false); _c.SetKind(WorkKind.Skin); });
+            UiNodes.OnClick(_skins, () => { ShowSortMenu(false); _c.SetKind(WorkKind.MapSkin); });
             for (int i = 0; i < _scopes.Length; i++)
             {
                 ShowcaseController.Scope scope = (ShowcaseController.Scope)i;
@@ -389,7 +389,7 @@ namespace ALLATRO.Game
             ShowcaseController.Scope scope = _c.HomeScope;
             bool authors = scope == ShowcaseController.Scope.Authors;
             UiNodes.SetChoice(_draletro, _c.Kind == WorkKind.Draletro);
-            UiNodes.SetChoice(_skins, _c.Kind == WorkKind.Skin);
+            UiNodes.SetChoice(_skins, _c.Kind == WorkKind.MapSkin);
             for (int i = 0; i < _scopes.Length; i++) UiNodes.SetChoice(_scopes[i], scope == (ShowcaseController.Scope)i);
             string sortName = SortName(_c.SortIndex);
             UiNodes.SetText(_sort != null ? _sort.GetComponentInChildren<TMP_Text>(true) : null,
@@ -413,7 +413,7 @@ namespace ALLATRO.Game
             _homeShowsAuthors = authors;
             UiNodes.Show(_homeCardsNode, !authors);
             UiNodes.Show(_homeAuthorsNode, authors);
-            var end = !_c.HomeOk ? UiLoopRows.EndLine.Off
+            var end = !_c.HomeOk ? UiLoopRows.EndLine.None
                 : _c.HomeMore ? UiLoopRows.EndLine.Loading : UiLoopRows.EndLine.NoMore;
             if (authors)
                 _homeAuthorRows.Set(loading ? 0 : _c.HomeAuthors.Count, end, generationChanged);
@@ -438,9 +438,7 @@ namespace ALLATRO.Game
         // The one number an authors row leads with, by the current ranking.
         int AuthorValue(AuthorEntry e) => _c.AuthorRanking switch
         {
-            AuthorRanking.Likes => e.Likes,
             AuthorRanking.Followers => e.Followers,
-            AuthorRanking.Works => e.Works,
             _ => e.Sales,
         };
 
@@ -492,7 +490,7 @@ namespace ALLATRO.Game
             thumb.texture = tex;
             thumb.color = tex != null ? Color.white : ViewBlank;
             thumb.uvRect = new Rect(0f, 0f, 1f, 1f);
-            if (tex != null && e.Kind == WorkKind.Skin) SkinShots.Fit(thumb, false);
+            if (tex != null && e.Kind == WorkKind.MapSkin) SkinShots.Fit(thumb, false);
         }
 
         // The one tag a card shows: withdrawn, mine or owned, in that order.
@@ -524,7 +522,7 @@ namespace ALLATRO.Game
                 if (i >= works.Count) continue;
                 RawImage thumb = card.Find("Thumb")?.GetComponent<RawImage>();
                 if (thumb == null) continue;
-                bool skin = works[i].Kind == WorkKind.Skin;
+                bool skin = works[i].Kind == WorkKind.MapSkin;
                 // A picture already in place stays; a skin shot only has its rect fitted again.
                 if (thumb.texture != null && (!skin || SkinShots.IsShot(thumb.texture)))
                 {
@@ -540,7 +538,7 @@ namespace ALLATRO.Game
         }
 
         // A skin's shot comes from its pack; a program's from the studio.
-        Texture ThumbOf(WorkEntry e) => e.Kind == WorkKind.Skin
+        Texture ThumbOf(WorkEntry e) => e.Kind == WorkKind.MapSkin
             ? SkinShots.Thumb(e.PackId) : _studio.Thumb(e.Hash);
 
         // As many cards across as fit the viewport at their least width, never fewer than two.
@@ -629,7 +627,7 @@ namespace ALLATRO.Game
             Vector2Int size = PixelSize(_view);
             Texture tex;
             string hint;
-            if (e.Kind == WorkKind.Skin)
+            if (e.Kind == WorkKind.MapSkin)
             {
                 bool known = !string.IsNullOrEmpty(e.PackId) && MapStyles.Load(e.PackId) != null;
                 tex = known ? _studio.SkinView(e.PackId, size) : null;
@@ -711,7 +709,7 @@ namespace ALLATRO.Game
             UiNodes.Show(_panelWorksNode, worksShown);
             bool generationChanged = _authorGeneration != _c.AuthorGeneration;
             _authorGeneration = _c.AuthorGeneration;
-            var end = _c.AuthorReply == null || _c.AuthorWorks.Count == 0 ? UiLoopRows.EndLine.Off
+            var end = _c.AuthorReply == null || _c.AuthorWorks.Count == 0 ? UiLoopRows.EndLine.None
                 : _c.AuthorMore ? UiLoopRows.EndLine.Loading : UiLoopRows.EndLine.NoMore;
             _panelWorks.Set(_c.AuthorWorks.Count, end, generationChanged);
             string empty = unknown ? Locale.L("panel.unknown")

@@ -91,7 +91,7 @@ namespace ALLATRO.Game
         {
             if (string.IsNullOrEmpty(packId)) return false;
             foreach (var item in Read())
-                if (item.Kind == WorkKind.Skin && item.PackId == packId) return true;
+                if (item.Kind == WorkKind.MapSkin && item.PackId == packId) return true;
             return false;
         }
 
@@ -186,7 +186,7 @@ namespace ALLATRO.Game
             foreach (var i in items)
             {
                 var author = (i.Author ?? "").Replace(" ", "\\s");
-                if (i.Kind == WorkKind.Skin)
+                if (i.Kind == WorkKind.MapSkin)
                     sb.Append("skin ").Append(Looks.ToHex(i.Hash)).Append(' ')
                       .Append(i.PackId).Append(' ').Append(author).Append(' ').Append(i.Name).Append('\n');
                 else
@@ -214,7 +214,7 @@ namespace ALLATRO.Game
                 if (skin)
                     list.Add(new Item
                     {
-                        Kind = WorkKind.Skin, Hash = hash, PackId = parts[2],
+                        Kind = WorkKind.MapSkin, Hash = hash, PackId = parts[2],
                         Author = parts[3].Replace("\\s", " "), Name = parts.Length > 4 ? parts[4] : "",
                     });
                 else

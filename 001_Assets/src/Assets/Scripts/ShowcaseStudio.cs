@@ -380,7 +380,7 @@ namespace ALLATRO.Game
         public bool SkinShown => _skin != null && _skin.Shown;
 
         /// <summary>The card the skin preview is shown on.</summary>
-        static readonly Card SampleCard = new Card(Suit.Metal, 7);
+        static readonly Card SampleCard = new Card(Suit.Spades, 7);
 
         /// <summary>Backdrop behind every body, so a thumbnail survives a dark theme.</summary>
         static readonly Color Backdrop = new Color32(44, 48, 58, 255);

@@ -371,7 +371,7 @@ namespace ALLATRO.Game
             if (Creating != null) { CreateBack(); return; }
             if (CurrentPage == Page.Style)
             {
-                if (StylePicks.Current != StylePage.Step.Results) { StylePicks.Cancel(); return; }
+                if (StylePicks.Current != StylePage.Level.Cards) { StylePicks.Cancel(); return; }
                 Back();
                 return;
             }
@@ -599,8 +599,8 @@ namespace ALLATRO.Game
             MenuBinder menu = _menu ?? _helpMenu ?? (_helpMenu = MenuBinder.Create(transform));
             if (menu == null) return;
             if (_stroking) { _stroking = false; _doc?.EndStroke(); }
-            var scene = CurrentPage == Page.Style ? MenuBinder.HelpScene.WorkshopStyle
-                : Level >= 2 ? MenuBinder.HelpScene.WorkshopDetail : MenuBinder.HelpScene.WorkshopQuick;
+            var scene = CurrentPage == Page.Style ? MenuBinder.HelpScene.Maps
+                : Level >= 2 ? MenuBinder.HelpScene.WorkshopDetail : MenuBinder.HelpScene.Workshop;
             menu.OpenHelp(scene, () => menu.Show(null, true), held, () => Locale.L("help.debug.workshop"));
         }
 
@@ -962,7 +962,7 @@ namespace ALLATRO.Game
         void LateUpdate()
         {
             if (_composer != null && _composer.NeedsUpload)
-                _composer.Upload(uploadBrush: !_stroking);
+                _composer.Upload(mipmaps: !_stroking);
             _binder?.Apply();
             if (Cam == null) return;
             KeepLayout();
@@ -1586,7 +1586,7 @@ namespace ALLATRO.Game
         }
 
         public bool IsStampLocked(int i) =>
-            i < 0 || i >= StampRewards.Length || Locked(RewardKind.Stamp, StampRewards[i], out _);
+            i < 0 || i >= StampRewards.Length || Locked(RewardKind.Decal, StampRewards[i], out _);
 
         public static string StampLabel(int i)
         {
@@ -1596,7 +1596,7 @@ namespace ALLATRO.Game
 
         public string StampNote(int i)
         {
-            if (i < 0 || i >= StampRewards.Length || !Locked(RewardKind.Stamp, StampRewards[i], out var reward))
+            if (i < 0 || i >= StampRewards.Length || !Locked(RewardKind.Decal, StampRewards[i], out var reward))
                 return StampLabel(i);
             return AchievementLabel(reward.Achievement);
         }
@@ -1615,7 +1615,7 @@ namespace ALLATRO.Game
         public void SelectStamp(int i)
         {
             if (i < 0 || i >= StampMasks.Length) return;
-            if (Locked(RewardKind.Stamp, StampRewards[i], out var reward))
+            if (Locked(RewardKind.Decal, StampRewards[i], out var reward))
             {
                 RefuseLocked(StampLabel(i), reward.Achievement);
                 return;
@@ -1636,7 +1636,7 @@ namespace ALLATRO.Game
         {
             if (!hit.Valid || _doc == null || _painter == null) return false;
             int i = StampIndex;
-            if (Locked(RewardKind.Stamp, StampRewards[i], out var reward))
+            if (Locked(RewardKind.Decal, StampRewards[i], out var reward))
             {
                 RefuseLocked(StampLabel(i), reward.Achievement);
                 return false;
@@ -1933,7 +1933,7 @@ namespace ALLATRO.Game
         public bool PublishNoteBad { get; private set; }
         public bool PublishBusy => _publishPending || _publishAsk != 0u;
         public bool CanPublish => Link != null;
-        public List<ShowcaseShelf.Item> OwnedLooks => ShowcaseShelf.Of(WorkKind.Look, null);
+        public List<ShowcaseShelf.Item> OwnedLooks => ShowcaseShelf.Of(WorkKind.Draletro, null);
 
         public void OpenPublish()
         {

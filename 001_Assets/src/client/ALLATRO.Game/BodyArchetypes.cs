@@ -8,6 +8,7 @@ namespace ALLATRO.Game
     public static class BodyArchetypes
     {
         public const int Standard = 0, Tall = 1, Stout = 2, Legless = 3, Armless = 4, Count = 5;
+        public static ALLATRO.Sim.BodyArchetype Sanitize(int id) => ALLATRO.Sim.BodyArchetypes.Sanitize(id);
 
         /// <summary>腿长 / 臂长 / 身体粗 / 球大小 四个缩放倍率，外加有无腿臂、是否跳着走。</summary>
         public sealed class Spec
@@ -63,8 +64,8 @@ namespace ALLATRO.Game
         public static bool HasZone(int id, Dye.DyeZone zone)
         {
             var spec = Get(id);
-            if (zone >= Dye.DyeZone.BallLeftArm && zone <= Dye.DyeZone.BallRightArm) return spec.Arms;
-            if (zone >= Dye.DyeZone.Head && zone <= Dye.DyeZone.RightShoe) return spec.Legs;
+            if (zone >= Dye.DyeZone.armL && zone <= Dye.DyeZone.gloveR) return spec.Arms;
+            if (zone >= Dye.DyeZone.legL && zone <= Dye.DyeZone.sockCuff) return spec.Legs;
             return true;
         }
     }

@@ -176,7 +176,7 @@ namespace ALLATRO.Game
             PlaceNameBox();
             if (Title.Menu != null) Title.Menu.NameDim = false;  // the field is the job here
             // The close-up hero is a fresh body, not whatever the stage holds.
-            Title.RespawnBody(respawn: true);
+            Title.RespawnBody(plain: true);
             ToStart(Title.Body);
             Enter(Phase.Naming);
             IntroShot(0f);
@@ -190,7 +190,7 @@ namespace ALLATRO.Game
         {
             _exit = exit;
             SetBrain(true);                         // the intro is a camera show
-            Title.Menu?.Show(null, modal: true);    // the main menu is wall scenery here
+            Title.Menu?.Show(null, dim: true);    // the main menu is wall scenery here
             Title.Suspended = true;                 // and stays off under the workshop
             // The hint goes in the name box.
             if (Title.Menu != null)
@@ -388,7 +388,7 @@ namespace ALLATRO.Game
         float RunSpeedOf(GameObject body)
         {
             var gait = DraletroGait.For((int)BodyArchetypes.Sanitize(DyeStore.LocalBody), body.transform.lossyScale.y);
-            return gait.Natural(running: true, 1f) * RunPace;
+            return gait.Natural(run: true, 1f) * RunPace;
         }
 
         /// <summary>Podium horizontal half-extent from its mesh bounds.</summary>
@@ -602,7 +602,7 @@ namespace ALLATRO.Game
             _presented = false;
             _faceAt = _waitAt = -1f;
             title.Suspended = true;                     // the Draletro is the show now
-            title.Menu?.Show(null, modal: true);        // the plaza behind the card stays wall, not menu
+            title.Menu?.Show(null, dim: true);        // the plaza behind the card stays wall, not menu
             title.Menu?.SetHint(Locale.L("stage.skip"));
             if (title.Body == null) title.RespawnBody();
             // The doors: the nearest card for the run, or leave at once if there are no
@@ -657,7 +657,7 @@ namespace ALLATRO.Game
             }
             var link = _link;
             var linkState = link != null ? link.Transport.State : TransportState.Closed;
-            if (linkState == TransportState.Closed || linkState == TransportState.Failed) { GoToWorld(); return; }
+            if (linkState == TransportState.Closed || linkState == TransportState.Rejected) { GoToWorld(); return; }
             var body = Title.Body;
             if (body == null && Current != Phase.Through) { GoToWorld(); return; }
             float t = Time.time - _phaseAt;
@@ -900,7 +900,7 @@ namespace ALLATRO.Game
             LaunchIntent.SetWorkshop(exit, first);
             var title = Title;
             title.Suspended = true;                         // the stage scenery leaves; the workshop owns the screen
-            title.Menu?.Show(null, modal: true);
+            title.Menu?.Show(null, dim: true);
             if (title.Body == null) title.RespawnBody();
             var body = title.Body;
             if (body == null) { Debug.LogWarning("[Stage] no body for the workshop"); return; }

@@ -1,6 +1,5 @@
 using System;
 using ALLATRO.Sim;
-using ALLATRO.Sim.Content;
 using ALLATRO.Sim.Transport;
 using LitMotion;
 using LitMotion.Extensions;
@@ -35,7 +34,7 @@ namespace ALLATRO.Game
                 var node = new GameObject($"cell_{x}_{y}").transform;
                 node.SetParent(cells, false);
                 node.localPosition = new Vector3(x, 0f, y);
-                var stand = Match.Map.Cells[x, y].ModelId is 0 or 2000 ? VisualSlot.Box : VisualSlot.Case;
+                var stand = Match.Map.Cells[x, y].ModelId is 0 or 2000 ? VisualSlot.Crate : VisualSlot.CollectibleBox;
                 var visual = new CellVisual
                 {
                     Box = _visuals.Piece(stand, PrimitiveType.Cube, node, BoxCentre, BoxScale, box, "box",

@@ -77,7 +77,7 @@ namespace ALLATRO.Game
                 else
                 {
                     var state = _transfer.Transport.State;
-                    if (state == TransportState.Closed || state == TransportState.Failed)
+                    if (state == TransportState.Closed || state == TransportState.Rejected)
                         TransferFailed(_transfer.Transport.CloseReason);
                 }
             }

@@ -97,10 +97,10 @@ namespace ALLATRO.Game
             UiNodes.OnClick(_menu.TitlePractice, OpenPractice);
             UiNodes.OnClick(_menu.TitleWorkshop, () => OpenWorkshop(WorkshopExit.Title, false));
             UiNodes.OnClick(_menu.TitleRoom, EnterRoom);
-            UiNodes.OnClick(_menu.TitleShowcase, () => OpenShowcase(WorkKind.Board));
+            UiNodes.OnClick(_menu.TitleShowcase, () => OpenShowcase(WorkKind.Draletro));
             UiNodes.OnClick(_menu.TitleMyPanel, () =>
             {
-                if (GameSettings.HasName) OpenShowcase(WorkKind.Board, GameSettings.PlayerName, false);
+                if (GameSettings.HasName) OpenShowcase(WorkKind.Draletro, GameSettings.PlayerName, false);
             });
             UiNodes.OnClick(_menu.TitleSocial, OpenSocial);
             UiNodes.OnClick(_menu.ConnectingCancel, () =>
@@ -231,7 +231,7 @@ namespace ALLATRO.Game
             {
                 // Swap the social panel for the showcase; its close comes back here.
                 CloseSocialPanel();
-                OpenShowcase(WorkKind.Board, name, fromSocial: true);
+                OpenShowcase(WorkKind.Draletro, name, fromSocial: true);
             };
             _socialController.Open(SocialController.Page.Board);
         }
@@ -350,7 +350,7 @@ namespace ALLATRO.Game
                 else
                 {
                     var state = _social.Transport.State;
-                    if (state == TransportState.Closed || state == TransportState.Failed)
+                    if (state == TransportState.Closed || state == TransportState.Rejected)
                     {
                         LinkEnded(_social.Transport.CloseReason);
                         return;
@@ -413,7 +413,7 @@ namespace ALLATRO.Game
                     OpenSocial();
                 }, ShowMenu);
             else if (reason.Contains("protocol version"))
-                _menu.ShowFailed(Locale.L("connect.version_title"), Locale.L("connect.version_detail"), retry: false);
+                _menu.ShowFailed(Locale.L("connect.version_title"), Locale.L("connect.version_detail"), canRetry: false);
             else
                 _menu.ShowFailed(Locale.L("connect.failed_title"), Locale.L("connect.failed_detail"));
         }

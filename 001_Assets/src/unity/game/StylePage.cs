@@ -85,7 +85,7 @@ namespace ALLATRO.Game
                     return false;
                 }
 
-                card = new Sim.Card(Sim.Suit.Paper, column == 0 ? 1 : 2);
+                card = new Sim.Card(Sim.Suit.Joker, column == 0 ? 1 : 2);
                 return true;
             }
 

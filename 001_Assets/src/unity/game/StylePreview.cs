@@ -266,7 +266,7 @@ namespace ALLATRO.Game
             Tint(vis.Piece(VisualSlot.TargetCase, PrimitiveType.Cube, centreCell, BoxCentre, BoxScale,
                 MaterialFactory.Get(Palette.TargetGlass, true), "target_case", 0), pack != null ? pack.CaseTint : Color.white);
             // The card previews inside the centre case.
-            CardView contents = CardLibrary.Spawn(card, centreCell, Sim.MaterialGrade.None);
+            CardView contents = CardLibrary.Spawn(card, centreCell, Sim.MaterialGrade.Wood);
             if (contents != null)
             {
                 contents.transform.localPosition = new Vector3(0f, 0.08f, 0f);
@@ -287,7 +287,7 @@ namespace ALLATRO.Game
                 CardView vessel = door.GetComponentInChildren<CardView>(true);
                 if (vessel != null)
                 {
-                    vessel.SetCard(card);
+                    vessel.SetCard(card, CardLibrary.Face(card));
                 }
                 // Hide the lock and the card label/face, and empty the charge bar.
                 foreach (Transform part in door.GetComponentsInChildren<Transform>(true))

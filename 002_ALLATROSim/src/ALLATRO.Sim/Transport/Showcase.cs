@@ -32,10 +32,10 @@ public static class ShowcaseRules {
 		return kind == WorkKind.MapTheme || kind == WorkKind.MapSkin;
 	}
 	public static bool IsValid(ShowcaseFilter filter) {
-		return (byte)filter <= (byte)ShowcaseFilter.Featured;
+		return (byte)filter <= (byte)ShowcaseFilter.Mine;
 	}
 	public static bool IsValid(WorkRanking ranking) {
-		return (byte)ranking <= (byte)WorkRanking.Newest;
+		return (byte)ranking <= (byte)WorkRanking.PriceHigh;
 	}
 	public static bool IsValid(AuthorRanking ranking) {
 		return (byte)ranking <= (byte)AuthorRanking.Sold;

@@ -19,7 +19,7 @@ public enum ShowcaseOp : byte {
 	Work = 11,
 }
 
-public enum ShowcaseFilter : byte { Recent = 0, Sales = 1, Likes = 2, Free = 3, Featured = 4 }
+public enum ShowcaseFilter : byte { Recent = 0, Sales = 1, Likes = 2, Free = 3, Featured = 4, Owned = 5, Following = 6, Mine = 7 }
 
 public enum WorkRanking : byte {
 	Seasonal = 0,
@@ -28,6 +28,8 @@ public enum WorkRanking : byte {
 	Sold = 3,
 	Plays = 4,
 	Newest = 5,
+	PriceLow = 6,
+	PriceHigh = 7,
 }
 
 public enum AuthorRanking : byte {

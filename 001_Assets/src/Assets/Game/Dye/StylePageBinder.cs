@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using ALLATRO.Sim;
-using ALLATRO.Sim.Levels;
 
 namespace ALLATRO.Game.Dye
 {
@@ -101,7 +100,7 @@ namespace ALLATRO.Game.Dye
 			_more = f.Button(L2Content+"Browse");
 			UiNodes.OnClick(_more, () =>
 			{
-				if (c.OpenShowcase != null) c.OpenShowcase(ALLATRO.Sim.Transport.WorkKind.Skin);
+				if (c.OpenShowcase != null) c.OpenShowcase(ALLATRO.Sim.Transport.WorkKind.MapSkin);
 				else c.StylePicks.OpenGallery();
 			});
 			_packTemplate = t;

@@ -233,7 +233,7 @@ namespace ALLATRO.Game
         static WeatherLayer LandingLayer(WeatherLook look, bool streak)
         {
             foreach (var l in look.Layers)
-                if (l != null && l.Zone == MapWeatherZone.Landing && l.Streak == streak && l.FallMax > 0.3f)
+                if (l != null && l.Zone == WeatherZone.Board && l.Streak == streak && l.FallMax > 0.3f)
                     return l;
             return null;
         }

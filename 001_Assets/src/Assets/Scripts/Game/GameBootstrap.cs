@@ -339,7 +339,7 @@ namespace ALLATRO.Game
             switch (_link)
             {
                 case LinkPhase.Fine:
-                    if (t.State != TransportState.Closed && t.State != TransportState.Failed) return;
+                    if (t.State != TransportState.Closed && t.State != TransportState.Rejected) return;
                     if (_view.Client.KickedElsewhere)
                     {
                         SignedInElsewhere();
@@ -420,7 +420,7 @@ namespace ALLATRO.Game
                     SignedInElsewhere();
                     return;
                 }
-                if (rs == TransportState.Closed || rs == TransportState.Failed)
+                if (rs == TransportState.Closed || rs == TransportState.Rejected)
                 {
                     _lastResumeFailure = rs + (_resuming.Transport.CloseReason != null ? " (" + _resuming.Transport.CloseReason + ")" : "");
                     Debug.Log("[G2] Resume attempt " + _resumeAttempts + " did not seat us: " + _lastResumeFailure + " — again in " + ResumeRetrySeconds + " s");
@@ -673,7 +673,7 @@ namespace ALLATRO.Game
         private void UpdateShowcase()
         {
             var client = _view != null ? _view.Client : null;
-            if (client == null || (!client.InLobby && (_showcasePanel != null || client.Transport.State != TransportState.Connected)))
+            if (client == null || (!client.InLobby && (_showcasePanel != null || client.Transport.State != TransportState.Joined)))
             {
                 if (_showcasePanel != null || _showcaseWanted) DropShowcasePanel();
                 return;
@@ -743,7 +743,7 @@ namespace ALLATRO.Game
             {
                 if (client == null || !client.InLobby) _view.RoomWanted = true;
             }
-            if (client == null || (!client.InLobby && (_socialPanel != null || client.Transport.State != TransportState.Connected)))
+            if (client == null || (!client.InLobby && (_socialPanel != null || client.Transport.State != TransportState.Joined)))
             {
                 if (_socialPanel != null || _socialWanted) DropSocialPanel();
                 return;
@@ -1433,7 +1433,7 @@ namespace ALLATRO.Game
                             _connecting.EnterWorld();
                         }
                     }
-                    else if (InWorld && (_connecting.Transport.State == TransportState.Closed || _connecting.Transport.State == TransportState.Failed))
+                    else if (InWorld && (_connecting.Transport.State == TransportState.Closed || _connecting.Transport.State == TransportState.Rejected))
                     {
                         string reason = _connecting.Transport.CloseReason;
                         _connecting.Dispose();
@@ -1441,7 +1441,7 @@ namespace ALLATRO.Game
                         ConnectFailed(reason);
                         return;
                     }
-                    else if (_connecting.Transport.State == TransportState.Closed || _connecting.Transport.State == TransportState.Failed)
+                    else if (_connecting.Transport.State == TransportState.Closed || _connecting.Transport.State == TransportState.Rejected)
                     {
                         bool closed = _connecting.Transport.State == TransportState.Closed;
                         if (!closed) Debug.LogWarning("[G2] Could not join: " + (_connecting.Transport.State + " " + _connecting.Transport.CloseReason));
@@ -1551,7 +1551,7 @@ namespace ALLATRO.Game
                 viewCellsH = CameraRig.WindowH;
             }
 
-            if (Practising && modelLocal && _host.Match.Phase == MatchPhase.RoundOver)
+            if (Practising && modelLocal && _host.Match.Phase == MatchPhase.Ended)
             {
                 if (_roundEndedAt < 0f) _roundEndedAt = Time.unscaledTime;
                 else if (Time.unscaledTime - _roundEndedAt >= PracticeNextRoundSeconds)
@@ -1576,7 +1576,7 @@ namespace ALLATRO.Game
                 if (_connecting != null)
                     GUI.Label(new Rect(12, 8, Screen.width - 24, 24), Locale.L("net.connecting", new object[] {
                         serverUrl, playerName, _connecting.Transport.State,
-                        _connecting.Transport.State == TransportState.Connected ? "   " + Locale.L("net.replaying", new object[] { _connecting.FramesApplied }) : "" }));
+                        _connecting.Transport.State == TransportState.Joined ? "   " + Locale.L("net.replaying", new object[] { _connecting.FramesApplied }) : "" }));
                 else if (online)
                 {
                     int waited = _waitingSince > 0f ? Mathf.RoundToInt(Time.unscaledTime - _waitingSince) : 0;

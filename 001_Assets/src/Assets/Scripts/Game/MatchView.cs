@@ -287,7 +287,7 @@ namespace ALLATRO.Game
             FigurineIdentity(modelId, out Suit suit, out int rank);
             MaterialGrade grade = _boardHasCard
                 ? WorldRules.FigurineMaterial(_boardCard, _boardEpoch, modelId)
-                : MaterialGrade.B;
+                : MaterialGrade.Wood;
             FigurineView view = FigurineLibrary.Spawn(suit, rank, grade, cellRoot, localPos, scale);
             slot = view != null ? view.gameObject : null;
             if (view != null) RenderLooks.Adopt(view.transform);
@@ -317,7 +317,7 @@ namespace ALLATRO.Game
             if (_targetCardCopy != Match.RestockCount)
             {
                 _targetCardCopy = Match.RestockCount;
-                _targetCardGrade = _boardHasCard ? WorldRules.CardMaterial(_boardCard, _boardEpoch, _targetCardCopy) : MaterialGrade.B;
+                _targetCardGrade = _boardHasCard ? WorldRules.CardMaterial(_boardCard, _boardEpoch, _targetCardCopy) : MaterialGrade.Wood;
             }
             return _targetCardGrade;
         }
@@ -329,7 +329,7 @@ namespace ALLATRO.Game
                 return;
             }
             if (v.LootCard != null) return;
-            v.LootCard = CardLibrary.Spawn(BoardCard, cellRoot, MaterialGrade.B);
+            v.LootCard = CardLibrary.Spawn(BoardCard, cellRoot, MaterialGrade.Wood);
             if (v.LootCard == null) return;
             Transform t = v.LootCard.transform;
             t.localScale = Vector3.one * 0.6f;
@@ -370,9 +370,9 @@ namespace ALLATRO.Game
                     if (v.GlassInner.activeSelf) v.GlassInnerRenderer.sharedMaterial = itemMat;
                     UpdateFigurine(ref v.GlassFigurine, ref v.GlassFigurineId, glassFigurine ? c.ModelId : -1,
                         v.GlassInner.transform.parent, new Vector3(0f, GlassFigurineLift * _boxHeight, 0f), 0.7f * _boxHeight);
-                    v.TargetGlass.SetActive(c.Content == CellContent.CasedTarget);
-                    if (c.Content == CellContent.CasedTarget) GlowCase(v);
-                    bool target = c.Content == CellContent.CasedTarget || c.Content == CellContent.Target;
+                    v.TargetGlass.SetActive(c.Content == CellContent.TargetBoxed);
+                    if (c.Content == CellContent.TargetBoxed) GlowCase(v);
+                    bool target = c.Content == CellContent.TargetBoxed || c.Content == CellContent.TargetRevealed;
                     v.TargetBody.SetActive(target && !_cards);
                     UpdateTargetCard(v, target && _cards, v.TargetBody.transform.parent);
                     bool loot = c.Content == CellContent.Loot;

@@ -50,7 +50,7 @@ namespace ALLATRO.Game
             hud.WorldMode = m.Rules.WorldMode;
             hud.Phase = m.Phase;
             hud.RoundNumber = m.RoundNumber;
-            hud.PhaseSeconds = m.Phase == MatchPhase.GameOver ? 0f : RuleSet.ToSeconds(m.PhaseTicks);
+            hud.PhaseSeconds = m.Phase == MatchPhase.Ended ? 0f : RuleSet.ToSeconds(m.PhaseTicks);
             hud.RestockSeconds = RuleSet.ToSeconds(m.RestockTicks);
             hud.GatesSummary = _entranceSummary;
             hud.MinBombsToCentre = m.MinBombsToTarget;
@@ -84,7 +84,7 @@ namespace ALLATRO.Game
             else
             {
                 hud.ShuffleInSeconds = -1f;
-                string phase = m.Phase == MatchPhase.Ready ? "READY" : m.Phase == MatchPhase.Playing ? "PLAYING" : "ENDED";
+                string phase = m.Phase == MatchPhase.Countdown ? "READY" : m.Phase == MatchPhase.Playing ? "PLAYING" : "ENDED";
                 hud.ClockText = "round " + m.RoundNumber + "   " + phase + " " +
                                 FormatTime(m.Phase == MatchPhase.Playing ? RuleSet.ToSeconds(m.PhaseTicks) : m.Rules.RoundTime);
             }
@@ -222,18 +222,18 @@ namespace ALLATRO.Game
                 return;
             }
 
-            if (m.Phase == MatchPhase.Ready)
+            if (m.Phase == MatchPhase.Countdown)
             {
                 hud.Centre = Mathf.CeilToInt(hud.PhaseSeconds).ToString();
                 Label(new Rect(0, Screen.height * 0.35f, Screen.width, 80), hud.Centre, _banner);
             }
-            else if (m.Phase == MatchPhase.GameOver)
+            else if (m.Phase == MatchPhase.Ended)
             {
                 switch (m.Outcome)
                 {
                     case RoundOutcome.Captured: hud.Centre = "P" + (m.WinnerId + 1) + " captured the author's model"; break;
-                    case RoundOutcome.AllExtracted: hud.Centre = "Everyone is out"; break;
-                    case RoundOutcome.Timeout: hud.Centre = "Time is up"; break;
+                    case RoundOutcome.AllOut: hud.Centre = "Everyone is out"; break;
+                    case RoundOutcome.TimeUp: hud.Centre = "Time is up"; break;
                     default: hud.Centre = "Round over"; break;
                 }
                 hud.CentreSub = "R  next round      L / K  next / previous level\n" +
@@ -290,8 +290,8 @@ namespace ALLATRO.Game
             var link = c0.Link;
             hud.LinkBars = _host != null ? 3 : link.Bars;
             hud.LinkBehind = Mathf.Max(0, c0.Behind - c0.RenderBufferTicks);
-            hud.LinkRttMs = _host != null ? -1f : link.RttEstimateMs;
-            hud.LinkJitterMs = _host != null ? 0f : link.JitterMs;
+            hud.LinkRttMs = _host != null ? -1f : (float)link.RttEstimateMs;
+            hud.LinkJitterMs = _host != null ? 0f : (float)link.JitterMs;
             hud.LinkBarsText = BarsText(hud.LinkBars);
             hud.LinkDescribe = _host != null ? null : link.Describe();
 

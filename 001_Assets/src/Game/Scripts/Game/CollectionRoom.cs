@@ -238,8 +238,8 @@ namespace ALLATRO.Game
             float jx = WallLeft + 6 * CardPitch;
             Visuals.Primitive(PrimitiveType.Cube, _content, new Vector3(jx, JokerRowY / 2, jz),
                               new Vector3(1.94f, JokerRowY, 1f), stepColor, "Step jokers");
-            AddCard(new Card(Suit.None, 1), new Vector3(jx - 0.4f, JokerRowY, jz));
-            AddCard(new Card(Suit.None, 2), new Vector3(jx + 0.4f, JokerRowY, jz));
+            AddCard(new Card(Suit.Joker, 1), new Vector3(jx - 0.4f, JokerRowY, jz));
+            AddCard(new Card(Suit.Joker, 2), new Vector3(jx + 0.4f, JokerRowY, jz));
         }
 
         private void AddCard(Card card, Vector3 at)

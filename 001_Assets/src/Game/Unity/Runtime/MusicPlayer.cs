@@ -1,5 +1,6 @@
 #nullable enable
 using UnityEngine;
+using ALLATRO.Sim;
 
 namespace ALLATRO.Game
 {

@@ -189,7 +189,7 @@ namespace ALLATRO.Game.Dye
             _ownedTemplate = f.Node("Panel/L1/Scroll/Viewport/Content/Owned/Items/List/Look");
             _ownedNote = f.Text("Panel/L1/Scroll/Viewport/Content/Owned/Items/Note");
             _browse = f.Button("Panel/L1/Scroll/Viewport/Content/Owned/Items/Browse");
-            UiNodes.OnClick(_browse, () => _c.OpenShowcase?.Invoke(WorkKind.Colouring));
+            UiNodes.OnClick(_browse, () => _c.OpenShowcase?.Invoke(WorkKind.Draletro));
 
             // ---- Choose (source for the main board) -----------------------
             _choose = f.Node("Panel/Choose")?.gameObject;
@@ -693,7 +693,7 @@ namespace ALLATRO.Game.Dye
                     UiNodes.Show(cell.Lock, state == WorkshopController.RewardState.Locked);
 
                     // Selected only when it applies and matches the current colour.
-                    bool exactly = state == WorkshopController.RewardState.Apply && Same(c, current);
+                    bool exactly = state == WorkshopController.RewardState.Ready && Same(c, current);
                     UiNodes.SetText(cell.Note, _c.RewardColourNote(i));
                     Tint(cell.Note, exactly ? UiNodes.LabelDark : UiNodes.HintColor);
                     Ring(cell.Ring, exactly);
@@ -852,7 +852,7 @@ namespace ALLATRO.Game.Dye
                             : null;
                         if (drawer != null)
                         {
-                            if (author.Length > 0) drawer.Show(AvatarId.Of(author), _c.Link?.Invoke());
+                            if (author.Length > 0) drawer.Show(AvatarId.Of(author, 0), _c.Link?.Invoke());
                             else drawer.Clear();
                         }
 

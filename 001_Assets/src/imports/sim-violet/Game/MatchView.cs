@@ -146,9 +146,9 @@ namespace ALLATRO.Game
                 GameObject obj = _visuals.Piece(VisualSlot.Door, PrimitiveType.Cube,
                     floor, World(cell), Vector3.one, null, "door_" + DoorNames[Mathf.Min(e, DoorNames.Length - 1)], 0);
                 Direction inward = Match.Map.InwardDirection(e);
-                Vector3 facing = inward == Direction.West ? Vector3.right
-                    : inward == Direction.South ? Vector3.back
-                    : inward == Direction.North ? Vector3.forward
+                Vector3 facing = inward == Direction.Left ? Vector3.right
+                    : inward == Direction.Down ? Vector3.back
+                    : inward == Direction.Up ? Vector3.forward
                     : Vector3.left;
                 obj.transform.localRotation = Quaternion.LookRotation(facing, Vector3.up);
                 var v = new DoorVisual

@@ -137,11 +137,11 @@ namespace ALLATRO.Game
             string name = Locale.LOr("reward." + r.Id, r.Id);
             switch (r.Kind)
             {
-                case RewardKind.MusicPreset: return Locale.L("reward.kind.preset", name);
+                case RewardKind.Preset:      return Locale.L("reward.kind.preset", name);
                 case RewardKind.Colour:      return r.Finish != null
                     ? Locale.L("reward.kind.colour_finish", name, Locale.LOr("finish." + r.Finish, r.Finish))
                     : Locale.L("reward.kind.colour", name);
-                case RewardKind.Cosmetic:    return Locale.L("reward.kind.accessory", name);
+                case RewardKind.Accessory:   return Locale.L("reward.kind.accessory", name);
                 default:                     return name;
             }
         }

@@ -65,7 +65,7 @@ namespace ALLATRO.Game
 
         /// <summary>Spawn a card as a child of <paramref name="parent"/>, drawing <paramref name="card"/> with its face.</summary>
         /// <param name="grade">The card's material grade; the prefab's own grade is the fallback.</param>
-        public static CardView Spawn(Card card, Transform parent, MaterialGrade grade = MaterialGrade.Normal)
+        public static CardView Spawn(Card card, Transform parent, MaterialGrade grade = MaterialGrade.Wood)
         {
             var prefab = Prefab;
             if (prefab == null) return null;
@@ -74,7 +74,7 @@ namespace ALLATRO.Game
             var view = go.GetComponent<CardView>();
             if (view == null) { Object.Destroy(go); return null; }
             view.SetCard(card, Face(card));
-            if (grade != MaterialGrade.Normal) view.SetMaterial(grade);
+            if (grade != MaterialGrade.Wood) view.SetMaterial(grade);
             return view;
         }
 

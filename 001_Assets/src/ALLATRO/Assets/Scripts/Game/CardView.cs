@@ -94,7 +94,7 @@ namespace ALLATRO.Game
             if (Body == null) return;
 
             // The crystal grade swaps in the glass materials when they are assigned.
-            bool glass = _grade == MaterialGrade.LegendaryCrystal && FaceCrystal != null && BodyCrystal != null;
+            bool glass = _grade == MaterialGrade.Crystal && FaceCrystal != null && BodyCrystal != null;
 
             Show(Body, glass ? FaceCrystal : FaceMaterial,
                        glass ? BodyCrystal : BodyMaterial,
@@ -105,8 +105,8 @@ namespace ALLATRO.Game
                                               glassEmblem ? EmblemTCrystal : EmblemTMaterial);
 
             if (_block == null) _block = new MaterialPropertyBlock();
-            bool metal = _grade == MaterialGrade.MetalSilver || _grade == MaterialGrade.MetalGold;
-            bool gold = _grade == MaterialGrade.MetalGold;
+            bool metal = _grade == MaterialGrade.Silver || _grade == MaterialGrade.Gold;
+            bool gold = _grade == MaterialGrade.Gold;
 
             // Face slot: the picture, tinted on the metal grades.
             _block.Clear();

@@ -40,7 +40,7 @@ namespace ALLATRO.Game
         /// <summary>The active-boards strip: a horizontal band of the shot.</summary>
         public static readonly Rect StripBand = new Rect(0f, 0.10f, 1f, 0.24f);
         private static readonly Vector3 Origin = new Vector3(2000f, 0f, 2000f);
-        private static readonly Card ShotCard = new Card(Suit.Spade, 7);
+        private static readonly Card ShotCard = new Card(Suit.Spades, 7);
 
         private sealed class Runner : MonoBehaviour
         {

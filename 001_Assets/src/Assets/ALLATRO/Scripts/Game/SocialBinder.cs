@@ -429,8 +429,8 @@ namespace ALLATRO.Game
         {
             switch (e.Place)
             {
-                case FriendPlace.Card: return Locale.L("social.place_card", MatchView.SignText(e.Card.ToString()));
-                case FriendPlace.Lobby: return Locale.L("social.place_lobby");
+                case FriendPlace.OnCard: return Locale.L("social.place_card", MatchView.SignText(e.Card.ToString()));
+                case FriendPlace.InLobby: return Locale.L("social.place_lobby");
                 default: return Locale.L("social.place_offline");
             }
         }

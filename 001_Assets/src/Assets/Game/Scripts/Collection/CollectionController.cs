@@ -128,13 +128,13 @@ namespace ALLATRO.Game {
             if (client.FuseAnswers > _answersSeen) {
                 _answersSeen = client.FuseAnswers;
                 _fuseAsked = -1;
-                var result = client.LastFuseResult ?? FuseResult.NotAnAction;
+                var result = client.LastFuseResult ?? FuseResult.InvalidItem;
                 _messageFailed = result != FuseResult.Fused;
                 _lastResult = result;
                 _messageUntil = Time.unscaledTime + (_messageFailed ? FailureSeconds : MessageSeconds);
                 if (View.Sfx != null) View.Sfx.Play(_messageFailed ? "fuse_fail" : "fuse_ok", 1f);
                 // Failures get the red toast too, so a refused fuse is hard to miss.
-                Toast.ShowText(_messageFailed ? ToastKind.Bad : ToastKind.Good, Describe(result));
+                Toast.ShowText(_messageFailed ? ToastKind.Warning : ToastKind.Success, Describe(result));
             }
 
             var mouse = Mouse.current;
@@ -193,11 +193,10 @@ namespace ALLATRO.Game {
         public static string Describe(FuseResult result) {
             switch (result) {
                 case FuseResult.Fused: return Locale.L("fuse.fused");
-                case FuseResult.NotEnough: return Locale.L("fuse.not_enough");
+                case FuseResult.NotEnoughCopies: return Locale.L("fuse.not_enough");
                 case FuseResult.TopGrade: return Locale.L("fuse.top_grade");
-                case FuseResult.NotAnAction: return Locale.L("fuse.invalid");
-                case FuseResult.InPlay: return Locale.L("fuse.in_play");
-                case FuseResult.NoAccount: return Locale.L("fuse.no_account");
+                case FuseResult.InvalidItem: return Locale.L("fuse.invalid");
+                case FuseResult.UnknownAccount: return Locale.L("fuse.no_account");
                 default: return result.ToString();
             }
         }

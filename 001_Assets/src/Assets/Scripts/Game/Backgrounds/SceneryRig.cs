@@ -445,11 +445,11 @@ namespace ALLATRO.Game
         {
             if (_still) return;
             if (e == null) return;
-            if (e.Type == SimEventType.Explode)
+            if (e.Type == SimEventType.BombExploded)
             {
                 if (e.Cells != null) Blast(e.Cells);
             }
-            else if (e.Type == SimEventType.Warp && _events != null)
+            else if (e.Type == SimEventType.TargetCaptured && _events != null)
             {
                 _events.Celebrate();
             }

@@ -12,7 +12,7 @@ namespace ALLATRO.Game {
 			var key = (source, grade);
 			if (CaseGlowCache.TryGetValue(key, out Material cached) && cached != null) return cached;
 			Material glow = new Material(source) { name = source.name + "_" + grade };
-			if (grade == MaterialGrade.Plain) {
+			if (grade == MaterialGrade.Wood) {
 				glow.SetColor(EmissionColorId, Color.black);
 				glow.DisableKeyword("_EMISSION");
 				glow.globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
@@ -110,7 +110,7 @@ namespace ALLATRO.Game {
 						_cardLift = 0f;
 						_liftCard = null;
 					} else if (v.TargetCard != null) {
-						float goal = content == CellContent.Revealed ? CardRevealLift : 0f;
+						float goal = content == CellContent.TargetRevealed ? CardRevealLift : 0f;
 						_cardLift = Mathf.Lerp(_cardLift, goal, 1f - Mathf.Exp(-7f * dt));
 						float bob = CardBob * (_cardLift / CardRevealLift) * Mathf.Sin(Time.time * 0.5f * 2f * Mathf.PI);
 						v.TargetCard.transform.localPosition = new Vector3(0f, 0.08f * _boxHeight + _cardLift + bob, 0f);
@@ -184,25 +184,25 @@ namespace ALLATRO.Game {
 			if (_blastCentresThisBatch == null) _blastCentresThisBatch = new Dictionary<GridPos, int>();
 			_blastCentresThisBatch.Clear();
 			for (int ci = 0; ci < evts.Count; ci++) {
-				if (evts[ci].Type != SimEventType.Blast) continue;
+				if (evts[ci].Type != SimEventType.BombExploded) continue;
 				if (!_blastCentresThisBatch.ContainsKey(evts[ci].Pos))
 					_blastCentresThisBatch.Add(evts[ci].Pos, evts[ci].PlayerId); // first source per centre
 			}
 			for (int i = 0; i < evts.Count; i++) {
 				SimEvent e = evts[i];
 				// Archetype styling: recolour and show the body badges on this seat's body.
-				if (e.Type == SimEventType.ArchetypeChosen) { RefreshArchetype(e.PlayerId); RefreshBodyMarks(); }
+				if (e.Type == SimEventType.PlayerJoined) { RefreshArchetype(e.PlayerId); RefreshBodyMarks(); }
 				// Local extraction ends the match for this machine.
-				if (e.Type == SimEventType.Extract && IsLocalSeat(e.PlayerId)) { _localExtractHeard = true; _sfx.SetLoop(null); }
+				if (e.Type == SimEventType.PlayerExtracted && IsLocalSeat(e.PlayerId)) { _localExtractHeard = true; _sfx.SetLoop(null, 1f); }
 
-				if (!catchingUp) { if (e.Type != SimEventType.Move || !Match.WorldMode) _sfx.Play(e); }          // world-mode moves are silent
+				if (!catchingUp) { if (e.Type != SimEventType.PlayerMoved || !Match.WorldMode) _sfx.Play(e); }          // world-mode moves are silent
 				DriveBodyAnimation(e);
 				_recorder.Observe(Match, e);
-				if (e.Type == SimEventType.Move || (e.Type == SimEventType.Respawned || e.Type == SimEventType.ArchetypeChosen) && e.PlayerId == _clients[0].Seat) OrientBehindLocalPlayer();
+				if (e.Type == SimEventType.PlayerMoved || (e.Type == SimEventType.PlayerRespawned || e.Type == SimEventType.PlayerJoined) && e.PlayerId == _clients[0].Seat) OrientBehindLocalPlayer();
 				if (!catchingUp) {
 				if (_scenery != null) _scenery.React(e);
 				switch (e.Type) {
-					case SimEventType.Blast:
+					case SimEventType.BombExploded:
 						// Cells already claimed by an earlier blast event this batch spend no second burst.
 						if (e.Cells != null) {
 							Color burst = Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length];
@@ -221,7 +221,7 @@ namespace ALLATRO.Game {
 						lastBlast = e.Pos;
 						using (SeasonMarker.Auto()) { ShakeForBlast(e.Pos); if (HitStopEnabled && IsLocalSeat(e.PlayerId) && BlastHits(evts, i) >= 3) HitStop(HitStopBlastSeconds); }
 						break;
-					case SimEventType.BoxBreak: {
+					case SimEventType.BoxDestroyed: {
 						bool splitHolder = FragmentsEnabled && TryBoxFragments(e.Pos, FragmentSlotFor(e), BlastPointFor(evts, i, e.Pos));
 						if (!(_visuals.TryVfx(VfxSlot.BoxBreak, World(e.Pos), Palette.Box) | splitHolder)) SpawnFragments(World(e.Pos) + Vector3.up * 0.5f, MaterialFactory.Get(Palette.Box), 6);
 						}
@@ -239,17 +239,17 @@ namespace ALLATRO.Game {
 								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.6f, scaleTo: true);
 						}
 						break;
-					case SimEventType.TargetAppeared: {
+					case SimEventType.TargetRestocked: {
 						// A new case grows in from the floor (see TendCentre).
 						if (!CentreEnabled) break;
 						_caseGrow = 0f;
 						break;
 					}
-					case SimEventType.Extract:
+					case SimEventType.PlayerExtracted:
 						// The door swings open for the extracting player.
 						SwingOut(DoorAt(e.Pos), e.PlayerId);
 						break;
-					case SimEventType.ArchetypeChosen: {
+					case SimEventType.PlayerJoined: {
 						// A remote seat's door swings and hides that seat while it does.
 						if (IsLocalSeat(e.PlayerId)) break;
 						DoorSwing open = SwingDoor(DoorAt(e.Pos), e.PlayerId, 180f, 360f, Time.time);
@@ -269,23 +269,23 @@ namespace ALLATRO.Game {
 					case SimEventType.LootDestroyed:
 						if (!_visuals.TryVfx(VfxSlot.LootDestroyed, World(e.Pos), Palette.Collectible)) SpawnFragments(World(e.Pos) + Vector3.up * 0.3f, MaterialFactory.Get(e.ModelId == 0 ? Palette.Crate : Palette.Collectible), 4);
 						break;
-					case SimEventType.Melted:
+					case SimEventType.ModelBurned:
 						if (!_visuals.TryVfx(VfxSlot.Melt, World(e.Pos), Palette.Melt)) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.9f, Vector3.one * 0.5f, new Vector3(0.05f, 0.9f, 0.05f), MaterialFactory.Get(Palette.Melt, transparent: true), 0.45f, scaleTo: true);
 						break;
-					case SimEventType.TilePrimed:
+					case SimEventType.BombPlaced:
 						if (!_visuals.TryVfx(VfxSlot.TrapPlace, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.9f, 0.02f, 0.9f), new Vector3(0.3f, 0.02f, 0.3f), _seatIndicatorMats[Mathf.Max(0, e.PlayerId) % _seatIndicatorMats.Length], 0.6f, scaleTo: true);
 						break;
-					case SimEventType.TrapPrimed:
+					case SimEventType.TrapTriggered:
 						if (!_visuals.TryVfx(VfxSlot.TrapSink, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.3f, 0.02f, 0.3f), new Vector3(1.6f, 0.02f, 1.6f), OwnerGlassMat(e.OwnerId), 0.5f, scaleTo: true);
 						break;
 					case SimEventType.TrapReleased:
 						// A capture release bursts wider than any other release.
-						if (!_visuals.TryVfx(VfxSlot.TrapRise, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.3f, Vector3.one * 0.3f, Vector3.one * (e.Cause == ReleaseCause.Capture ? 2.2f : 1.4f), OwnerGlassMat(e.OwnerId), 0.5f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.TrapRise, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.3f, Vector3.one * 0.3f, Vector3.one * (e.Cause == ReleaseCause.Blast ? 2.2f : 1.4f), OwnerGlassMat(e.OwnerId), 0.5f, scaleTo: true);
 						break;
 					case SimEventType.TrapRearmed:
 						if (!_visuals.TryVfx(VfxSlot.TrapRearm, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.9f, 0.02f, 0.9f), new Vector3(0.4f, 0.02f, 0.4f), OwnerGlassMat(e.OwnerId), 0.4f, scaleTo: true);
 						break;
-					case SimEventType.PlayerOut: {
+					case SimEventType.PlayerDied: {
 						Color seatCol = Palette.Players[e.PlayerId % Palette.Players.Length];
 						// The defeated body is flung away from the latest blast of this batch.
 						bool juiced = JuiceEnabled && StartFling(e, lastBlast, seatCol);
@@ -315,7 +315,7 @@ namespace ALLATRO.Game {
 		/// capturing the target, and Dejected on every other seat still in play when a seat wins.
 		/// </summary>
 		void DriveBodyAnimation(SimEvent e) {
-			if (e.Type == SimEventType.MatchWon) {
+			if (e.Type == SimEventType.RoundEnded) {
 				for (int i = 0; i < _players.Count; i++) {
 					if (_players[i].Driver == null || i == e.PlayerId) continue;
 					if (Match.Players[i].InPlay) _players[i].Driver.Trigger("Dejected");
@@ -326,13 +326,13 @@ namespace ALLATRO.Game {
 			DraletroAnimatorDriver d = _players[e.PlayerId].Driver;
 			if (d == null) return;
 			switch (e.Type) {
-				case SimEventType.PlaceEffects: d.Trigger("PlaceBomb"); break;
+				case SimEventType.BombPlaced: d.Trigger("PlaceBomb"); break;
 				case SimEventType.TrapReleased: d.SetSunk(false); d.Trigger("Rise"); break;
-				case SimEventType.PlayerOut: d.Trigger("KnockedOut"); break;
+				case SimEventType.PlayerDied: d.Trigger("KnockedOut"); break;
 				case SimEventType.TargetCaptured: d.Trigger("Victory"); break;
-				case SimEventType.Extract: d.Trigger("Wave"); break;
+				case SimEventType.PlayerExtracted: d.Trigger("Wave"); break;
 				case SimEventType.TrapRearmed:
-				case SimEventType.PlayerBumped: break;
+					break;
 			}
 		}
 

@@ -57,17 +57,17 @@ namespace ALLATRO.Game
             { SimEventType.RoundStarted,   new Cue("round_start", 1f) },
             { SimEventType.BombPlaced,     new Cue("bomb_place", 0.95f) },
             { SimEventType.BombExploded,   new Cue("bomb_explode", 1f) },
-            { SimEventType.BoxBroken,      new Cue("box_break", 0.72f) },
+            { SimEventType.BoxDestroyed,   new Cue("box_break", 0.72f) },
             { SimEventType.LootCollected,  new Cue("loot_collect", 1f) },
             { SimEventType.LootDestroyed,  new Cue("loot_destroyed", 0.77f) },
-            { SimEventType.BridgeMelted,   new Cue("melt", 0.5f) },
+            { SimEventType.ModelBurned,    new Cue("melt", 0.5f) },
             { SimEventType.TrapPlaced,     new Cue("trap_place", 1f) },
             { SimEventType.TrapKitCollected, new Cue("trap_place", 1f) },
-            { SimEventType.TrapExploded,   new Cue("trap_sink", 1f) },
-            { SimEventType.TrapGateOpened, new Cue("trap_rise", 0.5f) },
+            { SimEventType.TrapTriggered,  new Cue("trap_sink", 1f) },
+            { SimEventType.TrapReleased,   new Cue("trap_rise", 0.5f) },
             { SimEventType.TrapDestroyed,  new Cue("trap_destroyed", 0.58f) },
-            { SimEventType.TargetProgress, new Cue("target_reveal", 1f) },
-            { SimEventType.PlayerOut,      new Cue("player_out", 0.95f) },
+            { SimEventType.TargetRevealed, new Cue("target_reveal", 1f) },
+            { SimEventType.PlayerDied,     new Cue("player_out", 0.95f) },
         };
 
         private const float ExplosionCooldown = 0.05f;
@@ -122,8 +122,8 @@ namespace ALLATRO.Game
                 PlayClip("round_timeup", RoundTimeUpVolume);
                 return;
             }
-            if (e.Type == SimEventType.VentOpened) { Play(DoorGo); return; }
-            if (e.Type == SimEventType.CardCollected) { Play(CardCollect); return; }
+            if (e.Type == SimEventType.PlayerExtracted) { Play(DoorGo); return; }
+            if (e.Type == SimEventType.TargetCaptured) { Play(CardCollect); return; }
             if (e.Type == SimEventType.BombExploded)
             {
                 if (Time.time - _lastExplosionTime < ExplosionCooldown) return;

@@ -41,16 +41,16 @@ namespace ALLATRO.Game
                 case SimEventType.BombExploded:
                     _lastBomber = e.PlayerId;
                     break;
-                case SimEventType.BridgeMelted:
+                case SimEventType.ModelBurned:
                     Bump(e.PlayerId, s => s.Melts++);
                     break;
                 case SimEventType.TrapPlaced:
                     Bump(e.PlayerId, s => s.TrapsPlaced++);
                     break;
-                case SimEventType.TrapExploded:
+                case SimEventType.TrapTriggered:
                     Bump(e.PlayerId, s => { s.TrapHits++; if (e.OwnerId < 0) s.TrappedByAuthor++; });
                     break;
-                case SimEventType.PlayerOut:
+                case SimEventType.PlayerDied:
                     Bump(e.PlayerId, s => s.Died++);
                     if (_lastBomber >= 0 && _lastBomber != e.PlayerId) Bump(_lastBomber, s => s.Kills++);
                     break;

@@ -283,7 +283,7 @@ namespace ALLATRO.Game
             if (_titleAvatar != null)
             {
                 UiNodes.Show(_titleAvatar.gameObject, GameSettings.HasName);
-                if (GameSettings.HasName) _titleAvatar.Show(AvatarId.Account(GameSettings.PlayerName));
+                if (GameSettings.HasName) _titleAvatar.Show(AvatarId.Account(GameSettings.PlayerName), null);
             }
             UiNodes.Show(_switchTip, Current == TitleScreen && PointerOver(TitleSwitch));
             if (Current == NameScreen)
@@ -445,7 +445,7 @@ namespace ALLATRO.Game
                     UiNodes.SetText(_picks[i].GetComponentInChildren<TMP_Text>(true), names[i]);
                     // The portrait before the name: whose name it is.
                     var face = _picks[i].transform.Find("Avatar")?.GetComponent<AvatarImage>();
-                    if (face != null) face.Show(AvatarId.Account(names[i]));
+                    if (face != null) face.Show(AvatarId.Account(names[i]), null);
                 }
             }
             var panelNode = (RectTransform)_pickTemplate.parent;

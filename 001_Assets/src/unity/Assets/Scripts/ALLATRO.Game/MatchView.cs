@@ -188,17 +188,17 @@ namespace ALLATRO.Game
             for (int i = index - 1; i >= 0; i--)
             {
                 SimEventType type = events[i].Type;
-                if (type != SimEventType.BoxPopped && type != SimEventType.CratePopped
-                    && type != SimEventType.TreasureDropped && type != SimEventType.TileFaded
-                    && type != SimEventType.ChainBump) break;
-                if ((type == SimEventType.BoxPopped || type == SimEventType.CratePopped)
+                if (type != SimEventType.BoxDestroyed && type != SimEventType.TargetRevealed
+                    && type != SimEventType.LootDestroyed && type != SimEventType.TrapDestroyed
+                    && type != SimEventType.TrapReleased) break;
+                if ((type == SimEventType.BoxDestroyed || type == SimEventType.TargetRevealed)
                     && counted.Add(events[i].Pos)) hits++;
             }
             for (int i = index + 1; i < events.Count; i++)
             {
                 SimEventType type = events[i].Type;
-                if (type != SimEventType.PlayerHit && type != SimEventType.PlayerFlung) break;
-                if (type == SimEventType.PlayerHit && counted.Add(events[i].Pos)) hits++;
+                if (type != SimEventType.PlayerDied && type != SimEventType.LootDropped) break;
+                if (type == SimEventType.PlayerDied && counted.Add(events[i].Pos)) hits++;
             }
             return hits;
         }
@@ -237,7 +237,7 @@ namespace ALLATRO.Game
             for (int i = from + 1; i < events.Count; i++) // the blast emits right after its own pops
             {
                 SimEvent blast = events[i];
-                if (blast.Type != SimEventType.Blast) continue;
+                if (blast.Type != SimEventType.BombExploded) continue;
                 if (blast.Cells == null || blast.Cells.Contains(cell))
                     return World(blast.Pos) + Vector3.up * 0.5f;
             }
@@ -614,7 +614,7 @@ namespace ALLATRO.Game
                 for (int y = 0; y < map.Height; y++)
                 {
                     Cell cell = map.Cells[x, y];
-                    if (cell.Content != CellContent.Breakable) continue;
+                    if (cell.Content != CellContent.Box) continue;
                     if (cell.ModelId == 0 || cell.ModelId == 2000) counts[BoxVariant(VisualSlot.CrateFragments, x, y)]++;
                     else if (cell.ModelId != 1000)
                     {
@@ -654,11 +654,11 @@ namespace ALLATRO.Game
         {
             switch (grade)
             {
-                case MaterialGrade.Metal:
+                case MaterialGrade.Silver:
                     return new Color(0.8f, 0.9f, 1f);
-                case MaterialGrade.Glass:
+                case MaterialGrade.Gold:
                     return new Color(1f, 0.75f, 0.35f);
-                case MaterialGrade.CentreCrystal:
+                case MaterialGrade.Crystal:
                     return Color.HSVToRGB(CrystalHue(), 0.45f, 1f);
                 default:
                     return Palette.Target;

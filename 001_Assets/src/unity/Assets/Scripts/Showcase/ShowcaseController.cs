@@ -289,11 +289,11 @@ namespace ALLATRO.Game
                 case SortPriceLow:
                     return WorkRanking.PriceLow;
                 case 4:
-                    return WorkRanking.Likes;
+                    return WorkRanking.Liked;
                 case 3:
-                    return WorkRanking.WeekSales;
+                    return WorkRanking.Seasonal;
                 case 2:
-                    return WorkRanking.Sales;
+                    return WorkRanking.Sold;
                 default:
                     return WorkRanking.PriceHigh;
             }
@@ -337,7 +337,7 @@ namespace ALLATRO.Game
             }
             else if (WorkSort == SortNewest)
             {
-                _homeAsk = client.RequestWorks(Kind, ShowcaseFilter.Newest, 0);
+                _homeAsk = client.RequestWorks(Kind, ShowcaseFilter.Recent, 0);
             }
             else
             {
@@ -410,7 +410,7 @@ namespace ALLATRO.Game
             _homeLast = reply;
             HomeMore = reply.Next != null;
 
-            bool ownedList = reply.Op == ShowcaseOp.Works && reply.Filter == ShowcaseFilter.Owned;
+            bool ownedList = reply.Op == ShowcaseOp.List && reply.Filter == ShowcaseFilter.Owned;
             if (ownedList && !more)
             {
                 ShowcaseShelf.Sync(reply.Kind, reply.Works, !HomeMore);
@@ -811,7 +811,7 @@ namespace ALLATRO.Game
                     Toast.ShowText(
                         ToastKind.Success,
                         Locale.L(Work.Price <= 0 ? "toast.showcase.got" : "toast.showcase.bought", Work.Name),
-                        Locale.L(Work.Kind == WorkKind.Skin ? "toast.showcase.bought_skin_hint" : "toast.showcase.bought_draletro_hint"));
+                        Locale.L(Work.Kind == WorkKind.MapSkin ? "toast.showcase.bought_skin_hint" : "toast.showcase.bought_draletro_hint"));
                 }
                 Revision++;
                 return;

@@ -77,7 +77,7 @@ namespace ALLATRO.Game.Dye
                         // an optional `requires <Achievement>` after the five colours: an unknown name warns and the colours still load; anything else after the colours warns and the preset still loads.
                         if (tok.Length == 9 && tok[7] == "requires")
                         {
-                            if (!RewardTable.TryParseAchievement(tok[8], ref pal.Requires)) Debug.LogWarning("[Dye] presets.txt line " + lineNo + ": unknown achievement " + tok[8] + " after requires");
+                            if (!RewardTable.TryParseAchievement(tok[8], out pal.Requires)) Debug.LogWarning("[Dye] presets.txt line " + lineNo + ": unknown achievement " + tok[8] + " after requires");
                         }
                         else if (tok.Length > 7) Debug.LogWarning("[Dye] presets.txt line " + lineNo + ": after the five colours only 'requires <Achievement>' may follow");
                         if (good) p.Presets.Add(pal);

@@ -135,7 +135,7 @@ namespace ALLATRO.Game
         }
 
         private static (LeaderboardMetric, LeaderboardScope) Key(LeaderboardMetric metric, LeaderboardScope scope) =>
-            (scope == LeaderboardScope.Weekly ? LeaderboardMetric.MatchPoints : metric, scope);
+            (scope == LeaderboardScope.Self ? LeaderboardMetric.Captures : metric, scope);
 
         private void Bind()
         {

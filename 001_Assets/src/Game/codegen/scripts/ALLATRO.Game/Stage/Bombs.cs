@@ -295,7 +295,7 @@ namespace ALLATRO.Game
             bool hit = false;
             foreach (var bot in Crowd.Bots)
             {
-                if (bot.Mode == StageCrowd.Mode.Cold || bot.Mode == StageCrowd.Mode.Out) continue;
+                if (bot.Mode == StageCrowd.Mode.Hidden || bot.Mode == StageCrowd.Mode.Out) continue;
                 var t = TileOf(bot.Position);
                 if (!_cells.Contains(t)) continue;
                 var from = Nearest(t);
@@ -306,9 +306,9 @@ namespace ALLATRO.Game
                 TriboosHit++;
                 hit = true;
             }
-            _sfx?.Play(new ALLATRO.Sim.SimEvent { Type = ALLATRO.Sim.SimEventType.BombExplosion });
-            if (struck) _sfx?.Play(new ALLATRO.Sim.SimEvent { Type = ALLATRO.Sim.SimEventType.CrateBreak });
-            if (hit) _sfx?.Play(new ALLATRO.Sim.SimEvent { Type = ALLATRO.Sim.SimEventType.TriboosKnockedOut });
+            _sfx?.Play(new ALLATRO.Sim.SimEvent { Type = ALLATRO.Sim.SimEventType.BombExploded });
+            if (struck) _sfx?.Play(new ALLATRO.Sim.SimEvent { Type = ALLATRO.Sim.SimEventType.BoxDestroyed });
+            if (hit) _sfx?.Play(new ALLATRO.Sim.SimEvent { Type = ALLATRO.Sim.SimEventType.PlayerDied });
         }
 
         private void TakeOut(Bomb bomb)

@@ -77,7 +77,7 @@ namespace ALLATRO.Game.Dye
         /// (see <see cref="SetZone"/>).</summary>
         public void SetZoneColor(DyeZone zone, Color32 color)
         {
-            if (zone == DyeZone.unassigned) return;
+            if (zone == DyeZone.None) return;
             SetZone(zone, color, (DyeFinish)ZoneFinish[(int)zone]);
         }
 
@@ -85,7 +85,7 @@ namespace ALLATRO.Game.Dye
         /// zone takes the repaint on its replacement (<see cref="DyeZones"/>).</summary>
         public void SetZone(DyeZone zone, Color32 color, DyeFinish finish)
         {
-            if (zone == DyeZone.unassigned) return;
+            if (zone == DyeZone.None) return;
             zone = DyeZones.Replacement(zone);
             var colors = (Color32[])ZoneColors.Clone();
             var finishes = (byte[])ZoneFinish.Clone();
@@ -95,8 +95,8 @@ namespace ALLATRO.Game.Dye
             // Zone 0 mirrors the body, so repainting the body repaints it too.
             if (zone == DyeZone.body)
             {
-                colors[(int)DyeZone.unassigned] = color;
-                finishes[(int)DyeZone.unassigned] = (byte)finish;
+                colors[(int)DyeZone.None] = color;
+                finishes[(int)DyeZone.None] = (byte)finish;
             }
             Push(new ZoneOp(this, colors, finishes, "custom"));
         }
