@@ -152,6 +152,12 @@ namespace UnityEngine
         public static void SetGlobalColor(string name, Color v) => Globals[PropertyToID(name)] = v;
     }
 
+    public partial class ShaderVariantCollection : Object
+    {
+        public bool isWarmedUp { get; private set; }
+        public void WarmUp() => isWarmedUp = true;
+    }
+
     // Property values by id, shared by Material and MaterialPropertyBlock.
     public partial class MaterialProps
     {
@@ -235,7 +241,14 @@ namespace UnityEngine
         Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
         Vector4[] _tangents = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; set; } = new int[0];
+        int[][] _subs = { new int[0] };
+        public int subMeshCount { get => _subs.Length; set => Array.Resize(ref _subs, Math.Max(1, value)); }
+        // All submeshes' triangles, in order.
+        public int[] triangles
+        {
+            get { var all = new List<int>(); foreach (var t in _subs) if (t != null) all.AddRange(t); return all.ToArray(); }
+            set => _subs = new[] { (int[])value.Clone() };
+        }
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public int bindposeCount => bindposes.Length;
@@ -250,7 +263,9 @@ namespace UnityEngine
         public void SetUVs(int channel, IList<Vector2> v) { if (channel == 0) { var a = new Vector2[v.Count]; v.CopyTo(a, 0); uv = a; } }
         public void SetTriangles(IList<int> t, int submesh, bool calculateBounds = true)
         {
-            var a = new int[t.Count]; t.CopyTo(a, 0); triangles = a;
+            var a = new int[t.Count]; t.CopyTo(a, 0);
+            if (submesh >= _subs.Length) subMeshCount = submesh + 1;
+            _subs[submesh] = a;
             if (calculateBounds) RecalculateBounds();
         }
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(_vertices); }
@@ -279,7 +294,7 @@ namespace UnityEngine
         internal void CopyTo(Mesh m)
         {
             m._vertices = (Vector3[])_vertices.Clone(); m._normals = (Vector3[])_normals.Clone(); m._tangents = (Vector4[])_tangents.Clone();
-            m.uv = (Vector2[])uv.Clone(); m.triangles = (int[])triangles.Clone(); m.bounds = bounds;
+            m.uv = (Vector2[])uv.Clone(); m._subs = (int[][])_subs.Clone(); m.bounds = bounds;
         }
     }
 
