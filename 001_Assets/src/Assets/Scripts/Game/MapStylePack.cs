@@ -129,7 +129,7 @@ namespace ALLATRO.Game
         }
 
         /// <summary>True = the board is drawn in a look of its own.</summary>
-        public bool HasRenderLook => Render != null && Render.Kind != RenderLook.None;
+        public bool HasRenderLook => Render != null && Render.Kind != RenderLookKind.None;
 
         public bool HasLedge => Ledge != null && Ledge.Top != null;
 

@@ -145,7 +145,7 @@ namespace ALLATRO.Game {
 						_cardFlights.RemoveAt(i);
 						if (!_visuals.TryVfx(VfxSlot.TargetCapture, intake, flight.Flash))
 							TransientVfx.Spawn(PrimitiveType.Sphere, intake, Vector3.one * 0.3f, Vector3.one * 1.6f,
-								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.5f, scaleTo: true);
+								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.5f, fade: true);
 					}
 				}
 			}
@@ -215,7 +215,7 @@ namespace ALLATRO.Game {
 								Color tint = hasSource ? Palette.Players[Mathf.Max(0, src) % Palette.Players.Length] : burst;
 								if (hasSource || !_visuals.TryVfx(VfxSlot.ExplosionArm, World(bc), tint))
 									if (!_visuals.TryVfx(VfxSlot.Explosion, World(bc), tint))
-										TransientVfx.Spawn(PrimitiveType.Cube, World(e.Cells[k]) + Vector3.up * 0.3f, BlastPlaceholderSize, new Vector3(0.2f, 0.05f, 0.2f), flash, 0.5f, scaleTo: true);
+										TransientVfx.Spawn(PrimitiveType.Cube, World(e.Cells[k]) + Vector3.up * 0.3f, BlastPlaceholderSize, new Vector3(0.2f, 0.05f, 0.2f), flash, 0.5f, fade: true);
 							}
 						}
 						lastBlast = e.Pos;
@@ -236,7 +236,7 @@ namespace ALLATRO.Game {
 						if (!_visuals.TryVfx(VfxSlot.TargetReveal, World(e.Pos), stealBurst))
 							TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.5f,
 								Vector3.one * 0.5f, Vector3.one * 2.4f,
-								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.6f, scaleTo: true);
+								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.6f, fade: true);
 						}
 						break;
 					case SimEventType.TargetRestocked: {
@@ -259,10 +259,10 @@ namespace ALLATRO.Game {
 						break;
 					}
 					case SimEventType.TrapPlaced:
-						if (!_visuals.TryVfx(VfxSlot.TrapPlace, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.3f, 0.02f, 0.3f), new Vector3(1.0f, 0.02f, 1.0f), _trapKitMat, 0.4f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.TrapPlace, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.3f, 0.02f, 0.3f), new Vector3(1.0f, 0.02f, 1.0f), _trapKitMat, 0.4f, fade: true);
 						break;
 					case SimEventType.LootCollected:
-						if (!_visuals.TryVfx(VfxSlot.LootCollect, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cube, World(e.Pos) + Vector3.up * 0.3f, Vector3.one * 0.4f, new Vector3(0.1f, 1.6f, 0.1f), MaterialFactory.Get(Palette.Collectible, transparent: true), 0.3f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.LootCollect, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cube, World(e.Pos) + Vector3.up * 0.3f, Vector3.one * 0.4f, new Vector3(0.1f, 1.6f, 0.1f), MaterialFactory.Get(Palette.Collectible, transparent: true), 0.3f, fade: true);
 						break;
 					// Every cue below is presentation only: no simulation value is changed and nothing
 					// waits on an effect.
@@ -270,20 +270,20 @@ namespace ALLATRO.Game {
 						if (!_visuals.TryVfx(VfxSlot.LootDestroyed, World(e.Pos), Palette.Collectible)) SpawnFragments(World(e.Pos) + Vector3.up * 0.3f, MaterialFactory.Get(e.ModelId == 0 ? Palette.Crate : Palette.Collectible), 4);
 						break;
 					case SimEventType.ModelBurned:
-						if (!_visuals.TryVfx(VfxSlot.Melt, World(e.Pos), Palette.Melt)) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.9f, Vector3.one * 0.5f, new Vector3(0.05f, 0.9f, 0.05f), MaterialFactory.Get(Palette.Melt, transparent: true), 0.45f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.Melt, World(e.Pos), Palette.Melt)) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.9f, Vector3.one * 0.5f, new Vector3(0.05f, 0.9f, 0.05f), MaterialFactory.Get(Palette.Melt, transparent: true), 0.45f, fade: true);
 						break;
 					case SimEventType.BombPlaced:
-						if (!_visuals.TryVfx(VfxSlot.TrapPlace, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.9f, 0.02f, 0.9f), new Vector3(0.3f, 0.02f, 0.3f), _seatIndicatorMats[Mathf.Max(0, e.PlayerId) % _seatIndicatorMats.Length], 0.6f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.TrapPlace, World(e.Pos), Palette.Players[Mathf.Max(0, e.PlayerId) % Palette.Players.Length])) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.9f, 0.02f, 0.9f), new Vector3(0.3f, 0.02f, 0.3f), _seatIndicatorMats[Mathf.Max(0, e.PlayerId) % _seatIndicatorMats.Length], 0.6f, fade: true);
 						break;
 					case SimEventType.TrapTriggered:
-						if (!_visuals.TryVfx(VfxSlot.TrapSink, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.3f, 0.02f, 0.3f), new Vector3(1.6f, 0.02f, 1.6f), OwnerGlassMat(e.OwnerId), 0.5f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.TrapSink, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.3f, 0.02f, 0.3f), new Vector3(1.6f, 0.02f, 1.6f), OwnerGlassMat(e.OwnerId), 0.5f, fade: true);
 						break;
 					case SimEventType.TrapReleased:
 						// A capture release bursts wider than any other release.
-						if (!_visuals.TryVfx(VfxSlot.TrapRise, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.3f, Vector3.one * 0.3f, Vector3.one * (e.Cause == ReleaseCause.Blast ? 2.2f : 1.4f), OwnerGlassMat(e.OwnerId), 0.5f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.TrapRise, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.3f, Vector3.one * 0.3f, Vector3.one * (e.Cause == ReleaseCause.Blast ? 2.2f : 1.4f), OwnerGlassMat(e.OwnerId), 0.5f, fade: true);
 						break;
 					case SimEventType.TrapRearmed:
-						if (!_visuals.TryVfx(VfxSlot.TrapRearm, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.9f, 0.02f, 0.9f), new Vector3(0.4f, 0.02f, 0.4f), OwnerGlassMat(e.OwnerId), 0.4f, scaleTo: true);
+						if (!_visuals.TryVfx(VfxSlot.TrapRearm, World(e.Pos), OwnerColor(e.OwnerId))) TransientVfx.Spawn(PrimitiveType.Cylinder, World(e.Pos) + Vector3.up * 0.05f, new Vector3(0.9f, 0.02f, 0.9f), new Vector3(0.4f, 0.02f, 0.4f), OwnerGlassMat(e.OwnerId), 0.4f, fade: true);
 						break;
 					case SimEventType.PlayerDied: {
 						Color seatCol = Palette.Players[e.PlayerId % Palette.Players.Length];
@@ -300,7 +300,7 @@ namespace ALLATRO.Game {
 							if (!_visuals.TryVfx(VfxSlot.TargetCapture, World(e.Pos), Palette.Target))
 							TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.5f,
 								Vector3.one * 0.3f, Vector3.one * 4f,
-								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.9f, scaleTo: true);
+								MaterialFactory.Get(Palette.TargetGlass, transparent: true), 0.9f, fade: true);
 						}
 						break;
 				}
