@@ -135,7 +135,7 @@ static class Program
 
     static void Click(string text)
     {
-        var target = Find<Selectable>(s => !(s is TMP_InputField), s => Label(s) ?? "", text);
+        var target = Find<Selectable>(s => s is Button || s is Toggle, s => Label(s) ?? "", text);
         if (target != null)
         {
             if (!target.StandInClick()) Console.WriteLine("player: '" + text + "' is not interactable");
