@@ -18,7 +18,7 @@ using UnityEngine.UI;
 static class Program
 {
     const string Usage = "usage: Player [--data DIR] [--server URL | -server URL]\n" +
-        "commands: frames N | key NAME | hold NAME | release NAME | click TEXT | type TEXT | screen | scene NAME | quit";
+        "commands: frames N | key NAME | hold NAME | release NAME | mouse X Y | click TEXT | type TEXT | screen | objects [PATH] | scene NAME | quit";
     const double FrameSeconds = 1.0 / 60.0;
     static readonly Stopwatch Clock = Stopwatch.StartNew();
     static double _due;
@@ -78,9 +78,11 @@ static class Program
             case "key": Host.Press(arg); Frame(); break;
             case "hold": Host.Hold(arg); break;
             case "release": Host.Release(arg); break;
+            case "mouse": var xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); Host.SetMouse(new Vector2(xy[0], xy[1])); break;   // screen pixels, (0,0) bottom left
             case "click": Click(arg); break;
             case "type": TypeText(arg); break;
             case "screen": ShowScreen(); break;
+            case "objects": ShowObjects(arg); break;
             case "scene": SceneManager.LoadScene(arg); Frame(); break;
             default: Console.WriteLine(Usage); break;
         }
@@ -108,10 +110,26 @@ static class Program
                 var go = new GameObject("Stage");
                 go.SetActive(false);   // fields are in place before Awake, as a scene file's are
                 var title = go.AddComponent<TitleController>();
-                go.AddComponent<StageController>();
+                var stage = go.AddComponent<StageController>();
                 title.Cam = cam;
-                title.Turntable = new GameObject("Turntable").transform;
-                title.Turntable.SetParent(go.transform, false);
+                title.Turntable = Child(go, "Turntable", Vector3.zero).transform;
+                // The plaza: style pack holder, crowd, crates (a few on tiles, each a crowd obstacle), bombs and card doors.
+                var style = Child(go, "StageStyle", Vector3.zero).AddComponent<StageStyle>();
+                var crowd = Child(go, "Crowd", Vector3.zero).AddComponent<StageCrowd>();
+                var crates = Child(go, "Crates", Vector3.zero).AddComponent<StageCrates>();
+                crates.Crates = new[] { new Vector3(-4.5f, 0f, -8.5f), new Vector3(3.5f, 0f, -10.5f), new Vector3(-8.5f, 0f, -15.5f), new Vector3(7.5f, 0f, -18.5f) }
+                    .Select((p, i) => Child(crates.gameObject, "Crate" + i, p).transform).ToArray();
+                crowd.Obstacles = crates.Crates.Select(t => new StageCrowd.Obstacle { Centre = new Vector2(t.position.x, t.position.z), Radius = 0.6f }).ToArray();
+                var bombs = Child(go, "Bombs", Vector3.zero).AddComponent<StageBombs>();
+                var doors = Child(go, "CardDoors", Vector3.zero).AddComponent<StageCardDoors>();
+                doors.Anchors = new[] { new Vector3(-12f, 0f, -20f), new Vector3(0f, 0f, -26f), new Vector3(12f, 0f, -20f) }
+                    .Select((p, i) => Child(doors.gameObject, "Anchor" + i, p).transform).ToArray();   // facing +Z, the plaza
+                crates.Crowd = bombs.Crowd = doors.Crowd = style.Crowd = stage.Crowd = crowd;
+                bombs.Crates = style.Crates = crates;
+                stage.Bombs = bombs;
+                stage.Doors = doors;
+                style.Controller = stage;
+                style.Title = title;
                 go.SetActive(true);
                 return true;
             }
@@ -121,6 +139,14 @@ static class Program
                 return true;
         }
         return false;
+    }
+
+    static GameObject Child(GameObject parent, string name, Vector3 position)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.transform.localPosition = position;
+        return go;
     }
 
     static Camera MainCamera(params Type[] more)
@@ -142,6 +168,9 @@ static class Program
             Frame();
             return;
         }
+        // A text field, by its name or parent/name (e.g. Code/Input): the click gives it the keyboard.
+        var field = Shown<TMP_InputField>().FirstOrDefault(f => f.IsActive() && (f.name == text || f.transform.parent?.name + "/" + f.name == text));
+        if (field != null) { field.ActivateInputField(); Frame(); return; }
         GUI.StandInClick = text;
         Frame();
         if (GUI.StandInClick != null) { GUI.StandInClick = null; Console.WriteLine("player: no button '" + text + "' on screen"); }
@@ -207,6 +236,18 @@ static class Program
                     Console.WriteLine("ui button" + (b.IsInteractable() ? "" : " (off)") + ": [" + b.name + "]");
         }
         Console.WriteLine("==");
+    }
+
+    /// <summary>The scene's own (non-UI) objects shown under a path: where each stands and which way it faces.</summary>
+    static void ShowObjects(string under)
+    {
+        foreach (var go in Host.AllObjects())
+        {
+            string path = Host.PathOf(go);
+            if (!go.activeInHierarchy || go.transform is RectTransform || (under.Length > 0 && path != under && !path.StartsWith(under + "/"))) continue;
+            var p = go.transform.position;
+            Console.WriteLine(FormattableString.Invariant($"object {path} at {p.x:0.00},{p.y:0.00},{p.z:0.00} yaw {go.transform.eulerAngles.y:0.0}"));
+        }
     }
 
     static string Kind(TMP_Text t)

@@ -90,7 +90,7 @@ namespace ALLATRO.Game.Dye
 			Flow(f.Get<GridLayoutGroup>(Map+"Tools/Actions"), 2);
 			UiNodes.OnClick(f.Button(Map+"Make"), () => c.OpenCreate(CreateKind.Map));
 
-			_scrollView = f.Rect(L1+"Scroll"); _scrollContent = f.Rect(L1+"Scroll/Viewport/Content");
+			_scrollView = f.Rect("Panel/Style/L1/Scroll"); _scrollContent = f.Rect("Panel/Style/L1/Scroll/Viewport/Content");
 			_wall = f.Rect(Map+"Wall");
 			_l2Title = f.Text(L2+"Header/Title");
 			UiNodes.OnClick(f.Button(L2+"Header/Back"), c.GoBack);
