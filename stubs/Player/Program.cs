@@ -203,7 +203,7 @@ static class Program
     static T Find<T>(Func<T, bool> which, Func<T, string> label, string text) where T : Component
     {
         var all = Shown<T>().Where(which).ToList();
-        return all.FirstOrDefault(c => label(c) == text || c.name == text)
+        return all.FirstOrDefault(c => label(c) == text || c.name == text || text.Contains('/') && Host.PathOf(c.gameObject).EndsWith("/" + text))
             ?? all.FirstOrDefault(c => string.Equals(label(c), text, StringComparison.OrdinalIgnoreCase) || string.Equals(c.name, text, StringComparison.OrdinalIgnoreCase));
     }
 
