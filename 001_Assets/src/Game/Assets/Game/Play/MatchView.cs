@@ -198,7 +198,7 @@ namespace ALLATRO.Game {
 				if (!catchingUp) { if (e.Type != SimEventType.PlayerMoved || !Match.WorldMode) _sfx.Play(e); }          // world-mode moves are silent
 				DriveBodyAnimation(e);
 				_recorder.Observe(Match, e);
-				if (e.Type == SimEventType.PlayerMoved || (e.Type == SimEventType.PlayerRespawned || e.Type == SimEventType.PlayerJoined) && e.PlayerId == _clients[0].Seat) OrientBehindLocalPlayer();
+				if (e.Type == SimEventType.RoundStarted || (e.Type == SimEventType.PlayerRespawned || e.Type == SimEventType.PlayerJoined) && e.PlayerId == _clients[0].Seat) OrientBehindLocalPlayer();
 				if (!catchingUp) {
 				if (_scenery != null) _scenery.React(e);
 				switch (e.Type) {
