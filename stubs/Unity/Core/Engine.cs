@@ -73,12 +73,14 @@ namespace UnityEngine
 
     public static partial class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        // Kept in PlayerPrefs under the player's own keys, as Unity's player keeps the window between runs.
+        const string WidthKey = "Screenmanager Resolution Width", HeightKey = "Screenmanager Resolution Height", ModeKey = "Screenmanager Fullscreen mode";
+        public static int width => PlayerPrefs.GetInt(WidthKey, 1920);
+        public static int height => PlayerPrefs.GetInt(HeightKey, 1080);
+        public static FullScreenMode fullScreenMode { get => (FullScreenMode)PlayerPrefs.GetInt(ModeKey, (int)FullScreenMode.FullScreenWindow); set => SetResolution(width, height, value); }
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
         public static Resolution[] resolutions => new[] { (1280, 720), (1600, 900), (1920, 1080) }.Select(r => new Resolution { width = r.Item1, height = r.Item2 }).ToArray();
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { Screen.width = width; Screen.height = height; fullScreenMode = fullscreenMode; }
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { PlayerPrefs.SetInt(WidthKey, width); PlayerPrefs.SetInt(HeightKey, height); PlayerPrefs.SetInt(ModeKey, (int)fullscreenMode); PlayerPrefs.Save(); }
     }
 
     public static partial class Debug

@@ -523,6 +523,7 @@ namespace ALLATRO.Game
 
         private void OpenPractice()
         {
+            _menu.SetLevels(MenuBinder.PracticeLabels(GameBootstrap.LoadWorldConfig()), LaunchIntent.Practice);   // in the language now chosen
             _menu.Show("Practice");
         }
 
