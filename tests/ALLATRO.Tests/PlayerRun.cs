@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// Player runs keep real time and the server tests wait on the wire: one test at a time keeps them from starving each other.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ALLATRO.Tests
 {
     /// <summary>Runs the player (stubs/Player) as its own process, feeds it commands, returns what it printed.</summary>
