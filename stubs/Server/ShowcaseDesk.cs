@@ -61,11 +61,15 @@ public sealed class ShowcaseDesk
             case ShowcaseOp.List:
             {
                 if (!ShowcaseRules.IsValid(q.Kind) || !ShowcaseRules.IsValid(q.Filter)) return Bad;
-                IEnumerable<Work> list = Listed(q.Kind).OrderByDescending(w => w.ListedAt);
+                bool kept = q.Filter == ShowcaseFilter.Owned || q.Filter == ShowcaseFilter.Mine; // withdrawn works stay on these
+                IEnumerable<Work> list = (kept ? _works.Where(w => w.Kind == q.Kind) : Listed(q.Kind)).OrderByDescending(w => w.ListedAt);
                 if (q.Filter == ShowcaseFilter.Sales) list = list.OrderByDescending(w => w.SoldAt.Count);
                 else if (q.Filter == ShowcaseFilter.Likes) list = list.OrderByDescending(w => w.Likers.Count);
                 else if (q.Filter == ShowcaseFilter.Free) list = list.Where(w => w.Price == 0);
                 else if (q.Filter == ShowcaseFilter.Featured) list = list.Where(w => false); // nobody here features works
+                else if (q.Filter == ShowcaseFilter.Owned) list = list.Where(w => w.Buyers.Contains(me.Name));
+                else if (q.Filter == ShowcaseFilter.Following) list = list.Where(w => me.Follows.Contains(w.Author));
+                else if (q.Filter == ShowcaseFilter.Mine) list = list.Where(w => w.Author == me.Name);
                 return Works(list.ToList(), q, reply, me, false);
             }
             case ShowcaseOp.WorkRank:
@@ -78,6 +82,8 @@ public sealed class ShowcaseDesk
                     WorkRanking.Ever => w => w.SoldAt.Count,
                     WorkRanking.Sold => w => (long)w.SoldAt.Count * w.Price,
                     WorkRanking.Plays => w => w.Buyers.Count,
+                    WorkRanking.PriceLow => w => -w.Price,
+                    WorkRanking.PriceHigh => w => w.Price,
                     _ => w => w.ListedAt,
                 };
                 return Works(Listed(q.Kind).OrderByDescending(w => w.ListedAt).OrderByDescending(key).ToList(), q, reply, me, true);

@@ -29,7 +29,7 @@ public static class ShowcaseRules {
 	public const int DisplayMinPrice = 1288;
 
 	public static bool IsValid(WorkKind kind) {
-		return kind == WorkKind.MapTheme || kind == WorkKind.MapSkin;
+		return kind == WorkKind.Draletro || kind == WorkKind.MapTheme || kind == WorkKind.MapSkin;
 	}
 	public static bool IsValid(ShowcaseFilter filter) {
 		return (byte)filter <= (byte)ShowcaseFilter.Mine;
