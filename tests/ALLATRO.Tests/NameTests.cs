@@ -15,26 +15,6 @@ namespace ALLATRO.Tests
 {
     public class NameTests
     {
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        static void PumpUntil(Func<bool> done, MatchClient client)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out");
-                client.Pump();
-                Thread.Sleep(5);
-            }
-        }
-
         static string Folder(string data) => Path.Combine(data, "DefaultCompany", "ALLATRO");
 
         [Fact]
@@ -60,7 +40,7 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task ANameMovesToAnotherFolderWithItsTransferCode()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             string a = PlayerRun.NewData(), b = PlayerRun.NewData();
             try
@@ -91,7 +71,7 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task KeyGrantCodeAndClaimThroughTheKeyStore()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             try
             {
@@ -99,10 +79,10 @@ namespace ALLATRO.Tests
                 var old = new MatchClient(new WebSocketTransport(url), 3);
                 AccountKeyStore.Prepare(old, "Fay", url);
                 old.Connect("Fay");
-                PumpUntil(() => old.LastAccountKey != null && (old.InLobby || old.Joined), old);
+                ServerTests.PumpUntil(() => old.LastAccountKey != null && (old.InLobby || old.Joined), old);
                 Assert.Equal(old.LastAccountKey.Key, AccountKeyStore.Load("Fay", url));
                 old.RequestTransferCode();
-                PumpUntil(() => old.LastTransferCode != null, old);
+                ServerTests.PumpUntil(() => old.LastTransferCode != null, old);
                 string code = old.LastTransferCode.Code;
 
                 // The other folder has no key: refused, then a wrong code is refused too, then the right one takes the name.
@@ -114,7 +94,7 @@ namespace ALLATRO.Tests
                     var claim = new MatchClient(new WebSocketTransport(url), 3);
                     AccountKeyStore.Prepare(claim, "Fay", url);
                     claim.Connect("Fay");
-                    PumpUntil(() => claim.LastAccountKey != null || claim.Transport.State == TransportState.Rejected, claim);
+                    ServerTests.PumpUntil(() => claim.LastAccountKey != null || claim.Transport.State == TransportState.Rejected, claim);
                     if (typed != code)
                     {
                         Assert.True(claim.NameLocked);

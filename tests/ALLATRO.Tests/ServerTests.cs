@@ -15,7 +15,7 @@ namespace ALLATRO.Tests
 {
     public class ServerTests
     {
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -24,7 +24,7 @@ namespace ALLATRO.Tests
             return port;
         }
 
-        private static void PumpUntil(Func<bool> done, params MatchClient[] clients)
+        internal static void PumpUntil(Func<bool> done, params MatchClient[] clients)
         {
             var watch = Stopwatch.StartNew();
             while (!done())

@@ -113,19 +113,10 @@ namespace ALLATRO.Tests
             Assert.Contains("object Stage/Bombs/bomb ", output);
         }
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task WorldRunsThroughACardDoorBeforeTheWorldLoads()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             try
             {
                 string output = PlayerRun.Run(PlayerRun.NewData(), new[] { "frames 10", "type Wren", "click OK", "frames 30", "key Space", "frames 30", "click Done",

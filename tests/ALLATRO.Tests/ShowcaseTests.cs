@@ -17,38 +17,18 @@ namespace ALLATRO.Tests
     /// <summary>The showcase (publish, browse, like, buy, wear) and Social (follow, friends, boards) against the server stand-in.</summary>
     public class ShowcaseTests
     {
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        static void PumpUntil(Func<bool> done, params MatchClient[] clients)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out");
-                foreach (MatchClient c in clients) c.Pump();
-                Thread.Sleep(5);
-            }
-        }
-
         static MatchClient InLobby(string url, string name)
         {
             var client = new MatchClient(new WebSocketTransport(url));
             client.Connect(name, null, true);
-            PumpUntil(() => client.InLobby, client);
+            ServerTests.PumpUntil(() => client.InLobby, client);
             return client;
         }
 
         static ShowcaseReply Ask(MatchClient client, Func<MatchClient, uint> send)
         {
             uint id = send(client);
-            PumpUntil(() => client.LastShowcase != null && client.LastShowcase.Id == id, client);
+            ServerTests.PumpUntil(() => client.LastShowcase != null && client.LastShowcase.Id == id, client);
             return client.LastShowcase;
         }
 
@@ -68,7 +48,7 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task OnePublishesTheOtherLikesBuysAndWears()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             try
             {
@@ -114,7 +94,7 @@ namespace ALLATRO.Tests
         public async Task ShowcaseDeskRules()
         {
             Assert.True(ShowcaseRules.IsValid(WorkKind.Draletro));
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             MatchClient ann = InLobby(url, "ann"), bob = InLobby(url, "bob");
             try
@@ -143,7 +123,7 @@ namespace ALLATRO.Tests
                 Assert.Equal(new[] { "ann blue" }, Ask(bob, c => c.RequestWorks(WorkKind.Draletro, ShowcaseFilter.Owned)).Works.Select(w => w.Name));
                 Assert.Empty(Ask(bob, c => c.RequestWorks(WorkKind.Draletro, ShowcaseFilter.Following)).Works);
                 bob.Follow("ann");
-                PumpUntil(() => bob.Friends != null && bob.Friends.Entries.Count == 1, bob);
+                ServerTests.PumpUntil(() => bob.Friends != null && bob.Friends.Entries.Count == 1, bob);
                 Assert.Equal(2, Ask(bob, c => c.RequestWorks(WorkKind.Draletro, ShowcaseFilter.Following)).Works.Count);
                 Assert.Empty(Ask(bob, c => c.RequestWorks(WorkKind.Draletro, ShowcaseFilter.Mine)).Works);
                 Assert.Equal(2, Ask(ann, c => c.RequestWorks(WorkKind.Draletro, ShowcaseFilter.Mine)).Works.Count);
@@ -175,7 +155,7 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task SocialFollowsSeesTheFriendAndRefusesAnUnknownName()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             try
             {
@@ -199,31 +179,31 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task SocialControllerFollowsUnfollowsAndReadsTheBoards()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             MatchClient ann = InLobby(url, "ann"), bob = InLobby(url, "bob");
             var social = new SocialController(() => bob);
             try
             {
                 social.Open(SocialController.Page.Friends);
-                PumpUntil(() => bob.Friends != null, bob);
+                ServerTests.PumpUntil(() => bob.Friends != null, bob);
                 Assert.Empty(social.Friends.Entries);
                 Assert.True(social.Follow("ann"));
-                PumpUntil(() => social.FollowsTaken == 1, bob);
+                ServerTests.PumpUntil(() => social.FollowsTaken == 1, bob);
                 Assert.Equal("ann", Assert.Single(social.Friends.Entries).Name);
 
                 social.ShowBoard(LeaderboardMetric.Completion, LeaderboardScope.Friends);
                 Assert.True(social.Waiting);
-                PumpUntil(() => social.Board != null, bob);
+                ServerTests.PumpUntil(() => social.Board != null, bob);
                 Assert.Equal(new[] { "ann", "bob" }, social.Board.Rows.Select(r => r.Name).OrderBy(n => n));
                 social.ShowScope(LeaderboardScope.Global);
-                PumpUntil(() => social.Board != null, bob);
+                ServerTests.PumpUntil(() => social.Board != null, bob);
                 Assert.Equal(LeaderboardScope.Global, social.Board.Scope);
 
                 social.Unfollow("ann");
-                PumpUntil(() => social.Friends.Entries.Count == 0, bob);
+                ServerTests.PumpUntil(() => social.Friends.Entries.Count == 0, bob);
                 social.ShowScope(LeaderboardScope.Friends);
-                PumpUntil(() => !social.Waiting, bob);
+                ServerTests.PumpUntil(() => !social.Waiting, bob);
                 Assert.Equal(new[] { "bob" }, social.Board.Rows.Select(r => r.Name));
             }
             finally
