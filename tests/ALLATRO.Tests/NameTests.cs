@@ -46,15 +46,15 @@ namespace ALLATRO.Tests
             try
             {
                 PlayerRun.Run(a, new[] { "frames 20", "type Erin", "click OK", "frames 5", "quit" }, url);
-                string shown = PlayerRun.Run(a, new[] { "frames 20", "click Social", "frames 60", "click Back", "click Switch",
-                    "click Transfer", "frames 60", "screen", "quit" }, url);
+                string shown = PlayerRun.Run(a, new[] { "frames 20", "click Social", "frames 180", "click Back", "click Switch",
+                    "click Transfer", "frames 180", "screen", "quit" }, url);
                 Assert.True(File.Exists(Path.Combine(Folder(a), "accounts", "n-erin", "keys", "127.0.0.1_" + server.Port + ".txt")));
                 string code = Regex.Match(shown, @"ui text: (\d{4} \d{4})").Groups[1].Value;
                 Assert.NotEqual("", code);
                 string wrong = (code[0] == '1' ? "2" : "1") + code.Substring(1);
 
                 PlayerRun.Run(b, new[] { "frames 20", "type Erin", "click OK", "frames 5", "quit" }, url);
-                string claimed = PlayerRun.Run(b, new[] { "frames 20", "click Social", "frames 60", "screen",
+                string claimed = PlayerRun.Run(b, new[] { "frames 20", "click Social", "frames 180", "screen",
                     "click Code/Input", "type " + wrong, "click OK", "frames 60", "screen",
                     "click Code/Input", "type " + code, "click OK", "frames 60", "quit" }, url);
                 Assert.Contains("ui text: Transfer code", claimed);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 
 // Player runs keep real time and the server tests wait on the wire: one test at a time keeps them from starving each other.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -12,7 +14,10 @@ namespace ALLATRO.Tests
     {
         public static string NewData() => Directory.CreateTempSubdirectory("allatro-test-").FullName;
 
-        public static string Run(string data, string[] commands, string server = null, int timeoutSeconds = 300)
+        /// <summary>Feeds the commands; with <paramref name="waitFor"/>, waits until the output shows it, runs
+        /// <paramref name="whenSeen"/>, then feeds <paramref name="then"/>.</summary>
+        public static string Run(string data, string[] commands, string server = null, int timeoutSeconds = 300,
+            string waitFor = null, Action whenSeen = null, string[] then = null)
         {
             var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" --data \"{data}\"" + (server != null ? " --server " + server : ""))
             {
@@ -21,13 +26,26 @@ namespace ALLATRO.Tests
                 RedirectStandardError = true,
                 WorkingDirectory = AppContext.BaseDirectory,
             };
-            using var p = Process.Start(info);
-            var output = p.StandardOutput.ReadToEndAsync();
-            var errors = p.StandardError.ReadToEndAsync();
+            var output = new StringBuilder();
+            using var p = new Process { StartInfo = info };
+            p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            p.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            p.Start();
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            string Text() { lock (output) return output.ToString(); }
+            var watch = Stopwatch.StartNew();
             foreach (string c in commands) p.StandardInput.WriteLine(c);
+            if (waitFor != null)
+            {
+                while (!Text().Contains(waitFor) && !p.HasExited && watch.Elapsed.TotalSeconds < timeoutSeconds) Thread.Sleep(50);
+                whenSeen?.Invoke();
+                foreach (string c in then ?? new string[0]) p.StandardInput.WriteLine(c);
+            }
             p.StandardInput.Close();
-            if (!p.WaitForExit(timeoutSeconds * 1000)) { p.Kill(true); throw new TimeoutException(output.Result); }
-            return output.Result + errors.Result;
+            if (!p.WaitForExit(timeoutSeconds * 1000)) { p.Kill(true); throw new TimeoutException(Text()); }
+            p.WaitForExit();
+            return Text();
         }
     }
 }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ALLATRO.Sim;
@@ -13,15 +11,6 @@ namespace ALLATRO.Tests
 {
     public class WorldTests
     {
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         /// <summary>A new user: the name, the first visit (skipped), Done in the first workshop, into the world.</summary>
         static List<string> Enter(string name, params string[] then)
         {
@@ -43,26 +32,29 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task TwoPlayersShareTheFirstBoardAndSeeEachOtherWalkOut()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             string moverData = PlayerRun.NewData();
             try
             {
-                // Nell joins first (seat 1, the north gate; her camera looks south): a step in, then back out and stand in the gate.
+                // Nell joins first (P1, at the north gate; her camera looks south): a step in, then back out and stand in the gate.
                 Task<string> mover = Task.Run(() => PlayerRun.Run(moverData, Enter("Nell", "click Close", "frames 420",
                     "hold W", "frames 25", "release W", "hold S", "frames 600", "release S", "key F2", "screen").ToArray(), url));
                 Thread.Sleep(3000);
                 string watcher = PlayerRun.Run(PlayerRun.NewData(), Enter("Owen", "click Close", "key F2", "frames 30", "screen",
-                    "frames 900", "screen").ToArray(), url);
+                    "frames 900", "screen", "key I", "frames 60", "screen", "click Enter the world", "frames 120", "screen").ToArray(), url);
                 string moved = await mover;
 
-                File.WriteAllText("/tmp/jworld/w.txt", watcher + "\n=====MOVER\n" + moved);
                 string[] screens = watcher.Split("== screen");
                 Assert.Contains("gui label: P1 Nell", screens[1]);
                 Assert.Contains("gui label: P2 Owen", screens[1]);
                 Assert.Contains("gui label: seat 1 empty", screens[2]);
                 Assert.Contains("gui label: P2 Owen", screens[2]);
                 Assert.Contains("in sync", screens[2]);
+                // I opens the collection room (the seat goes to the lobby); Enter takes it back into the world.
+                Assert.Contains("ui text: Your collection", screens[3]);
+                Assert.Contains("ui text: Board ♠A", screens[4]);
+                Assert.DoesNotContain("ui text: Your collection", screens[4]);
                 Assert.Contains("Joined seat 0 at server tick", moved);
                 Assert.DoesNotContain("ui text: Board ♠A", moved.Split("== screen")[1]);
                 Assert.True(File.Exists(Path.Combine(moverData, "DefaultCompany", "ALLATRO", "accounts", "n-nell", "collection", "achievements.txt")));
@@ -76,15 +68,15 @@ namespace ALLATRO.Tests
         [Fact]
         public async Task WithTheServerDownTheFailedPageRetriesOnceItIsBack()
         {
-            int port = FreePort();
+            int port = ServerTests.FreePort();
             string url = "ws://127.0.0.1:" + port + "/";
-            Task<string> run = Task.Run(() => PlayerRun.Run(PlayerRun.NewData(), Enter("Pia", "frames 600", "screen", "click Retry", "frames 120", "screen").ToArray(), url));
-            Thread.Sleep(9000);
-            StandInServer server = await StandInServer.Start(port);
+            StandInServer server = null;
+            List<string> enter = Enter("Pia", "frames 600", "screen");
+            enter.Remove("quit");
             try
             {
-                string output = await run;
-                File.WriteAllText("/tmp/jworld/f.txt", output);
+                string output = PlayerRun.Run(PlayerRun.NewData(), enter.ToArray(), url, waitFor: "ui text: Could not connect",
+                    whenSeen: () => server = StandInServer.Start(port).Result, then: new[] { "click Retry", "frames 120", "screen", "quit" });
                 string[] screens = output.Split("== screen");
                 Assert.Contains("ui text: Could not connect", screens[1]);
                 Assert.Contains("ui button: Retry", screens[1]);
@@ -94,14 +86,14 @@ namespace ALLATRO.Tests
             }
             finally
             {
-                await server.StopAsync();
+                if (server != null) await server.StopAsync();
             }
         }
 
         [Fact]
         public async Task TheRoomFusesFourCopiesAndAStaleFuseIsRefused()
         {
-            StandInServer server = await StandInServer.Start(FreePort());
+            StandInServer server = await StandInServer.Start(ServerTests.FreePort());
             string url = "ws://127.0.0.1:" + server.Port + "/";
             string data = PlayerRun.NewData();
             try
@@ -109,18 +101,18 @@ namespace ALLATRO.Tests
                 PlayerRun.Run(data, Enter("Quinn").ToArray(), url);
                 var card = new Card(Suit.Hearts, 7);
                 SeedCopies(server, "Quinn", card, 8);
-                Task<string> run = Task.Run(() => PlayerRun.Run(data, new[] { "frames 30", "click Room", "frames 60", "click Close",
-                    "click ♥7: Wood into Silver   ×2", "screen", "click Fuse Wood into Silver", "frames 20", "screen",
-                    "frames 480", "click Fuse Wood into Silver", "frames 20", "screen", "click Back to the title", "frames 60", "screen", "quit" }, url));
-                // Meanwhile the same account fuses its last four elsewhere: the room's copy count is out of date.
-                Thread.Sleep(7000);
-                lock (server.World.Gate)
-                {
-                    server.World.TryGetAccount("Quinn", out Account account);
-                    Assert.Equal(FuseResult.Fused, Fusion.TryFuse(account.Save.Book, CollectionItem.ForCard(card), MaterialGrade.Wood));
-                }
-                string output = await run;
-                File.WriteAllText("/tmp/jworld/room.txt", output);
+                // Once the room has fused, the same account fuses its last four elsewhere: the room's copy count is out of date.
+                string output = PlayerRun.Run(data, new[] { "frames 30", "click Room", "frames 60", "click Close",
+                    "click ♥7: Wood into Silver   ×2", "screen", "click Fuse Wood into Silver", "frames 20", "screen" }, url,
+                    waitFor: "ui text: Fused!", whenSeen: () =>
+                    {
+                        lock (server.World.Gate)
+                        {
+                            server.World.TryGetAccount("Quinn", out Account account);
+                            Assert.Equal(FuseResult.Fused, Fusion.TryFuse(account.Save.Book, CollectionItem.ForCard(card), MaterialGrade.Wood));
+                        }
+                    },
+                    then: new[] { "frames 60", "click Fuse Wood into Silver", "frames 20", "screen", "click Back to the title", "frames 60", "screen", "quit" });
                 string[] screens = output.Split("== screen");
                 Assert.Contains("ui text: Wood 8 · Silver 0 · Gold 0 · Crystal 0", screens[1]);
                 Assert.Contains("ui button: Fuse Wood into Silver", screens[1]);
@@ -129,6 +121,7 @@ namespace ALLATRO.Tests
                 Assert.Contains("ui text: Not enough copies", screens[3]);
                 Assert.Contains("ui text: Wood 0 · Silver 2 · Gold 0 · Crystal 0", screens[3]);
                 Assert.DoesNotContain("ui button: Fuse Wood into Silver", screens[3]);
+                Assert.Contains("ui button: World", screens[4]);
             }
             finally
             {
