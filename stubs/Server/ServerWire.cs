@@ -6,13 +6,13 @@ using System.Text;
 using ALLATRO.Sim;
 using ALLATRO.Sim.Collection;
 using ALLATRO.Sim.Transport;
+using static ALLATRO.Sim.Transport.WireFormat;
 
 namespace G2.Server;
 
 /// <summary>Encodes what the server says (codes 129..145) and reads what clients send, mirroring <see cref="WireFormat"/>.</summary>
 public static class ServerWire
 {
-    private static readonly Encoding Utf8 = new UTF8Encoding(false);
 
     public static byte[] Welcome(MatchSetup s, int seat, int tickCount, string resumeToken) => Message(129, w =>
     {
@@ -129,19 +129,6 @@ public static class ServerWire
     // ---- reading the client's messages --------------------------------------------------
 
     /// <summary>A reader over one client message's payload (past its type byte).</summary>
-    public static BinaryReader Reader(byte[] data, int length) => new BinaryReader(new MemoryStream(data, 1, length - 1, false), Utf8);
-
-    public static PlayerCommand ReadCommand(BinaryReader r)
-    {
-        int flags = r.ReadByte();
-        return new PlayerCommand
-        {
-            HasMove = (flags & 1) != 0, StruggleTap = (flags & 2) != 0, PlaceBomb = (flags & 4) != 0,
-            PlaceTrap = (flags & 8) != 0, Extract = (flags & 16) != 0, Melt = (flags & 32) != 0,
-            Move = (Direction)r.ReadByte(), MeltIndex = r.ReadInt32()
-        };
-    }
-
     public static ShowcaseRequest ReadShowcase(BinaryReader r) => new ShowcaseRequest
     {
         Id = r.ReadUInt32(), Op = (ShowcaseOp)r.ReadByte(), Kind = (WorkKind)r.ReadByte(), Filter = (ShowcaseFilter)r.ReadByte(),
@@ -149,35 +136,7 @@ public static class ServerWire
         After = ReadString(r), Hash = r.ReadUInt64(), Text = ReadString(r), Price = r.ReadInt32(), On = r.ReadBoolean()
     };
 
-    public static string ReadString(BinaryReader r) => r.ReadBoolean() ? r.ReadString() : null;
-
-    public static byte[] ReadBytes(BinaryReader r)
-    {
-        int n = r.ReadInt32();
-        if (n > r.BaseStream.Length - r.BaseStream.Position) throw new InvalidDataException("block of " + n + " bytes overruns the message");
-        return n < 0 ? null : r.ReadBytes(n);
-    }
-
     // ---- writing pieces -----------------------------------------------------------------
-
-    private static byte[] Message(byte type, Action<BinaryWriter> body)
-    {
-        using var ms = new MemoryStream();
-        using (var w = new BinaryWriter(ms, Utf8))
-        {
-            w.Write(type);
-            body(w);
-        }
-        return ms.ToArray();
-    }
-
-    private static void WriteCommand(BinaryWriter w, PlayerCommand c)
-    {
-        w.Write((byte)((c.HasMove ? 1 : 0) | (c.StruggleTap ? 2 : 0) | (c.PlaceBomb ? 4 : 0) | (c.PlaceTrap ? 8 : 0)
-            | (c.Extract ? 16 : 0) | (c.Melt ? 32 : 0)));
-        w.Write((byte)c.Move);
-        w.Write(c.MeltIndex);
-    }
 
     private static void WriteRules(BinaryWriter w, RuleSet r)
     {
@@ -218,17 +177,5 @@ public static class ServerWire
     {
         WriteString(w, a.Name); w.Write(a.LookHash); w.Write(a.Works); w.Write(a.Sales); w.Write(a.Likes); w.Write(a.Followers);
         w.Write(a.Followed); w.Write(a.Rank);
-    }
-
-    private static void WriteString(BinaryWriter w, string s)
-    {
-        w.Write(s != null);
-        if (s != null) w.Write(s);
-    }
-
-    private static void WriteBytes(BinaryWriter w, byte[] b)
-    {
-        w.Write(b == null ? -1 : b.Length);
-        if (b != null) w.Write(b);
     }
 }

@@ -62,14 +62,14 @@ public sealed class World
     {
         if (s.Closed) return;
         byte type = data[0];
-        BinaryReader r = ServerWire.Reader(data, length);
+        BinaryReader r = WireFormat.Reader(data, length);
         if (type == WireFormat.HelloType)
         {
             int version = r.ReadInt32();
             if (version != WireFormat.Version) { s.Reject("protocol version " + version + " != " + WireFormat.Version); return; }
             if (s.Account != null) return;
-            Hello(s, ServerWire.ReadString(r), ServerWire.ReadString(r), BodyArchetypes.Sanitize(r.ReadByte()), r.ReadBoolean(),
-                ServerWire.ReadString(r), ServerWire.ReadString(r));
+            Hello(s, WireFormat.ReadString(r), WireFormat.ReadString(r), BodyArchetypes.Sanitize(r.ReadByte()), r.ReadBoolean(),
+                WireFormat.ReadString(r), WireFormat.ReadString(r));
             return;
         }
         IHostClient c = s;
@@ -79,7 +79,7 @@ public sealed class World
         {
             case WireFormat.InputType:
                 int tick = r.ReadInt32();
-                PlayerCommand command = ServerWire.ReadCommand(r);
+                PlayerCommand command = WireFormat.ReadCommand(r);
                 if (s.Board != null && s.Seat >= 0) s.Board.Host.Receive(s.Seat, tick, command);
                 break;
             case WireFormat.PingType:
@@ -98,7 +98,7 @@ public sealed class World
                 if (s.Board == null) Enter(s, null);
                 break;
             case WireFormat.SetLookType:
-                SetLook(s, ServerWire.ReadBytes(r));
+                SetLook(s, WireFormat.ReadBytes(r));
                 break;
             case WireFormat.LookRequestType:
                 ulong hash = r.ReadUInt64();
@@ -106,7 +106,7 @@ public sealed class World
                 else c.OnRefused("look:unknown");
                 break;
             case WireFormat.FollowType:
-                string name = ServerWire.ReadString(r);
+                string name = WireFormat.ReadString(r);
                 string refusal = Follow(a, name, r.ReadBoolean());
                 if (refusal != null) c.OnRefused(refusal);
                 else c.OnFriends(FriendsOf(a));
@@ -131,7 +131,7 @@ public sealed class World
                 break;
             case WireFormat.ProfileRequestType:
                 uint id = r.ReadUInt32();
-                c.OnProfile(Profile(a, id, ServerWire.ReadString(r)));
+                c.OnProfile(Profile(a, id, WireFormat.ReadString(r)));
                 break;
             default:
                 s.Reject("unknown message " + type);

@@ -262,7 +262,7 @@ public static class WireFormat
 
     // ---- shared pieces ----------------------------------------------------------------
 
-    private static byte[] Message(byte type, Action<BinaryWriter> body)
+    public static byte[] Message(byte type, Action<BinaryWriter> body)
     {
         using var ms = new MemoryStream();
         using (var w = new BinaryWriter(ms, Utf8))
@@ -274,11 +274,11 @@ public static class WireFormat
     }
 
     /// <summary>A reader over one message's payload, past its type byte and never past <paramref name="length"/>.</summary>
-    private static BinaryReader Reader(byte[] data, int length) =>
+    public static BinaryReader Reader(byte[] data, int length) =>
         new BinaryReader(new MemoryStream(data, 1, length - 1, false), Utf8);
 
     /// <summary>Every field, so the mirrors replay exactly what the host ran.</summary>
-    private static void WriteCommand(BinaryWriter w, PlayerCommand c)
+    public static void WriteCommand(BinaryWriter w, PlayerCommand c)
     {
         w.Write((byte)((c.HasMove ? 1 : 0) | (c.StruggleTap ? 2 : 0) | (c.PlaceBomb ? 4 : 0) | (c.PlaceTrap ? 8 : 0)
             | (c.Extract ? 16 : 0) | (c.Melt ? 32 : 0)));
@@ -286,7 +286,7 @@ public static class WireFormat
         w.Write(c.MeltIndex);
     }
 
-    private static PlayerCommand ReadCommand(BinaryReader r)
+    public static PlayerCommand ReadCommand(BinaryReader r)
     {
         int flags = r.ReadByte();
         return new PlayerCommand
@@ -354,21 +354,21 @@ public static class WireFormat
         Likes = r.ReadInt32(), Followers = r.ReadInt32(), Followed = r.ReadBoolean(), Rank = r.ReadInt32()
     };
 
-    private static void WriteString(BinaryWriter w, string s)
+    public static void WriteString(BinaryWriter w, string s)
     {
         w.Write(s != null);
         if (s != null) w.Write(s);
     }
 
-    private static string ReadString(BinaryReader r) => r.ReadBoolean() ? r.ReadString() : null;
+    public static string ReadString(BinaryReader r) => r.ReadBoolean() ? r.ReadString() : null;
 
-    private static void WriteBytes(BinaryWriter w, byte[] b)
+    public static void WriteBytes(BinaryWriter w, byte[] b)
     {
         w.Write(b == null ? -1 : b.Length);
         if (b != null) w.Write(b);
     }
 
-    private static byte[] ReadBytes(BinaryReader r)
+    public static byte[] ReadBytes(BinaryReader r)
     {
         int n = r.ReadInt32();
         if (n > r.BaseStream.Length - r.BaseStream.Position) throw new InvalidDataException("block of " + n + " bytes overruns the message");
