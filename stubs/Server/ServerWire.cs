@@ -1,8 +1,5 @@
 // Stand-in for G2.Server (the game's online server, not in this repository): the server half of WireFormat.
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using ALLATRO.Sim;
 using ALLATRO.Sim.Collection;
 using ALLATRO.Sim.Transport;
@@ -128,7 +125,6 @@ public static class ServerWire
 
     // ---- reading the client's messages --------------------------------------------------
 
-    /// <summary>A reader over one client message's payload (past its type byte).</summary>
     public static ShowcaseRequest ReadShowcase(BinaryReader r) => new ShowcaseRequest
     {
         Id = r.ReadUInt32(), Op = (ShowcaseOp)r.ReadByte(), Kind = (WorkKind)r.ReadByte(), Filter = (ShowcaseFilter)r.ReadByte(),

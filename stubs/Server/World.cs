@@ -53,7 +53,6 @@ public sealed class World
     }
 
     public bool TryGetAccount(string name, out Account account) => _accounts.TryGetValue(name ?? "", out account);
-    public IEnumerable<Account> Accounts => _accounts.Values;
     public string LookOwner(ulong hash) => _lookOwners.TryGetValue(hash, out string owner) ? owner : null;
 
     // ---- the client's messages ----------------------------------------------------------

@@ -15,7 +15,7 @@ public sealed partial class MatchToasts
         if (!WorldTopology.TryParseBoardName(m.Map.Name, out var here, out _)) return false;
         foreach (var row in hud.Doors)
         {
-            if (row.Usable || row.Cell != m.Players[seat].Pos || row.Door < 0 || row.Door >= 4) continue;
+            if (row.Usable || row.Cell != m.Players[seat].Pos || row.Door < 0 || row.Door >= WorldTopology.DoorCount) continue;
             gateSuit = WorldTopology.Exit(here, row.Door).To.Suit;
             return true;
         }

@@ -39,8 +39,6 @@ namespace ALLATRO.Sim.Transport
         int TickCountAtJoin { get; }
         string ResumeToken { get; }
 
-        void Connect(string playerName);
-        void Connect(string playerName, string resumeToken);
         void Connect(string playerName, string resumeToken, BodyArchetype body, bool lobbyFirst = false);
         void Connect(string playerName, string resumeToken, BodyArchetype body, bool lobbyFirst,
                      string accountKey, string transferCode);
@@ -59,6 +57,5 @@ namespace ALLATRO.Sim.Transport
         void SendTransferRequest();
         void SendShowcase(ShowcaseRequest request);
         void SendProfileRequest(uint id, string name);
-        void Close();
     }
 }

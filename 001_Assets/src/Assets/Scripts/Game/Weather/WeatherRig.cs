@@ -40,9 +40,9 @@ namespace ALLATRO.Game
         public static float MusicDuck { get; private set; } = 1f;
         public static string Label => NameOf(Forced);
 
-        public const float SpellSeconds = 90f;
-        public const float FadeSeconds = 6f;
-        public const float DuckDepth = 0.35f;
+        const float SpellSeconds = 90f;
+        const float FadeSeconds = 6f;
+        const float DuckDepth = 0.35f;
         static readonly int[] Odds = { 50, 12, 8, 10, 12, 8 };   // by Weather value; sums to 100
 
         public BoardWeather Board { get; }
