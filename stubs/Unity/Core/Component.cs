@@ -1,5 +1,4 @@
 // Stand-in for Unity (Component, Behaviour, MonoBehaviour): not Unity's code; only what ALLATRO's scripts call.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,7 +10,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) { foreach (var c in gameObject._components) if (c.GetType().Name == type && !c._destroyed) return c; return null; }
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();

@@ -171,8 +171,6 @@ namespace UnityEngine
     public partial class TextAsset : Object
     {
         readonly byte[] _bytes;
-        public TextAsset() : this("") { }
-        public TextAsset(string text) => _bytes = Encoding.UTF8.GetBytes(text ?? "");
         internal TextAsset(byte[] bytes) => _bytes = bytes;
         public string text
         {
@@ -182,7 +180,6 @@ namespace UnityEngine
                 return Encoding.UTF8.GetString(_bytes, skip, _bytes.Length - skip);
             }
         }
-        public byte[] bytes => _bytes;
         public override string ToString() => text;
     }
 }

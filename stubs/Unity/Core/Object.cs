@@ -20,7 +20,6 @@ namespace UnityEngine
             set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else _name = value; }
         }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
         public override string ToString() => (name ?? "") + " (" + GetType().FullName + ")";
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o._destroyed;
@@ -74,7 +73,6 @@ namespace UnityEngine
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 }
 
 namespace UnityEngine.StandIn

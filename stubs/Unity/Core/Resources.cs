@@ -37,11 +37,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public partial class AsyncOperation
-    {
-        public bool isDone => true;
-        public float progress => 1f;
-    }
+    public partial class AsyncOperation { }
 
     public partial class ResourceRequest : AsyncOperation
     {
@@ -55,15 +51,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load<T>(path) };
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var dir = Path.Combine(StandIn.Host.ResourcesFolder ?? "", path);
-            if (!Directory.Exists(dir)) return new T[0];
-            return Directory.GetFiles(dir).Select(Path.GetFileNameWithoutExtension).Distinct().OrderBy(n => n, StringComparer.Ordinal)
-                .Select(n => Load<T>(path.TrimEnd('/') + "/" + n)).Where(a => a != null).ToArray();
-        }
         public static void UnloadAsset(Object assetToUnload) { foreach (var k in Cache.Where(kv => kv.Value == assetToUnload).Select(kv => kv.Key).ToList()) Cache.Remove(k); }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
 
         public static Object Load(string path, Type type)
         {

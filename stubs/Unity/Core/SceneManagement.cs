@@ -1,5 +1,4 @@
 // Stand-in for Unity (UnityEngine.SceneManagement): not Unity's code; only what ALLATRO's scripts call. The player builds scenes through StandIn.Host.
-using System;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
@@ -22,7 +21,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         /// <summary>The scene is switched at the end of the frame (StandIn.Host builds it through Host.SceneBuilder).</summary>
         public static void LoadScene(string sceneName) => StandIn.Host.RequestScene(sceneName);
-        public static Scene GetActiveScene() => active;
         internal static void RaiseLoaded(Scene s) => sceneLoaded?.Invoke(s, LoadSceneMode.Single);
         internal static void RaiseUnloaded(Scene s) => sceneUnloaded?.Invoke(s);
     }

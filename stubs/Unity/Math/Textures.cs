@@ -199,8 +199,6 @@ namespace Unity.Collections
     {
         readonly T[] _a;
         public NativeArray(T[] a) { _a = a; }
-        public int Length => _a.Length;
-        public T this[int i] { get => _a[i]; set => _a[i] = value; }
         public T[] ToArray() => (T[])_a.Clone();
     }
 }

@@ -52,7 +52,6 @@ namespace UnityEngine
 
     public partial class AnimatorControllerParameter
     {
-        public string name;
         public int nameHash;
     }
 
@@ -103,11 +102,8 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(int stateHash, float seconds, int layer = -1, float fixedTime = 0f) => Play(stateHash, layer);
         public void CrossFadeInFixedTime(string state, float seconds, int layer = -1, float fixedTime = 0f) => Play(state, layer);
         public void SetFloat(int id, float v) => _params[id] = v;
-        public void SetFloat(string name, float v) => SetFloat(StringToHash(name), v);
         public void SetBool(int id, bool v) => _params[id] = v;
-        public void SetBool(string name, bool v) => SetBool(StringToHash(name), v);
         public void SetTrigger(int id) => _params[id] = true;
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void Update(float deltaTime) { }
     }
 }

@@ -46,7 +46,7 @@ namespace Unity.Cinemachine
     public partial struct ScreenComposerSettings
     {
         public partial struct DeadZoneSettings { public bool Enabled; public Vector2 Size; }
-        public partial struct HardLimitSettings { public bool Enabled; public Vector2 Size; }
+        public partial struct HardLimitSettings { public bool Enabled; }
         public Vector2 ScreenPosition;
         public DeadZoneSettings DeadZone;
         public HardLimitSettings HardLimits;

@@ -1,8 +1,6 @@
 // Stand-in for Unity (ParticleSystem): not Unity's code; only what ALLATRO's scripts call. Keeps values and a count
 // of live particles (each lives its start lifetime); draws nothing. Modules are classes: a copy writes through, as in Unity.
-using System;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -43,7 +41,7 @@ namespace UnityEngine
 
         public partial struct Particle
         {
-            public Vector3 position, velocity, rotation3D;
+            public Vector3 position, rotation3D;
             public float rotation, startSize, startLifetime, remainingLifetime;
             public Color32 startColor;
         }

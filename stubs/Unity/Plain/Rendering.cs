@@ -147,9 +147,7 @@ namespace UnityEngine
             return s;
         }
         public static void SetGlobalFloat(int id, float v) => Globals[id] = v;
-        public static void SetGlobalFloat(string name, float v) => Globals[PropertyToID(name)] = v;
         public static void SetGlobalColor(int id, Color v) => Globals[id] = v;
-        public static void SetGlobalColor(string name, Color v) => Globals[PropertyToID(name)] = v;
     }
 
     public partial class ShaderVariantCollection : Object
@@ -192,19 +190,15 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => _p.Values[id] = v;
         public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
         public float GetFloat(int id) => _p.Get(id, 0f);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int id, Color v) => _p.Values[id] = v;
         public void SetColor(string name, Color v) => SetColor(Shader.PropertyToID(name), v);
         public Color GetColor(int id) => _p.Get(id, Color.white);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetVector(int id, Vector4 v) => _p.Values[id] = v;
         public void SetVector(string name, Vector4 v) => SetVector(Shader.PropertyToID(name), v);
         public Vector4 GetVector(int id) => _p.Get(id, Vector4.zero);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetTexture(int id, Texture v) => _p.Values[id] = v;
         public void SetTexture(string name, Texture v) => SetTexture(Shader.PropertyToID(name), v);
         public Texture GetTexture(int id) => _p.Get<Texture>(id, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTextureScale(string name, Vector2 scale) => _p.Values[Shader.PropertyToID(name + "_ST")] = (Vector4)scale;
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
@@ -226,7 +220,6 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) => _p.Values[id] = v;
         public void SetVector(string name, Vector4 v) => SetVector(Shader.PropertyToID(name), v);
         public void SetTexture(int id, Texture v) => _p.Values[id] = v;
-        public void SetTexture(string name, Texture v) => SetTexture(Shader.PropertyToID(name), v);
         public Texture GetTexture(int id) => _p.Get<Texture>(id, null);
     }
 

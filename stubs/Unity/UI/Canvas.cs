@@ -37,6 +37,5 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public partial class CanvasScaler : EventSystems.UIBehaviour { }
     public partial class GraphicRaycaster : EventSystems.UIBehaviour { }
 }

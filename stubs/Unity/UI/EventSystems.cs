@@ -24,17 +24,12 @@ namespace UnityEngine.EventSystems
 
     public abstract partial class BaseInputModule : UIBehaviour { }
 
-    public partial class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
+    public partial class BaseEventData { }
 
     public partial class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
     }
 
     public interface IEventSystemHandler { }
@@ -42,7 +37,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 }
 
 namespace UnityEngine.InputSystem.UI

@@ -12,8 +12,6 @@ namespace UnityEngine.Events
     {
         UnityAction _calls;
         public void AddListener(UnityAction call) => _calls += call;
-        public void RemoveListener(UnityAction call) => _calls -= call;
-        public void RemoveAllListeners() => _calls = null;
         public void Invoke() => _calls?.Invoke();
     }
 
@@ -21,8 +19,6 @@ namespace UnityEngine.Events
     {
         UnityAction<T0> _calls;
         public void AddListener(UnityAction<T0> call) => _calls += call;
-        public void RemoveListener(UnityAction<T0> call) => _calls -= call;
-        public void RemoveAllListeners() => _calls = null;
         public void Invoke(T0 arg0) => _calls?.Invoke(arg0);
     }
 }

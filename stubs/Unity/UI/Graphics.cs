@@ -1,4 +1,4 @@
-// Stand-in for Unity (uGUI graphics: Graphic, Image, RawImage, masks): not Unity's code; only what ALLATRO's scripts call. Keeps values; draws nothing.
+// Stand-in for Unity (uGUI graphics: Graphic, Image, RawImage): not Unity's code; only what ALLATRO's scripts call. Keeps values; draws nothing.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -8,7 +8,6 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
@@ -18,9 +17,7 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
         public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
         float _fill = 1f;
     }
@@ -30,11 +27,4 @@ namespace UnityEngine.UI
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
-
-    public partial class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
-
-    public partial class RectMask2D : UIBehaviour { }
 }

@@ -60,7 +60,6 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Record("label", text);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text);
-        public static bool Button(Rect position, string text) => Clicked(text);
         public static bool Button(Rect position, string text, GUIStyle style) => Clicked(text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
 
@@ -72,13 +71,6 @@ namespace UnityEngine
         {
             StandInDrawn.Add("slider: " + value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
             return value;
-        }
-
-        public static string TextField(Rect position, string text)
-        {
-            if (enabled && StandInTyped != null) { text = StandInTyped; StandInTyped = null; }
-            Record("field", text);
-            return text;
         }
     }
 

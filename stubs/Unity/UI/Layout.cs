@@ -180,14 +180,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-        public override void CalculateLayoutInputHorizontal() { base.CalculateLayoutInputHorizontal(); CalcAlongAxis(0, false); }
-        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, false);
-        public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, false);
-        public override void SetLayoutVertical() => SetChildrenAlongAxis(1, false);
-    }
-
     public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
         public override void CalculateLayoutInputHorizontal() { base.CalculateLayoutInputHorizontal(); CalcAlongAxis(0, true); }
@@ -259,24 +251,6 @@ namespace UnityEngine.UI
         public int layoutPriority { get; set; } = 1;
         public void CalculateLayoutInputHorizontal() { }
         public void CalculateLayoutInputVertical() { }
-    }
-
-    /// <summary>Sizes its own rect to its min or preferred size.</summary>
-    public partial class ContentSizeFitter : UIBehaviour, ILayoutSelfController
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
-
-        public void SetLayoutHorizontal() => Fit(0, horizontalFit);
-        public void SetLayoutVertical() => Fit(1, verticalFit);
-
-        void Fit(int axis, FitMode mode)
-        {
-            if (mode == FitMode.Unconstrained || !(transform is RectTransform rt)) return;
-            float size = mode == FitMode.MinSize ? LayoutUtility.GetMinSize(rt, axis) : LayoutUtility.GetPreferredSize(rt, axis);
-            rt.sizeDelta = Axis.Set(rt.sizeDelta, axis, size);
-        }
     }
 
     /// <summary>Keeps its mode and ratio (nothing is drawn, so no rect follows it).</summary>

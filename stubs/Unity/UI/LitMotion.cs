@@ -99,17 +99,6 @@ namespace LitMotion
             _motion.Active = false;
             return true;
         }
-
-        public void Cancel()
-        {
-            if (!TryCancel()) throw new InvalidOperationException("Motion has been destroyed or no longer exists.");
-        }
-
-        public void Complete()
-        {
-            if (!IsActive()) throw new InvalidOperationException("Motion has been destroyed or no longer exists.");
-            _motion.Complete();
-        }
     }
 
     public partial struct MotionBuilder<TValue>
@@ -152,12 +141,8 @@ namespace LitMotion
     {
         public static MotionBuilder<float> Create(float from, float to, float duration)
             => new MotionBuilder<float>(from, to, duration, (a, b, t) => a + (b - a) * t);
-        public static MotionBuilder<Vector2> Create(Vector2 from, Vector2 to, float duration)
-            => new MotionBuilder<Vector2>(from, to, duration, (a, b, t) => a + (b - a) * t);
         public static MotionBuilder<Vector3> Create(Vector3 from, Vector3 to, float duration)
             => new MotionBuilder<Vector3>(from, to, duration, (a, b, t) => a + (b - a) * t);
-        public static MotionBuilder<Color> Create(Color from, Color to, float duration)
-            => new MotionBuilder<Color>(from, to, duration, (a, b, t) => a + (b - a) * t);
     }
 }
 

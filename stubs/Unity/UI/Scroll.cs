@@ -8,8 +8,6 @@ namespace UnityEngine.UI
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public float verticalNormalizedPosition { get => _vertical; set => _vertical = Mathf.Clamp01(value); }
         float _vertical = 1f;
     }

@@ -63,8 +63,6 @@ namespace UnityEngine.UI
             set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); }
         }
 
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
-
         public override bool StandInClick()
         {
             if (!IsActive() || !IsInteractable()) return false;
@@ -82,21 +80,11 @@ namespace UnityEngine.UI
         public bool wholeNumbers { get; set; }
         float _value;
 
-        public float value
-        {
-            get => _value;
-            set => Set(value, true);
-        }
-
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        void Set(float input, bool notify)
+        public void SetValueWithoutNotify(float input)
         {
             float v = Mathf.Clamp(input, Mathf.Min(minValue, maxValue), Mathf.Max(minValue, maxValue));
             if (wholeNumbers) v = Mathf.Round(v);
-            if (v == _value) return;
             _value = v;
-            if (notify) onValueChanged.Invoke(v);
         }
     }
 }

@@ -84,7 +84,6 @@ namespace TMPro
 
     public partial class TextMeshProUGUI : TMP_Text { }
 
-    /// <summary>The world-space text.</summary>
     public partial class TextMeshPro : TMP_Text { }
 
     /// <summary>
