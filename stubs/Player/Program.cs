@@ -18,7 +18,7 @@ using UnityEngine.UI;
 static class Program
 {
     const string Usage = "usage: Player [--data DIR] [--server URL | -server URL]\n" +
-        "commands: frames N | key NAME | hold NAME | release NAME | mouse X Y | click TEXT | type TEXT | screen | objects [PATH] | scene NAME | quit";
+        "commands: frames N | key NAME | hold NAME | release NAME | mouse X Y | click TEXT | slide NAME VALUE | type TEXT | screen | objects [PATH] | scene NAME | quit";
     const double FrameSeconds = 1.0 / 60.0;
     static readonly Stopwatch Clock = Stopwatch.StartNew();
     static double _due;
@@ -80,6 +80,7 @@ static class Program
             case "release": Host.Release(arg); break;
             case "mouse": var xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); Host.SetMouse(new Vector2(xy[0], xy[1])); break;   // screen pixels, (0,0) bottom left
             case "click": Click(arg); break;
+            case "slide": Slide(arg); break;
             case "type": TypeText(arg); break;
             case "screen": ShowScreen(); break;
             case "objects": ShowObjects(arg); break;
@@ -174,6 +175,16 @@ static class Program
         GUI.StandInClick = text;
         Frame();
         if (GUI.StandInClick != null) { GUI.StandInClick = null; Console.WriteLine("player: no button '" + text + "' on screen"); }
+    }
+
+    /// <summary>Drags a slider (by its name or path ending, e.g. Music/Slider) to a value.</summary>
+    static void Slide(string arg)
+    {
+        int sp = arg.LastIndexOf(' ');
+        var slider = sp > 0 ? Find<Slider>(s => s.IsInteractable(), s => "", arg.Substring(0, sp)) : null;
+        if (slider == null) { Console.WriteLine("player: no slider '" + arg + "' on screen"); return; }
+        slider.value = float.Parse(arg.Substring(sp + 1), System.Globalization.CultureInfo.InvariantCulture);
+        Frame();
     }
 
     static void TypeText(string text)

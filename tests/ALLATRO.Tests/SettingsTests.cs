@@ -26,12 +26,13 @@ namespace ALLATRO.Tests
         public void SettingsChangedAreFoundAgainAfterARestart()
         {
             string data = Named();
-            string first = PlayerRun.Run(data, new[] { "frames 10", "click Settings", "frames 2", "click off", "click Simple", "click Fullscreen", "frames 2", "screen", "click Close", "quit" });
+            string first = PlayerRun.Run(data, new[] { "frames 10", "click Settings", "frames 2", "click off", "click Simple", "click Fullscreen", "slide Music/Slider 0.5", "frames 2", "screen", "click Close", "quit" });
             Assert.Contains("ui button: on", first);
             Assert.Contains("ui button: Windowed", first);
             string prefs = File.ReadAllText(Path.Combine(Folder(data), "PlayerPrefs.txt"));
             Assert.Contains("i G2.Muted 1", prefs);
             Assert.Contains("i G2.Effects 1", prefs);
+            Assert.Contains("f G2.MusicVolume 0.5", prefs);
 
             string again = PlayerRun.Run(data, new[] { "frames 10", "click Settings", "frames 2", "screen", "quit" });
             Assert.Contains("ui button: on", again);

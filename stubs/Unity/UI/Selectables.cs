@@ -79,6 +79,7 @@ namespace UnityEngine.UI
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
         float _value;
+        public float value { get => _value; set { SetValueWithoutNotify(value); onValueChanged.Invoke(_value); } }
 
         public void SetValueWithoutNotify(float input)
         {
