@@ -15,24 +15,22 @@ namespace ALLATRO.Tests
 {
     public class NameTests
     {
-        static string Folder(string data) => Path.Combine(data, "DefaultCompany", "ALLATRO");
-
         [Fact]
         public void NamesAreCreatedRefusedAndSwitchedThroughTheNameScreen()
         {
             string data = PlayerRun.NewData();
             string first = PlayerRun.Run(data, new[] { "frames 20", "type ", "click OK", "screen", "type Alice", "click OK", "frames 5", "quit" });
             Assert.Contains("ui text: Please type a name", first);
-            Assert.Equal("Alice", File.ReadAllText(Path.Combine(Folder(data), "accounts", "n-alice", "name.txt")).Trim());
+            Assert.Equal("Alice", File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "accounts", "n-alice", "name.txt")).Trim());
 
             string second = PlayerRun.Run(data, new[] { "frames 20", "screen", "click Switch", "type Bob", "click OK", "frames 5", "quit" });
             Assert.Contains("ui text: Alice", second);
-            Assert.True(File.Exists(Path.Combine(Folder(data), "accounts", "n-bob", "name.txt")));
+            Assert.True(File.Exists(Path.Combine(PlayerRun.Folder(data), "accounts", "n-bob", "name.txt")));
 
             string third = PlayerRun.Run(data, new[] { "frames 20", "screen", "click Switch", "screen", "click Alice", "frames 5", "quit" });
             Assert.Contains("ui text: Bob", third);
             Assert.Contains("ui button: Alice", third);
-            string prefs = File.ReadAllText(Path.Combine(Folder(data), "PlayerPrefs.txt"));
+            string prefs = File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "PlayerPrefs.txt"));
             Assert.Contains("s G2.PlayerName Alice", prefs);
             Assert.Contains("s G2.Profile.Last Alice", prefs);
         }
@@ -48,7 +46,7 @@ namespace ALLATRO.Tests
                 PlayerRun.Run(a, new[] { "frames 20", "type Erin", "click OK", "frames 5", "quit" }, url);
                 string shown = PlayerRun.Run(a, new[] { "frames 20", "click Social", "frames 180", "click Back", "click Switch",
                     "click Transfer", "frames 180", "screen", "quit" }, url);
-                Assert.True(File.Exists(Path.Combine(Folder(a), "accounts", "n-erin", "keys", "127.0.0.1_" + server.Port + ".txt")));
+                Assert.True(File.Exists(Path.Combine(PlayerRun.Folder(a), "accounts", "n-erin", "keys", "127.0.0.1_" + server.Port + ".txt")));
                 string code = Regex.Match(shown, @"ui text: (\d{4} \d{4})").Groups[1].Value;
                 Assert.NotEqual("", code);
                 string wrong = (code[0] == '1' ? "2" : "1") + code.Substring(1);
@@ -60,7 +58,7 @@ namespace ALLATRO.Tests
                 Assert.Contains("ui text: Transfer code", claimed);
                 Assert.Contains("That transfer code does not open this name", claimed);
                 Assert.Contains("Stored the account key of Erin", claimed);
-                Assert.True(File.Exists(Path.Combine(Folder(b), "accounts", "n-erin", "keys", "127.0.0.1_" + server.Port + ".txt")));
+                Assert.True(File.Exists(Path.Combine(PlayerRun.Folder(b), "accounts", "n-erin", "keys", "127.0.0.1_" + server.Port + ".txt")));
             }
             finally
             {

@@ -14,6 +14,9 @@ namespace ALLATRO.Tests
     {
         public static string NewData() => Directory.CreateTempSubdirectory("allatro-test-").FullName;
 
+        /// <summary>The game's folder under a data folder (the stand-in's persistentDataPath).</summary>
+        public static string Folder(string data) => Path.Combine(data, "DefaultCompany", "ALLATRO");
+
         /// <summary>Feeds the commands; with <paramref name="waitFor"/>, waits until the output shows it, runs
         /// <paramref name="whenSeen"/>, then feeds <paramref name="then"/>.</summary>
         public static string Run(string data, string[] commands, string server = null, int timeoutSeconds = 300,

@@ -12,8 +12,6 @@ namespace ALLATRO.Tests
 {
     public class SettingsTests
     {
-        static string Folder(string data) => Path.Combine(data, "DefaultCompany", "ALLATRO");
-
         /// <summary>A player with a name: the first start names it (and leaves in the first visit's show).</summary>
         static string Named()
         {
@@ -29,7 +27,7 @@ namespace ALLATRO.Tests
             string first = PlayerRun.Run(data, new[] { "frames 10", "click Settings", "frames 2", "click off", "click Simple", "click Fullscreen", "slide Music/Slider 0.5", "frames 2", "screen", "click Close", "quit" });
             Assert.Contains("ui button: on", first);
             Assert.Contains("ui button: Windowed", first);
-            string prefs = File.ReadAllText(Path.Combine(Folder(data), "PlayerPrefs.txt"));
+            string prefs = File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "PlayerPrefs.txt"));
             Assert.Contains("i G2.Muted 1", prefs);
             Assert.Contains("i G2.Effects 1", prefs);
             Assert.Contains("f G2.MusicVolume 0.5", prefs);
@@ -50,7 +48,7 @@ namespace ALLATRO.Tests
             string en = PlayerRun.Run(data, new[] { "frames 10", "screen", "click 设置", "click English", "click Close", "click Practice", "frames 2", "screen", "quit" });
             Assert.Contains("ui button: 设置", en);
             Assert.Contains("ui button: ♣A · duel", en);
-            Assert.Contains("s G2.Locale en", File.ReadAllText(Path.Combine(Folder(data), "PlayerPrefs.txt")));
+            Assert.Contains("s G2.Locale en", File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "PlayerPrefs.txt")));
         }
 
         [Fact]
@@ -62,7 +60,7 @@ namespace ALLATRO.Tests
             Assert.Contains("ui text: How to play", screens[1]);
             Assert.DoesNotContain("How to play", screens[2]);
             Assert.Contains("ui button: Settings", screens[2]);
-            Assert.Contains("i G2.HelpSeen 1", File.ReadAllText(Path.Combine(Folder(data), "PlayerPrefs.txt")));
+            Assert.Contains("i G2.HelpSeen 1", File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "PlayerPrefs.txt")));
         }
 
         [Fact]
@@ -77,7 +75,7 @@ namespace ALLATRO.Tests
             Assert.Equal(4, screens.Length);
             Assert.All(screens.Take(3), s => Assert.Contains(hint, s));
             Assert.DoesNotContain(hint, screens[3]);
-            Assert.Contains("style.page.select_hint 3", File.ReadAllText(Path.Combine(Folder(data), "accounts", "n-hana", "hints.txt")));
+            Assert.Contains("style.page.select_hint 3", File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "accounts", "n-hana", "hints.txt")));
         }
 
         [Fact]

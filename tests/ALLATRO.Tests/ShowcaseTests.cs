@@ -83,7 +83,7 @@ namespace ALLATRO.Tests
                 Assert.Contains("ui text: 50", screens[2]);
                 Assert.Contains("ui button (off): Buy for", screens[2]);
                 Assert.Contains("Now wearing ann blue", screens[3]);
-                string shelf = Path.Combine(data, "DefaultCompany", "ALLATRO", "accounts", "n-bob", "showcase");
+                string shelf = Path.Combine(PlayerRun.Folder(data), "accounts", "n-bob", "showcase");
                 Assert.Matches("draletro [0-9a-f]{16} ann ann blue", File.ReadAllText(Path.Combine(shelf, "owned.txt")));
                 Assert.Single(Directory.GetFiles(Path.Combine(shelf, "looks"), "*.look"));
             }

@@ -12,7 +12,7 @@ namespace ALLATRO.Tests
 {
     public class WorkshopTests
     {
-        static string Account(string data, string name) => Path.Combine(data, "DefaultCompany", "ALLATRO", "accounts", name);
+        static string Account(string data, string name) => Path.Combine(PlayerRun.Folder(data), "accounts", name);
         static string Today => DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         static readonly string[] FirstVisit = { "frames 30", "type Alice", "click OK", "frames 60", "key Space", "frames 60" };
 

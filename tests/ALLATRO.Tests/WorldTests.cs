@@ -57,7 +57,7 @@ namespace ALLATRO.Tests
                 Assert.DoesNotContain("ui text: Your collection", screens[4]);
                 Assert.Contains("Joined seat 0 at server tick", moved);
                 Assert.DoesNotContain("ui text: Board ♠A", moved.Split("== screen")[1]);
-                Assert.True(File.Exists(Path.Combine(moverData, "DefaultCompany", "ALLATRO", "accounts", "n-nell", "collection", "achievements.txt")));
+                Assert.True(File.Exists(Path.Combine(PlayerRun.Folder(moverData), "accounts", "n-nell", "collection", "achievements.txt")));
             }
             finally
             {
