@@ -35,6 +35,7 @@ public sealed class Session : IHostClient
     public async Task RunAsync(CancellationToken stop)
     {
         Task sending = SendLoopAsync(stop);
+        bool goodbye = false;
         try
         {
             var buffer = new byte[16 * 1024];
@@ -46,7 +47,7 @@ public sealed class Session : IHostClient
                 do
                 {
                     result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), stop);
-                    if (result.MessageType == WebSocketMessageType.Close) return;
+                    if (result.MessageType == WebSocketMessageType.Close) { goodbye = true; return; }
                     message.Write(buffer, 0, result.Count);
                     if (message.Length > Looks.MaxBytes + 1024) throw new InvalidDataException("message too large");
                 }
@@ -61,7 +62,7 @@ public sealed class Session : IHostClient
         }
         finally
         {
-            lock (_world.Gate) _world.Disconnect(this);
+            lock (_world.Gate) _world.Disconnect(this, goodbye);
             _outbox.Writer.TryComplete();
             try { await sending; } catch (Exception) { }
         }

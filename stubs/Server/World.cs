@@ -170,7 +170,7 @@ public sealed class World
         if (a.Online != null && a.Online != s)
         {
             Session old = a.Online;
-            Disconnect(old);
+            Disconnect(old, false);
             old.Reject("kicked:elsewhere");
         }
         a.Online = s;
@@ -191,9 +191,10 @@ public sealed class World
         return key;
     }
 
-    public void Disconnect(Session s)
+    /// <summary>A goodbye (close frame) frees the seat at once; a lost link holds it for a resume.</summary>
+    public void Disconnect(Session s, bool goodbye)
     {
-        LeaveBoard(s, false);
+        LeaveBoard(s, goodbye);
         if (s.Account != null && s.Account.Online == s) s.Account.Online = null;
     }
 

@@ -37,26 +37,40 @@ namespace ALLATRO.Tests
             string moverData = PlayerRun.NewData();
             try
             {
-                // Nell joins first (P1, at the north gate; her camera looks south): a step in, then back out and stand in the gate.
-                Task<string> mover = Task.Run(() => PlayerRun.Run(moverData, Enter("Nell", "click Close", "frames 420",
-                    "hold W", "frames 25", "release W", "hold S", "frames 600", "release S", "key F2", "screen").ToArray(), url));
+                // Nell joins first (P1, at the north gate; her camera looks south). Once Owen has gone back to the title
+                // she looks at his seat, then a step in, then back out and stand in the gate.
+                var ownerLeft = new ManualResetEventSlim();
+                List<string> nell = Enter("Nell", "click Close", "key F2", "frames 30"), owen = Enter("Owen", "click Close", "key F2",
+                    "frames 30", "screen", "key Escape", "frames 10", "click Back to the title", "frames 60", "screen");
+                nell.Remove("quit");
+                owen.Remove("quit");
+                Task<string> mover = Task.Run(() => PlayerRun.Run(moverData, nell.ToArray(), url,
+                    waitFor: "Joined seat 0", whenSeen: () => ownerLeft.Wait(60000), then: new[] { "frames 60", "screen", "frames 720",
+                    "hold W", "frames 25", "release W", "hold S", "frames 600", "release S", "key F2", "screen", "quit" }));
                 Thread.Sleep(3000);
-                string watcher = PlayerRun.Run(PlayerRun.NewData(), Enter("Owen", "click Close", "key F2", "frames 30", "screen",
-                    "frames 900", "screen", "key I", "frames 60", "screen", "click Enter the world", "frames 120", "screen").ToArray(), url);
+                // Owen goes back to the title and into the world again: his seat is freed at once and he is seated once.
+                string watcher = PlayerRun.Run(PlayerRun.NewData(), owen.ToArray(), url,
+                    waitFor: "ui button: Practice", whenSeen: () => { ownerLeft.Set(); Thread.Sleep(2000); }, then: new[] {
+                    "click World", "frames 60", "key Space", "frames 200", "key F2", "frames 30", "screen", "frames 900", "screen",
+                    "key I", "frames 60", "screen", "click Enter the world", "frames 120", "screen", "quit" });
                 string moved = await mover;
 
                 string[] screens = watcher.Split("== screen");
+                string[] moverScreens = moved.Split("== screen");
                 Assert.Contains("gui label: P1 Nell", screens[1]);
                 Assert.Contains("gui label: P2 Owen", screens[1]);
-                Assert.Contains("gui label: seat 1 empty", screens[2]);
-                Assert.Contains("gui label: P2 Owen", screens[2]);
-                Assert.Contains("in sync", screens[2]);
+                Assert.Contains("gui label: seat 2 empty", moverScreens[1]);
+                Assert.Single(screens[3].Split('\n'), l => l.Contains("Owen  b"));
+                Assert.Contains("gui label: P1 Nell", screens[3]);
+                Assert.Contains("gui label: seat 1 empty", screens[4]);
+                Assert.Contains("gui label: P2 Owen", screens[4]);
+                Assert.Contains("in sync", screens[4]);
                 // I opens the collection room (the seat goes to the lobby); Enter takes it back into the world.
-                Assert.Contains("ui text: Your collection", screens[3]);
-                Assert.Contains("ui text: Board ♠A", screens[4]);
-                Assert.DoesNotContain("ui text: Your collection", screens[4]);
+                Assert.Contains("ui text: Your collection", screens[5]);
+                Assert.Contains("ui text: Board ♠A", screens[6]);
+                Assert.DoesNotContain("ui text: Your collection", screens[6]);
                 Assert.Contains("Joined seat 0 at server tick", moved);
-                Assert.DoesNotContain("ui text: Board ♠A", moved.Split("== screen")[1]);
+                Assert.DoesNotContain("ui text: Board ♠A", moverScreens[2]);
                 Assert.True(File.Exists(Path.Combine(PlayerRun.Folder(moverData), "accounts", "n-nell", "collection", "achievements.txt")));
             }
             finally
