@@ -33,6 +33,7 @@ namespace ALLATRO.Tests
                 "click Swatch3", "mouse 633 540", "frames 2", "screen", "key Mouse0", "frames 2",    // the front logo: red
                 "click Swatch6", "mouse 633 700", "frames 2", "screen", "key Mouse0", "frames 2",    // the body above it: blue
                 "click Ocean", "frames 2", "key Z", "frames 2",                                     // a preset, undone
+                "click Tall", "frames 2",                                                           // a body type
                 "click Back", "click Back", "click Done", "frames 10", "quit",
             }).ToArray());
             Assert.Contains("Under the cursor: logo base", output);
@@ -45,7 +46,7 @@ namespace ALLATRO.Tests
             Assert.Equal("layout 1", lines[0]);
             Assert.Contains("zone body 2C4A7A", lines);
             Assert.Contains("zone logoBase D42A3B", lines);
-            Assert.Contains("body standard", lines);
+            Assert.Contains("body tall", lines);
             string png = Path.Combine(dye, "local.png");
             Assert.Equal(new Color32(212, 42, 59, 255), Pixel(png, 512, 853));     // face 4's centre
             Assert.Equal(new Color32(44, 74, 122, 255), Pixel(png, 170, 512));     // face 0's centre
