@@ -16,7 +16,6 @@ namespace ALLATRO.Tests
         {
             var c = new List<string> { "frames 30", "type " + name, "click OK", "frames 60", "key Space", "frames 200", "click Done", "frames 300" };
             c.AddRange(then);
-            c.Add("quit");
             return c;
         }
 
@@ -40,16 +39,13 @@ namespace ALLATRO.Tests
                 // Nell joins first (P1, at the north gate; her camera looks south). Once Owen has gone back to the title
                 // she looks at his seat, then a step in, then back out and stand in the gate.
                 var ownerLeft = new ManualResetEventSlim();
-                List<string> nell = Enter("Nell", "click Close", "key F2", "frames 30"), owen = Enter("Owen", "click Close", "key F2",
-                    "frames 30", "screen", "key Escape", "frames 10", "click Back to the title", "frames 60", "screen");
-                nell.Remove("quit");
-                owen.Remove("quit");
-                Task<string> mover = Task.Run(() => PlayerRun.Run(moverData, nell.ToArray(), url,
+                Task<string> mover = Task.Run(() => PlayerRun.Run(moverData, Enter("Nell", "click Close", "key F2", "frames 30").ToArray(), url,
                     waitFor: "Joined seat 0", whenSeen: () => ownerLeft.Wait(60000), then: new[] { "frames 60", "screen", "frames 720",
                     "hold W", "frames 25", "release W", "hold S", "frames 600", "release S", "key F2", "screen", "quit" }));
                 Thread.Sleep(3000);
                 // Owen goes back to the title and into the world again: his seat is freed at once and he is seated once.
-                string watcher = PlayerRun.Run(PlayerRun.NewData(), owen.ToArray(), url,
+                string watcher = PlayerRun.Run(PlayerRun.NewData(), Enter("Owen", "click Close", "key F2", "frames 30", "screen",
+                    "key Escape", "frames 10", "click Back to the title", "frames 60", "screen").ToArray(), url,
                     waitFor: "ui button: Practice", whenSeen: () => { ownerLeft.Set(); Thread.Sleep(2000); }, then: new[] {
                     "click World", "frames 60", "key Space", "frames 200", "key F2", "frames 30", "screen", "frames 900", "screen",
                     "key I", "frames 60", "screen", "click Enter the world", "frames 120", "screen", "quit" });
@@ -85,11 +81,9 @@ namespace ALLATRO.Tests
             int port = ServerTests.FreePort();
             string url = "ws://127.0.0.1:" + port + "/";
             StandInServer server = null;
-            List<string> enter = Enter("Pia", "frames 600", "screen");
-            enter.Remove("quit");
             try
             {
-                string output = PlayerRun.Run(PlayerRun.NewData(), enter.ToArray(), url, waitFor: "ui text: Could not connect",
+                string output = PlayerRun.Run(PlayerRun.NewData(), Enter("Pia", "frames 600", "screen").ToArray(), url, waitFor: "ui text: Could not connect",
                     whenSeen: () => server = StandInServer.Start(port).Result, then: new[] { "click Retry", "frames 120", "screen", "quit" });
                 string[] screens = output.Split("== screen");
                 Assert.Contains("ui text: Could not connect", screens[1]);
@@ -112,7 +106,7 @@ namespace ALLATRO.Tests
             string data = PlayerRun.NewData();
             try
             {
-                PlayerRun.Run(data, Enter("Quinn").ToArray(), url);
+                PlayerRun.Run(data, Enter("Quinn", "quit").ToArray(), url);
                 var card = new Card(Suit.Hearts, 7);
                 SeedCopies(server, "Quinn", card, 8);
                 // Once the room has fused, the same account fuses its last four elsewhere: the room's copy count is out of date.
