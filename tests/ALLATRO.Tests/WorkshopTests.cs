@@ -34,7 +34,7 @@ namespace ALLATRO.Tests
                 "click Swatch6", "mouse 633 700", "frames 2", "screen", "key Mouse0", "frames 2",    // the body above it: blue
                 "click Ocean", "frames 2", "key Z", "frames 2",                                     // a preset, undone
                 "click Tall", "frames 2",                                                           // a body type
-                "click Back", "click Back", "click Done", "frames 10", "quit",
+                "click Back", "click Back", "key S", "frames 10", "quit",
             }).ToArray());
             Assert.Contains("Under the cursor: logo base", output);
             Assert.Contains("Under the cursor: body", output);

@@ -75,6 +75,7 @@ namespace UnityEngine.InputSystem
         public KeyControl kKey => this[Key.K];
         public KeyControl mKey => this[Key.M];
         public KeyControl rKey => this[Key.R];
+        public KeyControl sKey => this[Key.S];
         public KeyControl tKey => this[Key.T];
         public KeyControl xKey => this[Key.X];
         public KeyControl yKey => this[Key.Y];

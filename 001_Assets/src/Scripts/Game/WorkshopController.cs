@@ -877,6 +877,7 @@ namespace ALLATRO.Game
                     if (kb.spaceKey.wasPressedThisFrame) PreviewNext();
                 }
                 if (kb.rKey.wasPressedThisFrame && RandomQuota.Left > 0) RandomizeAll();
+                if (kb.sKey.wasPressedThisFrame) Save();
                 if (kb.tKey.wasPressedThisFrame) ToggleTurntable();
                 if (kb.hKey.wasPressedThisFrame) ShowHelp = !ShowHelp;
                 if (kb.mKey.wasPressedThisFrame) Muted = !Muted;
