@@ -161,6 +161,7 @@ namespace ALLATRO.Game
             if (_mat == null)
             {
                 _cam = cam;
+                _savedClear = cam.clearFlags;
                 _mat = new Material(_skyTemplate)
                 {
                     name = "SkyBackdrop (" + cam.name + ")",
