@@ -91,7 +91,7 @@ namespace ALLATRO.Game.Dye
             for (int i = 0; i < _limbs.Length; i++)
             {
                 if (_limbs[i] == null || _limbColliders[i] == null) continue;
-                _limbs[i].BakeMesh(_baked[i], true);
+                _limbs[i].BakeMesh(_baked[i], false);
                 _limbColliders[i].sharedMesh = null;                          // force Unity to repopulate the shape from the baked mesh
                 _limbColliders[i].sharedMesh = _baked[i];
             }
