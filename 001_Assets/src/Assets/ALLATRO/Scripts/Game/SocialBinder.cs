@@ -288,10 +288,12 @@ namespace ALLATRO.Game
         {
             var avatar = row.Find("Avatar");
             if (avatar == null || avatar.GetComponent<AvatarImage>() == null) return;
-            var image = avatar.gameObject.GetComponent<Image>() ?? avatar.gameObject.AddComponent<Image>();
+            var image = avatar.gameObject.GetComponent<Image>();
+            if (image == null) image = avatar.gameObject.AddComponent<Image>();
             image.color = Color.clear;
             image.raycastTarget = true;
-            var b = avatar.gameObject.GetComponent<Button>() ?? avatar.gameObject.AddComponent<Button>();
+            var b = avatar.gameObject.GetComponent<Button>();
+            if (b == null) b = avatar.gameObject.AddComponent<Button>();
             b.transition = Selectable.Transition.None;
             b.targetGraphic = image;
             UiNodes.OnClick(b, click);
