@@ -583,7 +583,7 @@ namespace ALLATRO.Game
             {
                 A = m.FlyFrom; B = m.FlyTo;
                 k = u / FlyOut; k = k * k;
-                shrink = 1f - Mathf.SmoothStep(FleeRun, 1f, k);
+                shrink = 1f - Mathf.SmoothStep(0f, 1f, k);
             }
             else if (u < FlyOut + FlyAway)
             {
@@ -596,7 +596,7 @@ namespace ALLATRO.Game
                 A = m.FlyTo; B = m.FlyFrom;
                 k = (u - FlyOut - FlyAway) / FlyBack;
                 k = 1f - (1f - k) * (1f - k);
-                shrink = Mathf.SmoothStep(0f, 0.4f, k);
+                shrink = Mathf.SmoothStep(0f, 1f, k);
             }
             pos = Vector3.Lerp(A, B, k);
             var d = B - A; d.y = 0f;
