@@ -213,7 +213,7 @@ public static class LookCodec
         if (at + 4 > blob.Length) return false;
         int n = blob[at] | (blob[at + 1] << 8) | (blob[at + 2] << 16) | (blob[at + 3] << 24);
         at += 4;
-        if (n < 0 || at + n > blob.Length) return false;
+        if (n < 0 || n > blob.Length - at) return false;
         if (n > 0)
         {
             bytes = new byte[n];
