@@ -386,7 +386,7 @@ namespace ALLATRO.Game
                     bool trap = c.Content == CellContent.Trap;
                     bool sprung = trap && c.TrappedPlayer >= 0;
                     bool disarmed = trap && c.TrapRearm > 0;
-                    bool trapShown = trap && !sprung && (ShowHiddenTraps || c.TrapRevealed || c.TrapOwner == 0);
+                    bool trapShown = trap && !sprung && (ShowHiddenTraps || c.TrapRevealed || (c.TrapOwner >= 0 && c.TrapOwner == _clients[0].Seat));
                     v.Trap.SetActive(trapShown);
                     if (trapShown && v.TrapRenderer != null)
                         v.TrapRenderer.sharedMaterial = disarmed ? _disarmedTrapMat : OwnerMat(c.TrapOwner);
