@@ -174,7 +174,7 @@ namespace ALLATRO.Game
                 if (r is SkinnedMeshRenderer skinned)
                 {
                     part.Mesh = TakeBakeMesh();
-                    skinned.BakeMesh(part.Mesh, true);
+                    skinned.BakeMesh(part.Mesh, false);
                     part.Baked = true;
                     flight.Baked.Add(part.Mesh);
                     if (burst) part.Segments = Segments(skinned);
