@@ -193,7 +193,8 @@ namespace ALLATRO.Game
             go.name = "Item";
             var it = new Item { Rect = (RectTransform)go.transform };
             it.Rect.pivot = it.Rect.anchorMin = it.Rect.anchorMax = new Vector2(0.5f, 1f);
-            it.Group = go.GetComponent<CanvasGroup>() ?? go.AddComponent<CanvasGroup>();
+            it.Group = go.GetComponent<CanvasGroup>();
+            if (it.Group == null) it.Group = go.AddComponent<CanvasGroup>();
             it.Group.blocksRaycasts = false;
             it.Group.interactable = false;
             it.Text = UiNodes.Text(go.transform, "Text");
