@@ -70,12 +70,13 @@ namespace ALLATRO.Tests
             File.WriteAllText(random, "2000-01-01 3\n");                   // yesterday's count does not carry
             string second = PlayerRun.Run(data, new[]
             {
-                "frames 20", "click Workshop", "frames 30", "key R", "frames 2", "key Escape", "frames 2",
+                "frames 20", "click Workshop", "frames 30", "key M", "key M", "key R", "frames 2", "key Escape", "frames 2",
                 "click Save and leave", "frames 5", "screen", "quit",
             });
             Assert.Equal(Today + " 1", File.ReadAllText(random).Trim());
             Assert.True(File.Exists(Path.Combine(Account(data, "n-alice"), "dye", "local.txt")));
             Assert.Contains("ui button: Workshop", second);                 // back on the title
+            Assert.Contains("i G2.Muted 0", File.ReadAllText(Path.Combine(PlayerRun.Folder(data), "PlayerPrefs.txt")));   // M twice: muted, then not
         }
 
         [Fact]

@@ -175,6 +175,7 @@ namespace ALLATRO.Game
         [NonSerialized] WorkshopBinder _binder;
         [NonSerialized] SfxPlayer _sfx;
         [NonSerialized] MusicPlayer _music;
+        [NonSerialized] bool _muted;
         [NonSerialized] MenuBinder _menu;
         [NonSerialized] int _savedRevision;
         [NonSerialized] int _savedBody;
@@ -1326,9 +1327,10 @@ namespace ALLATRO.Game
 
         public bool Muted
         {
-            get => _music != null && _music.Muted;
+            get => _music != null ? _music.Muted : _muted;
             set
             {
+                _muted = value;
                 if (_music != null) _music.Muted = value;
                 if (_sfx != null) _sfx.Muted = value;
                 if (LaunchIntent.FromTitle) GameSettings.Muted = value;
