@@ -36,6 +36,8 @@ namespace ALLATRO.Game
         {
             public Page Page;
             public ulong Work;
+            public WorkEntry Entry;
+            public bool HasEntry;
             public string Author;
         }
 
@@ -701,7 +703,7 @@ namespace ALLATRO.Game
 
         private void Push()
         {
-            _back.Add(new View { Page = Current, Work = WorkHash, Author = AuthorName });
+            _back.Add(new View { Page = Current, Work = WorkHash, Entry = Work, HasEntry = HasWork, Author = AuthorName });
         }
 
         public void Back()
@@ -735,6 +737,8 @@ namespace ALLATRO.Game
             if (view.Page == Page.Work)
             {
                 WorkHash = view.Work;
+                Work = view.Entry;
+                HasWork = view.HasEntry;
                 AskWork();
                 return;
             }
