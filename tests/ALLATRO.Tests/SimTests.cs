@@ -53,6 +53,16 @@ namespace ALLATRO.Tests
         }
 
         [Fact]
+        public void AJoinerKeepsItsOwnKitIntoTheNextRound()
+        {
+            var map = MapGenerator.Generate(new Card(Suit.Clubs, 1), 0, WorldConfig.Default()).Map;
+            var match = new Match(map, RuleSet.Default, new[] { new PlayerSetup { Name = "Blue" }, new PlayerSetup { Vacant = true } });
+            Assert.True(match.AddPlayer(1, new PlayerSetup { Name = "Late", Bombs = 2, Traps = 3 }, 0));
+            match.StartRound();
+            Assert.Equal((2, 3), (match.Players[1].Bombs, match.Players[1].Traps));
+        }
+
+        [Fact]
         public void MapGeneratorBuildsEveryLevelOfTheDefaultWorld()
         {
             var world = WorldConfig.Default();

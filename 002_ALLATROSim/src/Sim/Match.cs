@@ -165,6 +165,8 @@ namespace ALLATRO.Sim
             p.CapturedTarget = false;
             p.CaptureLockUntil = setup.CaptureLockTicks > 0 ? TickCount + setup.CaptureLockTicks : 0;
             _picks[seat] = setup.Shape;
+            _setupBombs[seat] = setup.Bombs;
+            _setupTraps[seat] = setup.Traps;
             var rng = new Random((Rules.Seed != 0 ? Rules.Seed : 7919) * 31 + RoundNumber * 131 + JoinCount * 7);
             p.Shape = DrawShape(rng, BlastShape.Presets[rng.Next(BlastShape.Presets.Length)], seat);
             var dest = Map.Entrances[((entrance % Map.Entrances.Count) + Map.Entrances.Count) % Map.Entrances.Count];
