@@ -206,7 +206,8 @@ namespace ALLATRO.Game
 			go.SetActive(true);
 			Row row = new Row();
 			row.Rect = (RectTransform)go.transform;
-			row.Layout = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+			row.Layout = go.GetComponent<LayoutElement>();
+			if (row.Layout == null) row.Layout = go.AddComponent<LayoutElement>();
 			RectTransform slot = go.transform.Find("Slot") as RectTransform;
 			if (slot != null) AddSlot(row, slot);
 			Transform end = go.transform.Find("End");
