@@ -695,7 +695,7 @@ namespace ALLATRO.Game
             if (ball is SkinnedMeshRenderer skinned && skinned.sharedMesh != null)
             {
                 if (_bake == null) _bake = new Mesh { name = "AvatarBallBake" };
-                skinned.BakeMesh(_bake, true);
+                skinned.BakeMesh(_bake, false);
                 var local = skinned.transform.localToWorldMatrix;
                 var verts = _bake.vertices;
                 if (verts.Length > 0)
