@@ -583,8 +583,8 @@ namespace ALLATRO.Sim
                         // The round goes on: the capturer is locked out for a while,
                         // the cell is emptied and the objective restocks later.
                         p.CaptureLockUntil = TickCount + Rules.CaptureLockTicks;
-                        var box = cell.IsEntrance; var bomb = cell.BombId;
-                        cell = Cell.Empty(box);
+                        var isEntrance = cell.IsEntrance; var bomb = cell.BombId;
+                        cell = Cell.Empty(isEntrance);
                         cell.BombId = bomb;
                         RestockTicks = Math.Max(1, Rules.RestockTicks);
                     }
@@ -597,8 +597,8 @@ namespace ALLATRO.Sim
         {
             ref var cell = ref Grid[p.Pos.X, p.Pos.Y];
             var onEmptyCell = cell.Content == CellContent.None && !cell.IsEntrance && cell.BombId < 0;
-            var inTarget = cell.Content == CellContent.Trap && cell.TrappedPlayer == p.Id && cell.BombId < 0;
-            if (!onEmptyCell && !inTarget) return;
+            var inOwnSnare = cell.Content == CellContent.Trap && cell.TrappedPlayer == p.Id && cell.BombId < 0;
+            if (!onEmptyCell && !inOwnSnare) return;
             if (p.Bombs <= 0) return;
 
             var bomb = new BombState
@@ -632,7 +632,7 @@ namespace ALLATRO.Sim
         {
             p.StunRemaining = 0;
             p.StunMinRemaining = 0;
-            var freedBy = p.StunnedBy;
+            var trapOwner = p.StunnedBy;
             p.StunnedBy = -2;
             if (!trapAlreadyGone)
             {
@@ -650,16 +650,16 @@ namespace ALLATRO.Sim
                     }
                     else
                     {
-                        var box = snare.IsEntrance;
+                        var isEntrance = snare.IsEntrance;
                         var bomb = snare.BombId;
-                        snare = Cell.Empty(box);
+                        snare = Cell.Empty(isEntrance);
                         snare.BombId = bomb;
                         if (bomb >= 0) snare.Content = CellContent.Bomb;
                     }
                 }
             }
             Emit(new SimEvent { Type = SimEventType.TrapReleased, Pos = p.Pos, PlayerId = p.Id,
-                OwnerId = freedBy, Cause = cause });
+                OwnerId = trapOwner, Cause = cause });
         }
 
         // Counts down disarmed snares and re-arms each when its window runs out.
@@ -838,12 +838,12 @@ namespace ALLATRO.Sim
             switch (cell.Content)
             {
                 case CellContent.Box:
-                    var bulb = cell.ModelId;
-                    var wasBox = cell.IsEntrance;
-                    cell = Cell.Empty(wasBox);
-                    if (bulb >= 0) { cell.Content = CellContent.Loot; cell.ModelId = bulb; }
+                    var contents = cell.ModelId;
+                    var isEntrance = cell.IsEntrance;
+                    cell = Cell.Empty(isEntrance);
+                    if (contents >= 0) { cell.Content = CellContent.Loot; cell.ModelId = contents; }
                     AddAffected(q);
-                    Emit(SimEventType.BoxDestroyed, pos: q, modelId: bulb);
+                    Emit(SimEventType.BoxDestroyed, pos: q, modelId: contents);
                     return false;
 
                 case CellContent.TargetBoxed:
