@@ -46,9 +46,9 @@ namespace ALLATRO.Sim {
             w.Write(match.JoinCount);
             w.Write(match.DwellDoorMask);
 
-            for (int y = 0; y < match.Map.Width; y++)
-                for (int x = 0; x < match.Map.Height; x++)
-                    WriteCell(w, match.Grid[y, x]);
+            for (int x = 0; x < match.Map.Width; x++)
+                for (int y = 0; y < match.Map.Height; y++)
+                    WriteCell(w, match.Grid[x, y]);
 
             for (int i = 0; i < match.Players.Count; i++) {
                 PlayerState p = match.Players[i];
@@ -133,9 +133,9 @@ namespace ALLATRO.Sim {
 
             match.DwellDoorMask = r.ReadInt32();
 
-            for (int y = 0; y < width; y++)
-                for (int x = 0; x < height; x++)
-                    match.Grid[y, x] = ReadCell(r);
+            for (int x = 0; x < width; x++)
+                for (int y = 0; y < height; y++)
+                    match.Grid[x, y] = ReadCell(r);
 
             for (int i = 0; i < playerCount; i++) {
                 PlayerState p = match.Players[i];

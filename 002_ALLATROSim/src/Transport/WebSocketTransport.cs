@@ -473,9 +473,9 @@ public sealed class WebSocketTransport : IMatchTransport, IDisposable
                 break;
             case 142: // account key
             {
-                string trustedKey;
-                string ownKey = WireFormat.ReadAccountKey(data, length, out trustedKey);
-                _notices.Enqueue(ServerNotice.OfAccountKey(trustedKey, ownKey));
+                string accountName;
+                string accountKey = WireFormat.ReadAccountKey(data, length, out accountName);
+                _notices.Enqueue(ServerNotice.OfAccountKey(accountName, accountKey));
                 break;
             }
             case 143: // transfer code

@@ -634,16 +634,16 @@ namespace ALLATRO.Sim.Transport
                         }
                         break;
                     case NoticeKind.TransferCode:
-                        var grant2 = new TransferCodeGrant
+                        var transferGrant = new TransferCodeGrant
                         {
                             Code = notice.TransferCode,
                             ValidSeconds = notice.TransferSeconds,
                             ReceivedAtMs = now
                         };
-                        LastTransferCode = grant2;
+                        LastTransferCode = transferGrant;
                         TransferCodesReceived++;
-                        var arrived2 = TransferCodeArrived;
-                        if (arrived2 != null) arrived2(grant2);
+                        var transferArrived = TransferCodeArrived;
+                        if (transferArrived != null) transferArrived(transferGrant);
                         break;
                 }
             }

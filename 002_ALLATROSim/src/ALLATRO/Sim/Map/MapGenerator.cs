@@ -528,12 +528,12 @@ namespace ALLATRO.Sim
                     cells[i] = cells[j];
                     cells[j] = t;
                 }
-                int crates = (_k.Collectibles * _k.GlassPercent + 50) / 100;
+                int glassCount = (_k.Collectibles * _k.GlassPercent + 50) / 100;
                 int at = 0;
                 for (int i = 0; i < _k.TrapBoxes && at < cells.Count; i++, at++)
                     _g[cells[at].X, cells[at].Y] = 't'; // trap box
                 for (int i = 0; i < _k.Collectibles && at < cells.Count; i++, at++)
-                    _g[cells[at].X, cells[at].Y] = i < crates ? 'g' : 'o';
+                    _g[cells[at].X, cells[at].Y] = i < glassCount ? 'g' : 'o';
                 StringBuilder sb = new StringBuilder();
                 sb.Append(MapDefinition.SizeLine(_w, _h)).Append('\n');
                 for (int row = _h - 1; row >= 0; row--)
