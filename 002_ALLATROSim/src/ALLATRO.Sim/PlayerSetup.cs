@@ -17,7 +17,7 @@ namespace ALLATRO.Sim {
         public const int AllDoors = 15;
 
         /// <summary>Bitmask of the doors the seat starts with.</summary>
-        public int Doors = 0b1111;
+        public int Doors = AllDoors;
 
         public int CaptureLockTicks;
 

@@ -57,7 +57,7 @@ namespace ALLATRO.Sim {
         public int CaptureLockUntil;
 
         /// <summary>Bitmask of this seat's doors (see <see cref="HasDoor"/>).</summary>
-        public int Doors = 0b1111;
+        public int Doors = PlayerSetup.AllDoors;
 
         public int DoorDwell;
 

@@ -70,8 +70,8 @@ namespace ALLATRO.Sim
         }
 
         /// <summary>The collectible kind of a model id: 1000 is a card item, 1..999 figurines.</summary>
-        public static bool IsCardItem(int modelId) => modelId == 1000;
-        public static bool IsFigurineItem(int modelId) => modelId > 0 && modelId < 1000;
+        public static bool IsCardItem(int modelId) => modelId == MapDefinition.AuthorModelId;
+        public static bool IsFigurineItem(int modelId) => modelId > 0 && modelId < MapDefinition.AuthorModelId;
 
         /// <summary>
         /// The carried count clamped between <see cref="SeamBombFloor"/> and

@@ -161,7 +161,7 @@ namespace ALLATRO.Sim
             p.Present = true;
             p.Name = setup.Name;
             p.Team = setup.Team;
-            p.Doors = setup.Doors & 0xF;
+            p.Doors = setup.Doors & PlayerSetup.AllDoors;
             p.CapturedTarget = false;
             p.CaptureLockUntil = setup.CaptureLockTicks > 0 ? TickCount + setup.CaptureLockTicks : 0;
             _picks[seat] = setup.Shape;
@@ -277,7 +277,7 @@ namespace ALLATRO.Sim
             RestockCount++;
             cell.Content = CellContent.TargetBoxed;
             cell.Transparent = true;
-            cell.ModelId = 1000;
+            cell.ModelId = MapDefinition.AuthorModelId;
             Emit(SimEventType.TargetRestocked, Map.Target, modelId: RestockCount);
         }
 
@@ -553,7 +553,7 @@ namespace ALLATRO.Sim
 
                 case CellContent.Loot:
                     var model = cell.ModelId;
-                    if (model == 2000)
+                    if (model == MapDefinition.TrapBoxModelId)
                     {
                         if (p.Traps < Rules.MaxCarriedTraps)
                         {

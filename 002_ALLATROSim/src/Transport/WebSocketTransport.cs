@@ -393,10 +393,10 @@ public sealed class WebSocketTransport : IMatchTransport, IDisposable
             case 129: // welcome
             {
                 int version = WireFormat.ReadVersion(data, length);
-                if (version != 14)
+                if (version != WireFormat.Version)
                 {
                     Fail(TransportState.Rejected,
-                        "protocol version " + version + " != " + 14);
+                        "protocol version " + version + " != " + WireFormat.Version);
                     return;
                 }
                 MatchSetup setup = WireFormat.ReadWelcome(data, length,

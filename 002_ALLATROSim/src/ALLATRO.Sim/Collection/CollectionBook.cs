@@ -170,7 +170,7 @@ namespace ALLATRO.Sim.Collection
         public bool SuitComplete(Suit suit, MaterialGrade atLeast = MaterialGrade.Wood)
         {
             if (suit == Suit.Joker) return false;
-            for (int rank = 1; rank <= 13; rank++)
+            for (int rank = Card.Ace; rank <= Card.King; rank++)
                 if (CopiesAtLeast(CollectionItem.ForCard(new Card(suit, rank)),
                                   atLeast) == 0)
                     return false;
@@ -224,7 +224,7 @@ namespace ALLATRO.Sim.Collection
         {
             int mask = 0;
             if (suit == Suit.Joker) return mask;
-            for (int rank = 1; rank <= 13; rank++)
+            for (int rank = Card.Ace; rank <= Card.King; rank++)
                 if (CopiesOf(new Card(suit, rank)) > 0)
                     mask |= 1 << rank;
             return mask;

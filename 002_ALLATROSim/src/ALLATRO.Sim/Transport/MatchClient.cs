@@ -15,7 +15,7 @@ namespace ALLATRO.Sim.Transport
         public const int SlackToDrop = 2;
 
         public const int AheadSlack = 2;
-        const double TickMs = 1000.0 / 60;
+        const double TickMs = 1000.0 / RuleSet.TicksPerSecond;
         const int PingIntervalMs = 1000;
 
         public int InputDelayTicks;
@@ -276,7 +276,7 @@ namespace ALLATRO.Sim.Transport
         public void SetLook(byte[] blob)
         {
             if (blob == null) throw new ArgumentNullException(nameof(blob));
-            if (blob.Length > 262144)
+            if (blob.Length > Looks.MaxBytes)
             {
                 TakeRefusal("look:too_large");
                 return;
@@ -458,15 +458,15 @@ namespace ALLATRO.Sim.Transport
             Link.MsSinceLastFrame = _lastArrivalMs >= 0 ? now - _lastArrivalMs : long.MaxValue;
             var late = _lastReportOurs ? Link.LateLastSecond : 0;
             var missing = _lastReportOurs ? Link.MissingLastSecond : 0;
-            if (Match == null || Transport.State != TransportState.Joined || Link.MsSinceLastFrame >= 2000)
+            if (Match == null || Transport.State != TransportState.Joined || Link.MsSinceLastFrame >= LinkStats.SilentMs)
             {
                 Link.Bars = 0;
             }
-            else if (missing >= 3 || Link.JitterMs >= 30.0)
+            else if (missing >= LinkStats.StallMissing || Link.JitterMs >= LinkStats.RoughJitterMs)
             {
                 Link.Bars = 1;
             }
-            else if (missing == 0 && late == 0 && Link.JitterMs < 10.0)
+            else if (missing == 0 && late == 0 && Link.JitterMs < LinkStats.CalmJitterMs)
             {
                 Link.Bars = 3;
             }
@@ -485,7 +485,7 @@ namespace ALLATRO.Sim.Transport
             Link.LateLastSecond = report.LateInWindow;
             Link.MissingLastSecond = report.MissingInWindow;
             Link.MinSlackLastSecond = report.MinSlackInWindow;
-            var ours = _firstSentTick > 0 && _firstSentTick <= report.Tick - 60 + 1 &&
+            var ours = _firstSentTick > 0 && _firstSentTick <= report.Tick - MatchHost.LinkReportTicks + 1 &&
                        report.CommandsInWindow > 0;
             _lastReportOurs = ours;
             if (AdaptiveInputDelay && Match != null)
@@ -504,8 +504,8 @@ namespace ALLATRO.Sim.Transport
                     else
                     {
                         _cleanSeconds++;
-                        var steadyArrival = Link.JitterMs < 10.0;
-                        var ahead = report.MinSlackInWindow != sbyte.MaxValue && report.MinSlackInWindow >= SlackToDrop;
+                        var steadyArrival = Link.JitterMs < LinkStats.CalmJitterMs;
+                        var ahead = report.MinSlackInWindow != LinkReport.NoCommand && report.MinSlackInWindow >= SlackToDrop;
                         if (_cleanSeconds >= CleanSecondsToDrop && steadyArrival && ahead &&
                             InputDelayTicks > MinInputDelayTicks)
                         {

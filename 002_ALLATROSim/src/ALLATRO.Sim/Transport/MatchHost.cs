@@ -37,7 +37,7 @@ public sealed class MatchHost {
 		public int LateInWindow;
 		public int MissingInWindow;
 		public int CommandsInWindow;
-		public int MinSlackInWindow = 127;
+		public int MinSlackInWindow = LinkReport.NoCommand;
 
 		// Reconnect: a token minted at Join, echoed back by the client.
 		// Held seats (no client) linger until HoldLeft runs out.
@@ -203,7 +203,7 @@ public sealed class MatchHost {
 		s.LateInWindow = 0;
 		s.MissingInWindow = 0;
 		s.CommandsInWindow = 0;
-		s.MinSlackInWindow = 127;
+		s.MinSlackInWindow = LinkReport.NoCommand;
 	}
 
 	public int Leave(IHostClient client) {

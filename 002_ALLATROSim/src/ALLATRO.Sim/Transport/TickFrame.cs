@@ -44,7 +44,7 @@ public sealed class MatchSetup {
 	public int WelcomeSeat = -1;
 
 	public Match CreateMatch() {
-		return new Match(MapDefinition.Parse(MapText, MapName), Rules, Seats) { DwellDoorMask = DwellDoors & 15 };
+		return new Match(MapDefinition.Parse(MapText, MapName), Rules, Seats) { DwellDoorMask = DwellDoors & PlayerSetup.AllDoors };
 	}
 
 	public MatchSetup Copy() {

@@ -12,7 +12,7 @@ namespace ALLATRO.Sim.Transport
     public sealed class LocalTransport : IMatchTransport, IDisposable, IHostClient
     {
         /// <summary>Largest look blob accepted, in bytes.</summary>
-        private const int MaxLookBytes = 262144;
+        private const int MaxLookBytes = Looks.MaxBytes;
 
         private readonly MatchHost _host;
         private string _name;

@@ -23,7 +23,7 @@ namespace ALLATRO.Sim.Collection
             var ranks = new List<int>();
             int all = book.RankMask(Suit.Spades) & book.RankMask(Suit.Hearts)
                 & book.RankMask(Suit.Diamonds) & book.RankMask(Suit.Clubs);
-            for (int rank = 1; rank <= 13; rank++)
+            for (int rank = Card.Ace; rank <= Card.King; rank++)
                 if ((all & (1 << rank)) != 0) ranks.Add(rank);
             return ranks;
         }

@@ -142,7 +142,7 @@ namespace ALLATRO.Sim.Collection
 				// The suit letter, then the ranks walked as numbers.
 				sb.Append(" run=").Append(Card.SuitLetter((Suit) RunSuit)).Append(':');
 				bool more = false;
-				for (int rank = 1; rank <= 13; rank++)
+				for (int rank = Card.Ace; rank <= Card.King; rank++)
 					if ((RunRanks & (1 << rank)) != 0)
 					{
 						if (more) sb.Append(',');
@@ -200,7 +200,7 @@ namespace ALLATRO.Sim.Collection
 					for (int i = 0; i < ranks.Length; i++)
 					{
 						int rank = Int(token, ranks[i]);
-						if (rank < 1 || rank > 13) throw new FormatException("stats token '" + token + "': rank " + rank + " out of range");
+						if (rank < Card.Ace || rank > Card.King) throw new FormatException("stats token '" + token + "': rank " + rank + " out of range");
 						mask |= 1 << rank;
 					}
 					RunSuit = (byte) suit;
