@@ -76,8 +76,7 @@ namespace ALLATRO.Sim {
         public static RuleSet Default { get { return new RuleSet(); } }
 
         public RuleSet Clone() {
-            var copy = (RuleSet)MemberwiseClone();
-            return copy;
+            return (RuleSet)MemberwiseClone();
         }
     }
 }

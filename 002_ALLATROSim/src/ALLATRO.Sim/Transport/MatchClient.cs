@@ -90,7 +90,7 @@ namespace ALLATRO.Sim.Transport
         public PlayerProfile LastProfile { get; private set; }
         public int ProfileAnswers { get; private set; }
         public event Action<PlayerProfile> ProfileArrived;
-        public bool NameLocked => Transport.State == TransportState.Rejected && Transport.CloseReason == PlayerNames.Reject("locked");
+        public bool NameLocked => Transport.State == TransportState.Rejected && Transport.CloseReason == PlayerNames.Reject(PlayerNames.Locked);
         public bool InLobby => Transport.State == TransportState.Lobby;
         public bool InPlay => Joined && Transport.State == TransportState.Joined;
         public bool KickedElsewhere => Transport.State == TransportState.Rejected && Transport.CloseReason == "kicked:elsewhere";

@@ -110,7 +110,7 @@ namespace ALLATRO.Sim
         public string ToText()
         {
             var sb = new StringBuilder();
-            sb.Append("# ALLATRO figurine catalog (T-24c) — written by ALLATRO/Setup/Normalize Figurines; do not hand-edit.\n");
+            sb.Append("# ALLATRO figurine catalog — written by ALLATRO/Setup/Normalize Figurines; do not hand-edit.\n");
             sb.Append("# figurine <suit> <number 1..12> <name> <prefab (Resources path)> <thumbnail (Resources path)> <triangles>\n");
             sb.Append("version ").Append(Version.ToString(CultureInfo.InvariantCulture)).Append('\n');
             foreach (var e in Entries)

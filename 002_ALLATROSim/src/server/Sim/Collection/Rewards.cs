@@ -179,14 +179,14 @@ namespace ALLATRO.Sim.Collection
         public string ToText()
         {
             var b = new System.Text.StringBuilder();
-            b.Append("# G2 rewards (T-40; docs/design/rules.md 收藏): what each collection achievement unlocks in the workshop. A reward\n");
+            b.Append("# G2 rewards (docs/design/rules.md 收藏): what each collection achievement unlocks in the workshop. A reward\n");
             b.Append("# is a pure function of the achievement bits an account has earned (the bits every MsgCollection snapshot carries):\n");
             b.Append("# nothing is stored per account and nothing new rides the wire; the server embeds this file, the client loads it\n");
             b.Append("# from Resources, and both compute the unlocked set the same way (Sim/Collection/Rewards.cs).\n");
             b.Append("#   reward <Achievement> <kind> <id> [finish=<tier>] [hex=RRGGBB]\n");
             b.Append("#   Achievement  a name in Sim/Collection/Achievements.cs (SuitSpades .. EcosystemClubs); one may unlock several rewards\n");
             b.Append("#   kind         preset (an ecosystem's dye palette) | decal (a stamp brushed into the dye) | colour (a swatch) |\n");
-            b.Append("#                accessory (P2: named, not built); the id is unique within its kind\n");
+            b.Append("#                accessory (named, not built); the id is unique within its kind\n");
             b.Append("#   finish=      colours only: the one workshop finish tier the colour can be picked in (metal, glass, ...); none = any\n");
             b.Append("#   hex=         colours only, required: sRGB without the '#' ('#' starts a comment here). The colours start at the\n");
             b.Append("#                collection's material tints (silver, gold, crystal; red gold = the gold toward copper); tune freely.\n");
