@@ -44,7 +44,7 @@ namespace ALLATRO.Game
         [Tooltip("The dropper runs at least this far.")]
         public float FleeDistance = 4f;
 
-        [Tooltip("Off = only the dropper runs (T-86 3b); on = the Triboos in the cross or within DodgeMargin of it run off it too.")]
+        [Tooltip("Off = only the dropper runs; on = the Triboos in the cross or within DodgeMargin of it run off it too.")]
         public bool Dodge = true;
 
         [Tooltip("Metres outside the cross that still count as in harm's way.")]

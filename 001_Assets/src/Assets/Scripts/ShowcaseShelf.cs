@@ -182,7 +182,7 @@ namespace ALLATRO.Game
         public static string Format(List<Item> items)
         {
             var sb = new StringBuilder();
-            sb.Append("# Draletro Boom: what this account got from the showcase (T-95-A), as the server last said; the latest first.\n");
+            sb.Append("# Draletro Boom: what this account got from the showcase, as the server last said; the latest first.\n");
             foreach (var i in items)
             {
                 var author = (i.Author ?? "").Replace(" ", "\\s");

@@ -27,7 +27,7 @@ namespace ALLATRO.Game
         public GameObject Body;
         public Transform Turntable;
 
-        [Header("Hosted (T-86 3d: the lobby stage's workshop mode)")]
+        [Header("Hosted (the lobby stage's workshop mode)")]
         [Tooltip("The reaction controller (Animations/Workshop.controller) for a body that came with the game's; empty = the body already carries it (the workshop scene).")]
         public RuntimeAnimatorController ReactionController;
         [Tooltip("The archetype of the Body given (BodyArchetypes id); the saved look's body replaces it when it differs.")]
@@ -106,7 +106,7 @@ namespace ALLATRO.Game
         [Range(0f, 128f)] public int BucketTolerance = 24;
 
         [Header("Finish tiers")]
-        [Tooltip("Metallic / smoothness of the finish tiers (matte, gloss, metal; the satin row is retired and composes as gloss, T-52 (f)), live in Play. They are the shared table in DyeFinishes, so tuned values go back into code to reach the match too.")]
+        [Tooltip("Metallic / smoothness of the finish tiers (matte, gloss, metal; the satin row is retired and composes as gloss), live in Play. They are the shared table in DyeFinishes, so tuned values go back into code to reach the match too.")]
         public FinishTier[] FinishTiers = DefaultTiers();
 
         [Header("Camera")]
@@ -120,7 +120,7 @@ namespace ALLATRO.Game
         public float KeyYawSpeed = 90f;
 
         [Header("Reactions")]
-        [Tooltip("Dye reactions (the dyed part presented and animated): on for the quick level, off for the detail level — SetLevel sets it (T-64 (b)). The greeting, the save and the Space preview are not dye reactions and play either way.")]
+        [Tooltip("Dye reactions (the dyed part presented and animated): on for the quick level, off for the detail level — SetLevel sets it. The greeting, the save and the Space preview are not dye reactions and play either way.")]
         public bool ReactionsOn = true;
         [Tooltip("Degrees per second the body turns to present a dyed part to the camera, and back.")]
         public float PresentTurnSpeed = 540f;

@@ -74,7 +74,7 @@ namespace ALLATRO.Game.Dye
 		laces = 14,
 		tongueHeel = 15,
 		sockCuff = 16,
-		[System.Obsolete("Retired (T-64, owner round 93): the T is one zone again, logoStroke. Id kept so old saves and preset files stay valid; the zone map no longer produces it.")]
+		[System.Obsolete("Retired: the T is one zone again, logoStroke. Id kept so old saves and preset files stay valid; the zone map no longer produces it.")]
 		logoStem = 17,
 	}
 }

@@ -70,7 +70,7 @@ namespace ALLATRO.Game
         [SerializeField, Range(0f, 1f)]
         private float edgeSlack = 0.6f;
 
-        [Tooltip("T-98: following, the camera shows about one more cell past the board's edge when the player walks up to it — the ledge, the sky and the events out there. F4 in debug builds.")]
+        [Tooltip("Following, the camera shows about one more cell past the board's edge when the player walks up to it — the ledge, the sky and the events out there. F4 in debug builds.")]
         [SerializeField]
         private bool cameraEdgeReveal;
 
@@ -82,26 +82,26 @@ namespace ALLATRO.Game
         [SerializeField]
         private bool cameraBehindOnSpawn = true;
 
-        [Header("HUD (T-08)")]
+        [Header("HUD")]
         [Tooltip("Show the uGUI HUD (VisualLibrary.HudPrefab, bound by HudBinder). Off, or no prefab: the OnGUI debug HUD. F2 at runtime toggles the debug HUD over it.")]
         [SerializeField]
         private bool uguiHud = true;
 
-        [Header("Sound (T-41)")]
+        [Header("Sound")]
         [Tooltip("Background music volume (0..1); one track per ecosystem, the lobby's in the collection room. M mutes music and effects together.")]
         [SerializeField, Range(0f, 1f)]
         private float musicVolume = 0.25f;
 
-        [Header("Dye (T-33)")]
+        [Header("Dye")]
         [Tooltip("Paint the local player's body with the dye saved in the workshop (Scenes/Workshop.unity, S key). Off = the builder's default look.")]
         [SerializeField]
         private bool applyLocalDye = true;
 
-        [Tooltip("T-78: every other seat wears its dye — the look it uploaded, else a whole look rolled from its name. Off = the builder's default look.")]
+        [Tooltip("Every other seat wears its dye — the look it uploaded, else a whole look rolled from its name. Off = the builder's default look.")]
         [SerializeField]
         private bool applyOtherLooks = true;
 
-        [Header("Game feel (T-17a, live in Play)")]
+        [Header("Game feel (live in Play)")]
         [Tooltip("Bodies lean into a step taken from standing and squash on stopping, on sinking into a trap and on popping out; a death flings the body off the board.")]
         [SerializeField]
         private bool bodyJuice = true;
@@ -114,15 +114,15 @@ namespace ALLATRO.Game
         [SerializeField]
         private bool hitStop = true;
 
-        [Tooltip("T-17b: a destroyed box shatters into its ten pre-fractured pieces, which fly from the blast, land and shrink away after 1.6 s. Off = the BoxBreak particles or the six small cubes.")]
+        [Tooltip("A destroyed box shatters into its ten pre-fractured pieces, which fly from the blast, land and shrink away after 1.6 s. Off = the BoxBreak particles or the six small cubes.")]
         [SerializeField]
         private bool boxFragments = true;
 
-        [Tooltip("T-87: a flung body (Body juice on) bursts near the top of its arc into its own pieces — shell shards of the ball, segments of the limbs, in its own dye and finish — which tumble, land and shrink away. Off = T-37: the whole body flies off and turns into seat-coloured cubes at the board's edge.")]
+        [Tooltip("A flung body (Body juice on) bursts near the top of its arc into its own pieces — shell shards of the ball, segments of the limbs, in its own dye and finish — which tumble, land and shrink away. Off = the whole body flies off and turns into seat-coloured cubes at the board's edge.")]
         [SerializeField]
         private bool bodyShatter = true;
 
-        [Tooltip("T-98: the skin's scenery round the board (frame, far and edge pieces, air, events, the near-camera ring). Taken when a board is built; off = the plain slab.")]
+        [Tooltip("The skin's scenery round the board (frame, far and edge pieces, air, events, the near-camera ring). Taken when a board is built; off = the plain slab.")]
         [SerializeField]
         private bool scenery = true;
         [SerializeField] private bool sceneryFrame = true;
@@ -132,15 +132,15 @@ namespace ALLATRO.Game
         [SerializeField] private bool sceneryEvents = true;
         [SerializeField] private bool sceneryNear = true;
 
-        [Tooltip("T-99: the world's weather (the same everywhere at the same moment; the skin decides its look). Off = always clear. F5 in debug builds forces each kind in turn.")]
+        [Tooltip("The world's weather (the same everywhere at the same moment; the skin decides its look). Off = always clear. F5 in debug builds forces each kind in turn.")]
         [SerializeField]
         private bool weather = true;
 
-        [Tooltip("T-82: while a bomb's fuse burns, every cell it will hit cracks open in four stages, the cracks lit in the owner's colour, with a flash as it goes off. Off = the owner-coloured cells alone.")]
+        [Tooltip("While a bomb's fuse burns, every cell it will hit cracks open in four stages, the cracks lit in the owner's colour, with a flash as it goes off. Off = the owner-coloured cells alone.")]
         [SerializeField]
         private bool bombCracks = true;
 
-        [Tooltip("T-81: the centre case glows by the grade of the copy it holds, shatters when blown open while the card rises, the card flies into whoever takes it, and the case grows back on restock. Off = the old flashes at the centre.")]
+        [Tooltip("The centre case glows by the grade of the copy it holds, shatters when blown open while the card rises, the card flies into whoever takes it, and the case grows back on restock. Off = the old flashes at the centre.")]
         [SerializeField]
         private bool centreJuice = true;
 

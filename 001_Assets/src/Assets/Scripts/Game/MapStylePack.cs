@@ -23,8 +23,8 @@ namespace ALLATRO.Game
         public string DerivedFrom;
 
         /// <summary>SHA-256 of style.txt and every file it names, the first 8 bytes as 16 hex
-        /// digits (T-77's look hash): the pack's identity once published.</summary>
-        [Tooltip("SHA-256 of style.txt and every file it names, the first 8 bytes as 16 hex digits (T-77's look hash): the pack's identity once published.")]
+        /// digits (the look hash): the pack's identity once published.</summary>
+        [Tooltip("SHA-256 of style.txt and every file it names, the first 8 bytes as 16 hex digits (the look hash): the pack's identity once published.")]
         public string ContentHash;
 
         /// <summary>The look's format; a pack newer than Spec is not worn.</summary>
@@ -99,9 +99,9 @@ namespace ALLATRO.Game
         [Tooltip("Empty = the card's own track (MusicPlayer.TrackFor).")]
         public AudioClip Music;
 
-        /// <summary>T-112: a quiet loop under the music and the weather in a match (part ambience
+        /// <summary>A quiet loop under the music and the weather in a match (part ambience
         /// &lt;track&gt;, one of Resources/Audio/ambient/); empty = none.</summary>
-        [Tooltip("T-112: a quiet loop under the music and the weather in a match (part ambience <track>, one of Resources/Audio/ambient/); empty = none.")]
+        [Tooltip("A quiet loop under the music and the weather in a match (part ambience <track>, one of Resources/Audio/ambient/); empty = none.")]
         public AudioClip Ambience;
 
         /// <summary>The board frame: a 1 m run and its corner, laid round the four sides, never
@@ -253,8 +253,8 @@ namespace ALLATRO.Game
         [Tooltip("Colour over the smoke puffs' life.")]
         public Color[] Smoke = Array.Empty<Color>();
 
-        /// <summary>Scenery around the board (T-98 §3; empty = none).</summary>
-        [Header("Scenery around the board (T-98 §3; empty = none)")]
+        /// <summary>Scenery around the board (empty = none).</summary>
+        [Header("Scenery around the board (empty = none)")]
         public SceneryPiece[] Scenery = Array.Empty<SceneryPiece>();
 
         public SceneryEvent[] Events = Array.Empty<SceneryEvent>();
@@ -262,9 +262,9 @@ namespace ALLATRO.Game
         [Tooltip("The sky backdrop's lower half fades to this near the horizon (alpha 0 = no fade): part sky_floor, else the panorama's mean just above its horizon.")]
         public Color SkyFloor = new Color(0, 0, 0, 0);
 
-        /// <summary>The world's weather in this skin (T-99; a kind not here = the default look).
+        /// <summary>The world's weather in this skin (a kind not here = the default look).
         /// WeatherFor finds a kind's row.</summary>
-        [Header("The world's weather in this skin (T-99; a kind not here = the default look)")]
+        [Header("The world's weather in this skin (a kind not here = the default look)")]
         public WeatherLook[] Weather = Array.Empty<WeatherLook>();
 
         /// <summary>The first floor tile's mean colour in linear light (the builder measures it):
@@ -272,8 +272,8 @@ namespace ALLATRO.Game
         [Tooltip("The first floor tile's mean colour in linear light (the builder measures it): what falls over the cells is kept faint against it.")]
         public Color FloorMean = new Color(0.2f, 0.2f, 0.2f, 1f);
 
-        /// <summary>How the board is drawn (T-101; None = as it always was).</summary>
-        [Header("How the board is drawn (T-101; None = as it always was)")]
+        /// <summary>How the board is drawn (None = as it always was).</summary>
+        [Header("How the board is drawn (None = as it always was)")]
         public RenderLookStyle Render = new RenderLookStyle();
     }
 

@@ -109,7 +109,7 @@ namespace ALLATRO.Game
         public static string Format(Picks picks)
         {
             var b = new StringBuilder();
-            b.Append("# Draletro Boom: this account's style picks (T-90-A). card <card> <map pack> wins over Resources/Styles/defaults.txt.\n");
+            b.Append("# Draletro Boom: this account's style picks. card <card> <map pack> wins over Resources/Styles/defaults.txt.\n");
             b.Append("version ").Append(FormatVersion).Append('\n');
             var cards = new List<int>(picks.Cards.Keys);    // stable order for a hand-written diff
             cards.Sort();

@@ -50,7 +50,7 @@ namespace ALLATRO.Game.Dye
             bool Retired(DyeZone z)                          // a retired zone's authored row is read and ignored: it paints nothing
             {
                 if (!DyeZones.IsRetired((byte)z)) return false;
-                if (DyeZones.Replacement(z) == DyeZone.logoStroke && !stemNoted) { stemNoted = true; Debug.Log("[Dye] presets.txt line " + lineNo + ": '" + DyeZones.Name(z) + "' rows are ignored — the T is one zone again (logoStroke, T-64)"); }
+                if (DyeZones.Replacement(z) == DyeZone.logoStroke && !stemNoted) { stemNoted = true; Debug.Log("[Dye] presets.txt line " + lineNo + ": '" + DyeZones.Name(z) + "' rows are ignored — the T is one zone again (logoStroke)"); }
                 return true;
             }
             foreach (string raw in text.Split('\n'))
