@@ -112,7 +112,7 @@ namespace ALLATRO.Game
         [Header("Camera")]
         [Tooltip("Fixed pitch of the orbit camera (degrees down from horizontal).")]
         public float Pitch = 8f;
-        [Tooltip("Headroom above the idle body when the fixed distance is fitted at start, as a fraction of the body's height (owner round 77: 20 %).")]
+        [Tooltip("Headroom above the idle body when the fixed distance is fitted at start, as a fraction of the body's height (20 %).")]
         [Range(0f, 1f)] public float Headroom = 0.2f;
         [Tooltip("Distance used when the body cannot be measured (the fit at start replaces it).")]
         public float FallbackDistance = 3.7f;

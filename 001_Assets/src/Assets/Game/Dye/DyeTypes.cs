@@ -58,7 +58,7 @@ namespace ALLATRO.Game.Dye
 	{
 		None = 0,
 		body = 1,
-		[System.Obsolete("Removed (owner round 76, 9-24): the ball is one zone. Id kept so old saves and the zone map stay valid; the map no longer produces it.")]
+		[System.Obsolete("Removed: the ball is one zone. Id kept so old saves and the zone map stay valid; the map no longer produces it.")]
 		band = 2,
 		logoBase = 3,
 		logoStroke = 4,

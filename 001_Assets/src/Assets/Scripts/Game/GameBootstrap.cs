@@ -45,7 +45,7 @@ namespace ALLATRO.Game
         [SerializeField]
         private bool showHiddenTraps;
 
-        [Header("Camera and pieces (round 46: one zoom on every level)")]
+        [Header("Camera and pieces (one zoom on every level)")]
         [Tooltip("The zoom window in cells: what the screen shows of a big board; a board that fits is shown whole at the same zoom. [ ] keys at runtime.")]
         [SerializeField, Range(5, 25)]
         private int viewCellsW = 11;
@@ -870,7 +870,7 @@ namespace ALLATRO.Game
         /// <summary>Coming from the main menu, the connection opens on the collection room without a seat.</summary>
         public bool RoomFromLobby { get; private set; }
 
-        /// <summary>Game rule (round 46): seconds before practice restarts a finished round.</summary>
+        /// <summary>Game rule: seconds before practice restarts a finished round.</summary>
         public const int PracticeNextRoundSeconds = 5;
         private const float ScaleBannerSeconds = 2f;
 
