@@ -344,15 +344,15 @@ namespace ALLATRO.Game
         /// </summary>
         private float DoorGap(Camera cam, DoorVisual v, Vector4 ball)
         {
-            float none = float.PositiveInfinity;
-            if (v.Parts == null || v.Parts.Length == 0) return none;
+            float gap = float.PositiveInfinity;
+            if (v.Parts == null || v.Parts.Length == 0) return gap;
             Transform ct = cam.transform;
             Vector3 eye = ct.position;
             Vector3 view = ct.forward;
             Vector3 centre = new Vector3(ball.x, ball.y, ball.z);
             float radius = ball.w;
             float dc = Vector3.Dot(centre - eye, view);
-            if (dc <= radius) return none;
+            if (dc <= radius) return gap;
             // Ball spread: perspective widens it ANGULARLY (nearer grows, farther shrinks);
             // an orthographic camera sees it the same at any depth.
             Vector3 axis, pivot;
@@ -391,9 +391,9 @@ namespace ALLATRO.Game
                 }
                 if (near || mean >= dc) continue;          // the puck lies in front of it: not occluded
                 int hn = ConvexHull(_partCorners, _partHull);
-                none = Mathf.Min(none, ConvexGap(_partHull, hn, _silhouette, SilhouetteSteps));
+                gap = Mathf.Min(gap, ConvexGap(_partHull, hn, _silhouette, SilhouetteSteps));
             }
-            return none;
+            return gap;
         }
 
         /// <summary>The convex hull of a point set (Andrew's monotone chain) into hull[], returning its length.</summary>

@@ -66,7 +66,7 @@ namespace ALLATRO.Game
         private BodyShatter _shatter;
         private Visuals _visuals;
         private SfxPlayer _sfx;
-        private bool _bombPrefab;
+        private bool _hasBombPrefab;
         private float _nextDrop;
         private readonly List<Bomb> _live = new List<Bomb>();
         private readonly Dictionary<Vector2Int, Bomb> _byTile = new Dictionary<Vector2Int, Bomb>();
@@ -98,7 +98,7 @@ namespace ALLATRO.Game
         {
             var library = VisualLibrary.LoadOrNull();
             _visuals = new Visuals(library);
-            _bombPrefab = _visuals.Has(VisualSlot.Bomb);
+            _hasBombPrefab = _visuals.Has(VisualSlot.Bomb);
             _shatter = new BodyShatter(library, transform);
             _shatter.Prewarm(MaxLive * 2 * 25);
             _sfx = SfxPlayer.Create(transform, library);
@@ -143,7 +143,7 @@ namespace ALLATRO.Game
                 float t = bomb.Time / Fuse;
                 float beat = 1f + 0.18f * Mathf.Sin(bomb.Time * (6f + t * t * 40f));
                 bomb.Go.transform.localScale =
-                    Vector3.one * ((_bombPrefab ? BombPrefabScale : BombPlaceholderSize) * beat);
+                    Vector3.one * ((_hasBombPrefab ? BombPrefabScale : BombPlaceholderSize) * beat);
             }
 
             _shatter?.Step(dt);

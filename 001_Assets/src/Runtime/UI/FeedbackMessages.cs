@@ -169,22 +169,22 @@ namespace ALLATRO.Game
             }
             while (_items.Count >= MaxShown) { Recycle(_items[0]); _items.RemoveAt(0); }
 
-            Item it2 = _pool.Count > 0 ? _pool.Pop() : Make();
-            it2.Kind = kind;
-            it2.Line = line;
-            it2.SubLine = sub;
-            it2.Count = 1;
-            it2.MergeKey = mergeKey;
-            it2.Age = 0;
-            it2.Leaving = false;
-            it2.ShownAt = now;
-            it2.Slot = float.NaN;      // 下面的行一落下就给出真实位置
-            it2.Hold = Mathf.Min(HoldMax, HoldBase + HoldPerChar * line.Length);
-            it2.Rect.gameObject.SetActive(true);
-            it2.Rect.SetAsFirstSibling();
-            it2.Group.alpha = 0;
-            Fill(it2);
-            _items.Add(it2);
+            Item item = _pool.Count > 0 ? _pool.Pop() : Make();
+            item.Kind = kind;
+            item.Line = line;
+            item.SubLine = sub;
+            item.Count = 1;
+            item.MergeKey = mergeKey;
+            item.Age = 0;
+            item.Leaving = false;
+            item.ShownAt = now;
+            item.Slot = float.NaN;      // 下面的行一落下就给出真实位置
+            item.Hold = Mathf.Min(HoldMax, HoldBase + HoldPerChar * line.Length);
+            item.Rect.gameObject.SetActive(true);
+            item.Rect.SetAsFirstSibling();
+            item.Group.alpha = 0;
+            Fill(item);
+            _items.Add(item);
         }
 
         Item Make()
@@ -237,8 +237,8 @@ namespace ALLATRO.Game
             float w = MinWidth;
             if (it.Text != null) w = Mathf.Max(w, Mathf.Ceil(it.Text.GetPreferredValues(shown).x) + TextLeft + TextRight);
             if (it.Sub != null && !string.IsNullOrEmpty(it.SubLine)) w = Mathf.Max(w, Mathf.Ceil(it.Sub.GetPreferredValues(it.SubLine).x) + TextLeft + TextRight);
-            float pad = _canvas != null && _canvas.rect.width > 1 ? _canvas.rect.width - 48f : MaxWidth;
-            var max = Mathf.Min(MaxWidth, pad);
+            float room = _canvas != null && _canvas.rect.width > 1 ? _canvas.rect.width - 48f : MaxWidth;
+            var max = Mathf.Min(MaxWidth, room);
             w = Mathf.Min(w, max);
             it.Rect.sizeDelta = new Vector2(w, LineH + (string.IsNullOrEmpty(it.SubLine) ? 0 : SubH));
         }

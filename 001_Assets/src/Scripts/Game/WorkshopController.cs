@@ -846,7 +846,7 @@ namespace ALLATRO.Game
                 return;
             }
 
-            var on = kb != null && (kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed);
+            var shift = kb != null && (kb.leftShiftKey.isPressed || kb.rightShiftKey.isPressed);
             var alt = kb != null && (kb.leftAltKey.isPressed || kb.rightAltKey.isPressed);
             bool detail = Level >= 2;
             if (kb != null)
@@ -862,7 +862,7 @@ namespace ALLATRO.Game
                     if (kb.rightBracketKey.wasPressedThisFrame) SetBrushSize(BrushSize + 1);
                     if (kb.zKey.wasPressedThisFrame)
                     {
-                        if (on) Redo();
+                        if (shift) Redo();
                         else Undo();
                     }
                     if (kb.yKey.wasPressedThisFrame) Redo();

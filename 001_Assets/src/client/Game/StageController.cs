@@ -680,16 +680,16 @@ namespace ALLATRO.Game
                 }
                 case Phase.Dash:
                 {
-                    var trr = body.transform;
-                    var d1 = _entry - Flat(trr.position);
-                    Face(trr, d1);
-                    float align = Mathf.Clamp01(0.15f + 0.85f * Vector3.Dot(trr.forward, d1.normalized));
+                    var tr = body.transform;
+                    var d1 = _entry - Flat(tr.position);
+                    Face(tr, d1);
+                    float align = Mathf.Clamp01(0.15f + 0.85f * Vector3.Dot(tr.forward, d1.normalized));
                     float pace = _dashSpeed * Mathf.Clamp01(0.3f + t / 0.3f) * Mathf.Clamp01(d1.magnitude / 1.2f + 0.25f) * align;
                     float step = pace * Time.deltaTime;
                     if (driver != null) driver.SetGroundSpeed(pace);
                     if (d1.magnitude <= step)
                     {
-                        trr.position = _entry;      // at the threshold: its back still turned
+                        tr.position = _entry;      // at the threshold: its back still turned
                         if (Doors.TurnDone(_door) >= 1f && Doors.Presented(_door))
                         {   // the card has turned and shows the destination: straight through
                             Enter(Phase.Through);
@@ -705,7 +705,7 @@ namespace ALLATRO.Game
                         }
                     }
                     else
-                        trr.position += d1.normalized * step;
+                        tr.position += d1.normalized * step;
                     redo = 1f - Mathf.Max(0f, d1.magnitude - step) / _dashLength;
                     break;
                 }

@@ -69,16 +69,16 @@ namespace ALLATRO.Game.Dye
 				Transform rt = f.Node(rb+"Cards/Card");
 				for (int i=0;i<13 && rt!=null;i++) { ALLATRO.Sim.Card card;
 					if (!StylePage.CardAt(r, i, out card)) break;
-					int c2 = card.Index;
+					int cardIndex = card.Index;
 					GameObject clone = Object.Instantiate(rt.gameObject, rt.parent, false);
 					clone.name = "Card"+i; clone.SetActive(true);
-					var cc = new CardCell{ Card=c2, Button=clone.GetComponent<Button>(),
+					var cc = new CardCell{ Card=cardIndex, Button=clone.GetComponent<Button>(),
 						Face=clone.transform.Find("Face")?.GetComponent<RawImage>(),
 						Floor=clone.transform.Find("Floor")?.GetComponent<RawImage>(),
 						Mark=clone.transform.Find("Mark")?.gameObject };
 					// The world's cards wear their own looks: these are looks, not icons.
 					if (cc.Face!=null) cc.Face.texture = CardLibrary.Face(card);
-					UiNodes.OnClick(cc.Button, () => { c.StylePicks.Toggle(c2); });
+					UiNodes.OnClick(cc.Button, () => { c.StylePicks.Toggle(cardIndex); });
 					_cards.Add(cc); }
 				if (rt!=null) rt.gameObject.SetActive(false); }
 			_selection = f.Text(L1+"Map/Items/Selection");

@@ -379,8 +379,8 @@ namespace ALLATRO.Game
                 _followsSeen = c.FollowsTaken;
                 if (_input != null) _input.text = "";
             }
-            var findings = c.Friends;
-            var count = findings != null ? findings.Entries.Count : 0;
+            var friends = c.Friends;
+            var count = friends != null ? friends.Entries.Count : 0;
             UiNodes.Set(_count, Locale.L("social.follow_count", count, 50));
 
             _friendNames.Clear();
@@ -409,7 +409,7 @@ namespace ALLATRO.Game
                     var live = i < count;
                     UiNodes.Show(_friendRows[i].gameObject, live);
                     if (!live) continue;
-                    var entry = findings.Entries[i];
+                    var entry = friends.Entries[i];
                     _friendNames.Add(entry.Name);
                     var dot = UiNodes.Text(_friendRows[i], "Dot");
                     if (dot != null)
@@ -424,7 +424,7 @@ namespace ALLATRO.Game
                     UiNodes.SetText(UiNodes.Text(_friendRows[i], "Place"), PlaceText(entry));
                 }
             }
-            UiNodes.Set(_friendsEmpty, findings != null && count == 0 ? Locale.L("social.empty_friends") : "");
+            UiNodes.Set(_friendsEmpty, friends != null && count == 0 ? Locale.L("social.empty_friends") : "");
         }
 
         public static string PlaceText(FriendEntry e)

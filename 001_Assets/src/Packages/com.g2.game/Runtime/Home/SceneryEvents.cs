@@ -398,7 +398,7 @@ namespace ALLATRO.Game
                 pr.maxParticleSize = .5f;
                 go.SetActive(true); ps.Pause();
             }
-            var max = ps.main; if (max.maxParticles < n) max.maxParticles = n;
+            var mainModule = ps.main; if (mainModule.maxParticles < n) mainModule.maxParticles = n;
             ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = m;
             if (ps.gameObject.activeInHierarchy && !ps.isPaused) ps.Pause();
             return ps;

@@ -47,7 +47,7 @@ namespace ALLATRO.Game.Dye
             _limbUv = new Vector2[_limbs.Length][];
             _limbTris = new int[_limbs.Length][];
             double[] area = new double[DyeLayout.Regions.Length];
-            double[] s3 = new double[DyeLayout.Regions.Length];
+            double[] worldArea = new double[DyeLayout.Regions.Length];
             for (int i = 0; i < _limbs.Length; i++)
             {
                 SkinnedMeshRenderer r = _limbs[i];
@@ -69,10 +69,10 @@ namespace ALLATRO.Game.Dye
                     Vector2 b = DyeLayout.LimbToCanvas(region, uv[t[k + 1]]);
                     Vector2 d = DyeLayout.LimbToCanvas(region, uv[t[k + 2]]);
                     area[region] += Mathf.Abs((b.x - a.x) * (d.y - a.y) - (d.x - a.x) * (b.y - a.y)) * 0.5f;
-                    s3[region] += Vector3.Cross((v[t[k + 1]] - v[t[k]]) * lossy, (v[t[k + 2]] - v[t[k]]) * lossy).magnitude * 0.5f;
+                    worldArea[region] += Vector3.Cross((v[t[k + 1]] - v[t[k]]) * lossy, (v[t[k + 2]] - v[t[k]]) * lossy).magnitude * 0.5f;
                 }
             }
-            for (int i = 0; i < _density.Length; i++) _density[i] = s3[i] > 1e-9 ? (float)Math.Sqrt(area[i] / s3[i]) : 400f;
+            for (int i = 0; i < _density.Length; i++) _density[i] = worldArea[i] > 1e-9 ? (float)Math.Sqrt(area[i] / worldArea[i]) : 400f;
             RebakeLimbs();
         }
 

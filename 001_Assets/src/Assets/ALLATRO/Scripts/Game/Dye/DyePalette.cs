@@ -183,14 +183,14 @@ namespace ALLATRO.Game.Dye
             }
             satMin = Mathf.Clamp01(satMin); satMax = Mathf.Clamp01(satMax);
             valueMin = Mathf.Clamp01(valueMin); valueMax = Mathf.Clamp01(valueMax);
-            float lit = Lerp(satMin, satMax, rng), litQ = Lerp(valueMin, valueMax, rng);
-            bool textLight = litQ < 0.5f;
-            Color primary = Color.HSVToRGB(hues[0] / 360f, lit, litQ);
+            float sat = Lerp(satMin, satMax, rng), val = Lerp(valueMin, valueMax, rng);
+            bool textLight = val < 0.5f;
+            Color primary = Color.HSVToRGB(hues[0] / 360f, sat, val);
             Color secondary = Color.HSVToRGB(Wrap(hues[0] + Lerp(-8f, 8f, rng)) / 360f,
-                Mathf.Clamp01(lit * 0.9f), Mathf.Clamp01(textLight ? litQ + 0.14f : litQ - 0.14f));   // a near-twin of the primary, lighter on a dark look and darker on a light one
-            float accentV = Lerp(0.7f, 1f, rng), accentS = Lerp(0.78f, 1f, rng);
-            if (harmony == Harmony.Monochrome && !textLight) accentS = Lerp(0.25f, 0.45f, rng);   // a bright jersey pair stays matched instead of accenting away
-            Color accent = Color.HSVToRGB(hues[1] / 360f, accentV, accentS);
+                Mathf.Clamp01(sat * 0.9f), Mathf.Clamp01(textLight ? val + 0.14f : val - 0.14f));   // a near-twin of the primary, lighter on a dark look and darker on a light one
+            float accentSat = Lerp(0.7f, 1f, rng), accentVal = Lerp(0.78f, 1f, rng);
+            if (harmony == Harmony.Monochrome && !textLight) accentVal = Lerp(0.25f, 0.45f, rng);   // a bright jersey pair stays matched instead of accenting away
+            Color accent = Color.HSVToRGB(hues[1] / 360f, accentSat, accentVal);
             Color bright = Color.HSVToRGB((harmony == Harmony.Complementary || harmony == Harmony.Monochrome ? Wrap(hues[1] + 40f) : hues[2]) / 360f, Lerp(0.55f, 0.95f, rng), Lerp(0.88f, 1f, rng));
             Color baseCol = textLight
                 ? Color.HSVToRGB(hues[0] / 360f, Lerp(0f, 0.05f, rng), Lerp(0.94f, 1f, rng))

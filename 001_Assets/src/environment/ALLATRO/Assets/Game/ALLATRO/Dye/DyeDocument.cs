@@ -419,12 +419,12 @@ namespace ALLATRO.Game.Dye
             t1.Normalize();
             t2.Normalize();
             // The mask's corners lie up to √2 × halfAngle from the centre.
-            var capexBound = Mathf.Min(1.2f, halfAngle * 1.4143f);
+            var cornerAngle = Mathf.Min(1.2f, halfAngle * 1.4143f);
             var invHalf = 1f / halfAngle;
             var dirty = Empty;
             for (var f = 0; f < 6; f++)
             {
-                if (!CapTexels(f, dir, capexBound, out var x0, out var x1, out var y0, out var y1)) continue;
+                if (!CapTexels(f, dir, cornerAngle, out var x0, out var x1, out var y0, out var y1)) continue;
                 FaceFrame(f, out var px, out var py, out var pw, out var ph);
                 var any = false;
                 for (var y = y0; y <= y1; y++)
@@ -641,13 +641,13 @@ namespace ALLATRO.Game.Dye
                     int sa = Zones.ZoneA[i] != 0 ? Zones.ZoneA[i] : 1;
                     int sb = Zones.ZoneB[i];
                     if (sb == 0 || (sa != room && sb != room)) continue;
-                    var avx = sa == room ? color : ZoneColors[sa];
-                    var bvx = sb == room ? color : ZoneColors[sb];
+                    var colorA = sa == room ? color : ZoneColors[sa];
+                    var colorB = sb == room ? color : ZoneColors[sb];
                     int wa = Zones.WeightA[i];
                     var wb = 255 - wa;
-                    Brush[i] = new Color32((byte)((avx.r * wa + bvx.r * wb + 127) / 255),
-                        (byte)((avx.g * wa + bvx.g * wb + 127) / 255),
-                        (byte)((avx.b * wa + bvx.b * wb + 127) / 255),
+                    Brush[i] = new Color32((byte)((colorA.r * wa + colorB.r * wb + 127) / 255),
+                        (byte)((colorA.g * wa + colorB.g * wb + 127) / 255),
+                        (byte)((colorA.b * wa + colorB.b * wb + 127) / 255),
                         255);
                     BrushFinish[i] = finishId;
                     Composite(i);
@@ -774,10 +774,10 @@ namespace ALLATRO.Game.Dye
             doc = null;
             error = null;
             var sidecar = Path.Combine(directory, name + ".txt");
-            var fabric = Path.Combine(directory, name + ".png");
+            var overlayPath = Path.Combine(directory, name + ".png");
             var brushPath = Path.Combine(directory, name + ".brush.png");
             var finishPath = Path.Combine(directory, name + ".finish.png");
-            if (!File.Exists(sidecar) || !File.Exists(fabric)) { error = "no dye at " + Path.Combine(directory, name); return false; }
+            if (!File.Exists(sidecar) || !File.Exists(overlayPath)) { error = "no dye at " + Path.Combine(directory, name); return false; }
             var d = new DyeDocument(zones, presets);
             if (!d.ReadText(File.ReadAllLines(sidecar), out error)) return false;
             if (File.Exists(brushPath))
@@ -788,12 +788,12 @@ namespace ALLATRO.Game.Dye
             {
                 // No brush layer: recover it from the composite. A pixel equal to its zone's
                 // fill is no stroke; every other pixel becomes an opaque stroke.
-                var png = new Color32[Size * Size];
-                if (!Decode(File.ReadAllBytes(fabric), png)) { error = "overlay unreadable"; return false; }
-                for (var i = 0; i < png.Length; i++)
+                var overlay = new Color32[Size * Size];
+                if (!Decode(File.ReadAllBytes(overlayPath), overlay)) { error = "overlay unreadable"; return false; }
+                for (var i = 0; i < overlay.Length; i++)
                 {
                     var zoneRef = zones.FillColor(i, d.ZoneColors);
-                    d.Brush[i] = Same(png[i], zoneRef) ? new Color32(0, 0, 0, 0) : new Color32(png[i].r, png[i].g, png[i].b, 255);
+                    d.Brush[i] = Same(overlay[i], zoneRef) ? new Color32(0, 0, 0, 0) : new Color32(overlay[i].r, overlay[i].g, overlay[i].b, 255);
                 }
             }
             if (File.Exists(finishPath) && !DecodeIds(File.ReadAllBytes(finishPath), d.BrushFinish))
