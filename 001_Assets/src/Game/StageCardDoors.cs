@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ALLATRO.Sim;
 using UnityEngine;
-using Marker = Unity.Profiling.ProfilerMarker;
+using Unity.Profiling;
 
 namespace ALLATRO.Game
 {
@@ -87,7 +87,7 @@ namespace ALLATRO.Game
         private readonly List<Trip> _trips = new List<Trip>();
         private readonly System.Random _rng = new System.Random(Environment.TickCount);
         private float _nextSend;
-        private static readonly Marker Marker = new("G2.StageCardDoors");
+        private static readonly ProfilerMarker Marker = new("G2.StageCardDoors");
 
         private float Value => (float)_rng.NextDouble();
         private float Range(float min, float max) => min + (max - min) * Value;

@@ -262,7 +262,7 @@ namespace ALLATRO.Game
                 var kind = Classify(r, root, out var ground, out var piece);
                 if (kind == Kind.Skip) return;
                 r.GetSharedMaterials(CurrentMats);
-                rec = new Rec { Mats = CurrentMats.ToArray(), Layer = r.renderingLayerMask & ~(uint)AllBits,
+                rec = new Rec { Mats = CurrentMats.ToArray(), Layer = r.renderingLayerMask & ~AllBits,
                                 Kind = kind, Ground = ground, Piece = piece };
                 Recs[r] = rec;
             }

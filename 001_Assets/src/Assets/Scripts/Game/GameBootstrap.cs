@@ -508,8 +508,7 @@ namespace ALLATRO.Game
         {
             _menu = MenuBinder.Create(transform);
             if (_menu == null) return;
-            bool world = InWorld;
-            _menu.SetPauseNote(Locale.L(world ? "pause.world_note" : "pause.practice_note"));
+            _menu.SetPauseNote(Locale.L(InWorld ? "pause.world_note" : "pause.practice_note"));
             UiNodes.OnClick(_menu.PauseSettings, new Action(OpenSettings));
             UiNodes.OnClick(_menu.PauseHelp, new Action(() => _menu.OpenHelp(HelpScene, new Action(ShowPause), false, new Func<string>(DebugHelpText))));
             UiNodes.OnClick(_menu.PracticeBack, new Action(ShowPause));

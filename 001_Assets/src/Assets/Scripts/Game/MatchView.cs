@@ -53,8 +53,7 @@ namespace ALLATRO.Game
             {
                 int seat = _clients[i].Seat;
                 if (seat < 0 || seat >= _pending.Length) continue;
-                PlayerCommand held = i < _bindings.Length ? LocalInput.Read(_bindings[i]) : default(PlayerCommand);
-                PlayerCommand nextStep = held;
+                PlayerCommand nextStep = i < _bindings.Length ? LocalInput.Read(_bindings[i]) : default(PlayerCommand);
                 _pending[seat].HasMove = nextStep.HasMove;
                 _pending[seat].Move = CameraRig.ToWorld(nextStep.Move);
                 if (i == 0 && ScriptedMove.HasValue)

@@ -762,8 +762,7 @@ namespace ALLATRO.Game.Dye
                 for (int i = 0; i < _bodies.Count; i++)
                     PictureChoice(_bodies[i], i == _c.CurrentBody, true);
 
-                bool previewing = _c.Previewing;
-                UiNodes.SetChoice(_preview, previewing);
+                UiNodes.SetChoice(_preview, _c.Previewing);
                 UiNodes.SetChoice(_turntable, _c.TurntableOn);
 
                 // Hover only claims cards inside the panel — this binder's own.

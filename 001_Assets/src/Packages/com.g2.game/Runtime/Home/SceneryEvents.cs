@@ -224,8 +224,7 @@ namespace ALLATRO.Game
 
         private void Step()
         {
-            var now = _tick();
-            var t = now / TicksPerSecond;
+            var t = _tick() / TicksPerSecond;
 
             // The clock ran back: every line starts its timeline over from its seed.
             if (t < _lastT - 1f)
@@ -277,10 +276,10 @@ namespace ALLATRO.Game
             }
 
             // Celebration extras play at real time.
-            var now2 = Time.time;
+            var now = Time.time;
             for (var j = _extras.Count - 1; j >= 0; j--)
             {
-                var x = _extras[j]; var age = now2 - x.Start;
+                var x = _extras[j]; var age = now - x.Start;
                 if (age < 0f) continue;
                 if (age >= x.Line.Event.Duration)
                 {

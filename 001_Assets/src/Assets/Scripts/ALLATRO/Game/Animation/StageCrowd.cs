@@ -220,7 +220,7 @@ namespace ALLATRO.Game
                     Debug.LogWarning("[Stage] no body prefab in the visual library");
                     return;
                 }
-                var model = Instantiate((GameObject)prefab, transform, false);
+                var model = Instantiate(prefab, transform, false);
                 model.name = "Crowd " + name;
                 BodyShatter.Warm(model);   // first fall must not stutter
 
