@@ -34,17 +34,17 @@ namespace ALLATRO.Game
                 var node = new GameObject($"cell_{x}_{y}").transform;
                 node.SetParent(cells, false);
                 node.localPosition = new Vector3(x, 0f, y);
-                var stand = Match.Map.Cells[x, y].ModelId is 0 or 2000 ? VisualSlot.Crate : VisualSlot.CollectibleBox;
+                var stand = Match.Map.Cells[x, y].ModelId is MapDefinition.FillerModelId or MapDefinition.TrapBoxModelId ? VisualSlot.Crate : VisualSlot.CollectibleBox;
                 var visual = new CellVisual
                 {
                     Box = _visuals.Piece(stand, PrimitiveType.Cube, node, BoxCentre, BoxScale, box, "box",
                         variant: BoxVariant(stand, x, y)),
                     Glass = Piece(VisualSlot.GlassCase, PrimitiveType.Cube, node, BoxCentre, BoxScale, glass, "glass"),
-                    GlassInner = Primitive(PrimitiveType.Cube, node, new Vector3(0f, 0.5f, 0f),
+                    GlassInner = Primitive(PrimitiveType.Cube, node, new Vector3(0f, GlassInnerLift, 0f),
                         GlassInnerScale, itemGlass, "decoy_in_glass"),
                     TargetGlass = Piece(VisualSlot.TargetCase, PrimitiveType.Cube, node, BoxCentre, BoxScale, targetGlass,
                         "target_glass"),
-                    TargetBody = Primitive(PrimitiveType.Capsule, node, new Vector3(0f, 0.45f, 0f),
+                    TargetBody = Primitive(PrimitiveType.Capsule, node, new Vector3(0f, TargetBodyLift, 0f),
                         TargetBodyScale, target, "target"),
                     Loot = Primitive(PrimitiveType.Cube, node, new Vector3(0f, CardRevealLift, 0f),
                         new Vector3(0.45f, 0.45f, 0.45f), itemGlass, "loot"),
@@ -211,11 +211,11 @@ namespace ALLATRO.Game
                 StandTall(visual.Box, visual.StandPos[0], visual.StandScale[0], height);
                 StandTall(visual.Glass, visual.StandPos[1], visual.StandScale[1], height);
                 StandTall(visual.TargetGlass, visual.StandPos[2], visual.StandScale[2], height);
-                InCase(visual.GlassInner, 0.5f, GlassInnerScale, height);
-                InCase(visual.TargetBody, 0.45f, TargetBodyScale, height);
-                InCase(visual.GlassFigurine, GlassFigurineLift, Vector3.one * 0.7f, height);
+                InCase(visual.GlassInner, GlassInnerLift, GlassInnerScale, height);
+                InCase(visual.TargetBody, TargetBodyLift, TargetBodyScale, height);
+                InCase(visual.GlassFigurine, GlassFigurineLift, Vector3.one * GlassFigurineScale, height);
                 InCase(visual.TargetCard == null ? null : visual.TargetCard.gameObject,
-                    0.08f, Vector3.one * TargetCardScale, height);
+                    TargetCardLift, Vector3.one * TargetCardScale, height);
             }
         }
 
@@ -513,9 +513,9 @@ namespace ALLATRO.Game
                 if (client != _lookClient[i])
                 {
                     _lookHealedBoard[i] = -1;
-                    _lookSettleAt[i] = now + 3f;
+                    _lookSettleAt[i] = now + LookSettleSeconds;
                 }
-                else if (boardChanged) { _lookSettleAt[i] = now + 3f; }
+                else if (boardChanged) { _lookSettleAt[i] = now + LookSettleSeconds; }
                 _lookClient[i] = client;
                 if (!Dye.DyeStore.HasLocal) { continue; }
                 if (_lookSentStamp[i] == default || boardChanged)
@@ -550,7 +550,7 @@ namespace ALLATRO.Game
             if (look == null) { return false; }
             _clients[i].SetLook(look);
             _lookSentHash[i] = Looks.HashOf(look);
-            _lookSettleAt[i] = Time.unscaledTime + 3f;
+            _lookSettleAt[i] = Time.unscaledTime + LookSettleSeconds;
             UnityEngine.Debug.Log($"[Look] {what}: {look.Length >> 10} KiB, hash {Looks.ToHex(_lookSentHash[i])}");
             return true;
         }
@@ -629,7 +629,7 @@ namespace ALLATRO.Game
             _roomController.Room = _room;
             SetRoomInsets();
             var cam = Camera.main;
-            if (cam != null) { CameraRig.FitRoom(cam, _room.FrameWidth, 11, 180f); }
+            if (cam != null) { CameraRig.FitRoom(cam, _room.FrameWidth, CollectionRoom.Height, CollectionRoom.Yaw); }
         }
 
         /// <summary>Rebuilds the room for its new orientation, keeping the selection.</summary>

@@ -75,7 +75,7 @@ namespace ALLATRO.Game
                     if (nextStep.Melt) _meltPressedAt = Time.unscaledTime;
                 }
             }
-            _accumulator += Mathf.Min(deltaTime, 0.1f);
+            _accumulator += Mathf.Min(deltaTime, MaxFrameDelta);
             while (_accumulator >= FixedStep)
             {
                 int stalled = 0;
@@ -84,7 +84,7 @@ namespace ALLATRO.Game
                     MatchClient client = _clients[i];
                     if (client.Seat >= 0 && client.Match != null)
                     {
-                        if (_host == null && client.LastSentTick - client.ServerTick > client.InputDelayTicks + 2) stalled |= 1 << client.Seat;
+                        if (_host == null && client.LastSentTick - client.ServerTick > client.InputDelayTicks + SendAheadSlack) stalled |= 1 << client.Seat;
                         else client.SendCommand(_pending[client.Seat]);
                     }
                 }
@@ -139,14 +139,14 @@ namespace ALLATRO.Game
             UpdateAmbientFade();
             if (_ghost != null)
             {
-                if ((!CameraRig.Gliding || Time.time - _ghostSince > 1.5f) && !_ghostFading)
+                if ((!CameraRig.Gliding || Time.time - _ghostSince > GhostMaxSeconds) && !_ghostFading)
                 {
                     if (cam == null || !GhostOnScreen(cam)) DropGhost();
                     else StartGhostFade();
                 }
                 else if (_ghostFading)
                 {
-                    float k = (Time.time - _ghostFadeStart) / 0.5f;
+                    float k = (Time.time - _ghostFadeStart) / GhostFadeSeconds;
                     if (k >= 1f) DropGhost();
                     else
                     {
@@ -303,7 +303,7 @@ namespace ALLATRO.Game
             {
                 v.TargetCard = CardLibrary.Spawn(BoardCard, cellRoot, _targetCardGrade);
                 if (v.TargetCard == null) return;
-                v.TargetCard.transform.localPosition = new Vector3(0f, 0.08f * _boxHeight, 0f);
+                v.TargetCard.transform.localPosition = new Vector3(0f, TargetCardLift * _boxHeight, 0f);
                 v.TargetCard.transform.localScale = Vector3.one * TargetCardScale * _boxHeight;
                 v.TargetCard.Spin(true);
                 RenderLooks.Adopt(v.TargetCard.transform);
@@ -331,7 +331,7 @@ namespace ALLATRO.Game
             v.LootCard = CardLibrary.Spawn(BoardCard, cellRoot, MaterialGrade.Wood);
             if (v.LootCard == null) return;
             Transform t = v.LootCard.transform;
-            t.localScale = Vector3.one * 0.6f;
+            t.localScale = Vector3.one * LootCardScale;
             t.localRotation = Quaternion.LookRotation(Vector3.up, Vector3.forward);
             t.localPosition = new Vector3(0f, 0.015f, -0.27f);
             RenderLooks.Adopt(t);
@@ -358,8 +358,8 @@ namespace ALLATRO.Game
                     Cell c = Match.Grid[x, y];
                     CellVisual v = _cells[x, y];
                     bool boxed = c.Content == CellContent.Box;
-                    bool crate = c.ModelId == 0;
-                    bool trapKit = c.ModelId == 2000;
+                    bool crate = c.ModelId == MapDefinition.FillerModelId;
+                    bool trapKit = c.ModelId == MapDefinition.TrapBoxModelId;
                     Material itemMat = crate ? _crateMat : trapKit ? _trapKitMat : _collectibleMat;
                     v.Box.SetActive(boxed && !c.Transparent);
                     v.Glass.SetActive(boxed && c.Transparent);
@@ -368,7 +368,7 @@ namespace ALLATRO.Game
                     v.GlassInner.SetActive(inGlass && !glassFigurine);
                     if (v.GlassInner.activeSelf) v.GlassInnerRenderer.sharedMaterial = itemMat;
                     UpdateFigurine(ref v.GlassFigurine, ref v.GlassFigurineId, glassFigurine ? c.ModelId : -1,
-                        v.GlassInner.transform.parent, new Vector3(0f, GlassFigurineLift * _boxHeight, 0f), 0.7f * _boxHeight);
+                        v.GlassInner.transform.parent, new Vector3(0f, GlassFigurineLift * _boxHeight, 0f), GlassFigurineScale * _boxHeight);
                     v.TargetGlass.SetActive(c.Content == CellContent.TargetBoxed);
                     if (c.Content == CellContent.TargetBoxed) GlowCase(v);
                     bool target = c.Content == CellContent.TargetBoxed || c.Content == CellContent.TargetRevealed;
@@ -380,7 +380,7 @@ namespace ALLATRO.Game
                     v.Loot.SetActive(loot && !lootFigurine && !lootCard);
                     if (v.Loot.activeSelf) v.LootRenderer.sharedMaterial = itemMat;
                     UpdateFigurine(ref v.LootFigurine, ref v.LootFigurineId, lootFigurine ? c.ModelId : -1,
-                        v.Loot.transform.parent, Vector3.zero, 0.6f);
+                        v.Loot.transform.parent, Vector3.zero, LootFigurineScale);
                     UpdateLootCard(v, lootCard, v.Loot.transform.parent);
                     bool trap = c.Content == CellContent.Trap;
                     bool sprung = trap && c.TrappedPlayer >= 0;
@@ -421,7 +421,7 @@ namespace ALLATRO.Game
         }
 
         public static int CrackSlice(bool radial, int variant, int stage)
-            => (radial ? 0 : FragmentPoolSize) + variant * 4 + stage - 1;
+            => (radial ? 0 : FragmentPoolSize) + variant * CrackStages + stage - 1;
 
         private static Material CrackMaterial
         {
@@ -447,7 +447,7 @@ namespace ALLATRO.Game
             if (bomb != null)
             {
                 if (v.Crack == null) v.Crack = BuildCrack(v.Indicator.transform.parent);
-                int stage = Mathf.Clamp(1 + (int)(4f * (1f - (float)bomb.Fuse / Mathf.Max(1, Match.Rules.BombFuseTicks))), 1, 4);
+                int stage = Mathf.Clamp(1 + (int)(CrackStages * (1f - (float)bomb.Fuse / Mathf.Max(1, Match.Rules.BombFuseTicks))), 1, CrackStages);
                 uint h = CellHash(_boardHasCard ? _boardCard.Index : 0, _boardEpoch, x, y, 0);
                 int across = x - bomb.Pos.X, along = y - bomb.Pos.Y;
                 bool radial = across == 0 && along == 0;
@@ -457,7 +457,7 @@ namespace ALLATRO.Game
                 bool flip = !radial && ((h >> 8) & 1) != 0;
                 v.Crack.transform.localRotation = Quaternion.Euler(0f, angle, 0f);
                 v.CrackLive = true;
-                SetCrack(v, CrackSlice(radial, (int)(h % 3), stage), owner,
+                SetCrack(v, CrackSlice(radial, (int)(h % CrackVariants), stage), owner,
                     CrackEmitByStage[stage - 1], CrackCoreByStage[stage - 1], 1f, flip);
                 return;
             }
@@ -465,7 +465,7 @@ namespace ALLATRO.Game
             if (v.CrackLive) { v.CrackLive = false; v.CrackFlash = CrackFlashSeconds; }
             v.CrackFlash -= Time.deltaTime;
             if (v.CrackFlash <= 0f) { v.Crack.enabled = false; v.CrackFade = -1f; return; }
-            SetCrack(v, v.CrackSlice, v.CrackOwner, 2.5f, CrackCoreByStage[3],
+            SetCrack(v, v.CrackSlice, v.CrackOwner, CrackFlashEmit, CrackCoreByStage[3],
                 v.CrackFlash / CrackFlashSeconds, v.CrackFlip);
         }
 

@@ -29,7 +29,7 @@ namespace ALLATRO.Game {
 		}
 
 		static Color CrystalGlow() {
-			return Color.HSVToRGB(CrystalHue(), 0.5f, 1f) * CrystalGlowIntensity;
+			return Color.HSVToRGB(CrystalHue(), CrystalGlowSaturation, 1f) * CrystalGlowIntensity;
 		}
 
 		/// <summary>Swap the target case's materials to the glow of the current target grade, or back
@@ -106,20 +106,20 @@ namespace ALLATRO.Game {
 						_cardLift = 0f;
 					}
 					if (!CentreEnabled) {
-						if (v.TargetCard != null) v.TargetCard.transform.localPosition = new Vector3(0f, 0.08f * _boxHeight, 0f);
+						if (v.TargetCard != null) v.TargetCard.transform.localPosition = new Vector3(0f, TargetCardLift * _boxHeight, 0f);
 						_cardLift = 0f;
 						_liftCard = null;
 					} else if (v.TargetCard != null) {
 						float goal = content == CellContent.TargetRevealed ? CardRevealLift : 0f;
-						_cardLift = Mathf.Lerp(_cardLift, goal, 1f - Mathf.Exp(-7f * dt));
-						float bob = CardBob * (_cardLift / CardRevealLift) * Mathf.Sin(Time.time * 0.5f * 2f * Mathf.PI);
-						v.TargetCard.transform.localPosition = new Vector3(0f, 0.08f * _boxHeight + _cardLift + bob, 0f);
+						_cardLift = Mathf.Lerp(_cardLift, goal, 1f - Mathf.Exp(-CardLiftRate * dt));
+						float bob = CardBob * (_cardLift / CardRevealLift) * Mathf.Sin(Time.time * CardBobHz * 2f * Mathf.PI);
+						v.TargetCard.transform.localPosition = new Vector3(0f, TargetCardLift * _boxHeight + _cardLift + bob, 0f);
 					}
 					if (_caseGrow < 1f || !CentreEnabled) {
-						_caseGrow = Mathf.Min(1f, _caseGrow + dt / 0.4f);
+						_caseGrow = Mathf.Min(1f, _caseGrow + dt / CaseGrowSeconds);
 						float eased = _caseGrow < 1f ? EaseOutBack(_caseGrow) : 1f;
 						float height = Mathf.Max(0.001f, eased);
-						float width = Mathf.LerpUnclamped(0.8f, 1f, eased);
+						float width = Mathf.LerpUnclamped(CaseGrowWidthFrom, 1f, eased);
 						Vector3 standPos = v.StandPos[2];
 						Vector3 standScale = v.StandScale[2];
 						v.TargetGlass.transform.localPosition = new Vector3(standPos.x, standPos.y * _boxHeight * height, standPos.z);
@@ -134,12 +134,12 @@ namespace ALLATRO.Game {
 						_cardFlights.RemoveAt(i);
 						continue;
 					}
-					flight.T = Mathf.Min(1f, flight.T + dt / 0.5f);
+					flight.T = Mathf.Min(1f, flight.T + dt / CardFlightSeconds);
 					Vector3 intake = IntakePoint(flight.Seat);
 					float s = flight.T * flight.T * (3f - 2f * flight.T);
 					Transform ct = flight.Card.transform;
 					ct.position = Vector3.Lerp(flight.From, intake, s) + Vector3.up * (2.8f * flight.T * (1f - flight.T));
-					ct.localScale = flight.Scale * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.45f, 1f, flight.T)));
+					ct.localScale = flight.Scale * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(CardFlightShrinkFrom, 1f, flight.T)));
 					if (flight.T >= 1f) {
 						Object.Destroy(flight.Card.gameObject);
 						_cardFlights.RemoveAt(i);
@@ -219,7 +219,7 @@ namespace ALLATRO.Game {
 							}
 						}
 						lastBlast = e.Pos;
-						using (SeasonMarker.Auto()) { ShakeForBlast(e.Pos); if (HitStopEnabled && IsLocalSeat(e.PlayerId) && BlastHits(evts, i) >= 3) HitStop(HitStopBlastSeconds); }
+						using (SeasonMarker.Auto()) { ShakeForBlast(e.Pos); if (HitStopEnabled && IsLocalSeat(e.PlayerId) && BlastHits(evts, i) >= HitStopBlastCells) HitStop(HitStopBlastSeconds); }
 						break;
 					case SimEventType.BoxDestroyed: {
 						bool splitHolder = FragmentsEnabled && TryBoxFragments(e.Pos, FragmentSlotFor(e), BlastPointFor(evts, i, e.Pos));
@@ -267,7 +267,7 @@ namespace ALLATRO.Game {
 					// Every cue below is presentation only: no simulation value is changed and nothing
 					// waits on an effect.
 					case SimEventType.LootDestroyed:
-						if (!_visuals.TryVfx(VfxSlot.LootDestroyed, World(e.Pos), Palette.Collectible)) SpawnFragments(World(e.Pos) + Vector3.up * 0.3f, MaterialFactory.Get(e.ModelId == 0 ? Palette.Crate : Palette.Collectible), 4);
+						if (!_visuals.TryVfx(VfxSlot.LootDestroyed, World(e.Pos), Palette.Collectible)) SpawnFragments(World(e.Pos) + Vector3.up * 0.3f, MaterialFactory.Get(e.ModelId == MapDefinition.FillerModelId ? Palette.Crate : Palette.Collectible), 4);
 						break;
 					case SimEventType.ModelBurned:
 						if (!_visuals.TryVfx(VfxSlot.Melt, World(e.Pos), Palette.Melt)) TransientVfx.Spawn(PrimitiveType.Sphere, World(e.Pos) + Vector3.up * 0.9f, Vector3.one * 0.5f, new Vector3(0.05f, 0.9f, 0.05f), MaterialFactory.Get(Palette.Melt, transparent: true), 0.45f, fade: true);
@@ -290,7 +290,7 @@ namespace ALLATRO.Game {
 						// The defeated body is flung away from the latest blast of this batch.
 						bool juiced = JuiceEnabled && StartFling(e, lastBlast, seatCol);
 						if (!_visuals.TryVfx(VfxSlot.PlayerOut, World(e.Pos), seatCol) && !juiced) SpawnFragments(World(e.Pos) + Vector3.up * 0.4f, MaterialFactory.Get(seatCol), 8);
-						if (IsLocalSeat(e.PlayerId)) { if (CameraRig.ShakeEnabled) CameraRig.Shake(0.225f); HitStop(0.08f); }
+						if (IsLocalSeat(e.PlayerId)) { if (CameraRig.ShakeEnabled) CameraRig.Shake(0.225f); HitStop(HitStopDeathSeconds); }
 						break;
 					}
 					case SimEventType.TargetCaptured:

@@ -61,10 +61,10 @@ namespace ALLATRO.Game
                         : 0f);
                     view.Driver.SetSunk(player.Stunned);
                     int mood = Match.Phase == MatchPhase.Ended
-                        ? (player.CapturedTarget ? 1 : 2)
-                        : player.Stunned ? 2
-                        : player.TreasureCount > 0 ? 1
-                        : 0;
+                        ? (player.CapturedTarget ? DraletroAnimatorDriver.MoodHappy : DraletroAnimatorDriver.MoodSad)
+                        : player.Stunned ? DraletroAnimatorDriver.MoodSad
+                        : player.TreasureCount > 0 ? DraletroAnimatorDriver.MoodHappy
+                        : DraletroAnimatorDriver.MoodNormal;
                     view.Driver.SetMood(mood);
                     if (!view.WasInPlay) view.Driver.Resume(); // unpause a resumed seat
                 }
@@ -175,8 +175,8 @@ namespace ALLATRO.Game
                 bestDist = Vector2.Distance(new Vector2(_lastFollowTarget.x, _lastFollowTarget.z),
                     new Vector2(centre.X, centre.Y));
             }
-            float shake = Mathf.Clamp01(1f - (bestDist - 1f) / 4f);
-            if (shake > 0f) CameraRig.Shake(0.15f * shake);
+            float shake = Mathf.Clamp01(1f - (bestDist - ShakeFullCells) / (ShakeZeroCells - ShakeFullCells));
+            if (shake > 0f) CameraRig.Shake(ShakeAmplitude * shake);
         }
 
         // A blast's tally: the distinct cells popped in the chain just before it,
@@ -251,11 +251,11 @@ namespace ALLATRO.Game
             if (_board == null || !_visuals.Has(slot)) return false;
             using (FragmentMarker.Auto())
             {
-                int variant = PoolOf(slot) == 0 ? BoxVariant(slot, cell.X, cell.Y) : 0;
+                int variant = PoolOf(slot) == BoxPool ? BoxVariant(slot, cell.X, cell.Y) : 0;
                 if (_visuals.Prefab(slot, variant) == null) return false;
                 FragmentSet set = TakeFragmentSet(slot, variant);
                 if (set == null) return false;
-                if (PoolOf(slot) == 2) TintFragmentSet(set); // tint target bits
+                if (PoolOf(slot) == TargetPool) TintFragmentSet(set); // tint target bits
                 set.Root.localPosition = World(cell);
                 set.Time = 0f;
                 set.Shrinking = false;
@@ -271,9 +271,9 @@ namespace ALLATRO.Game
                     body.isKinematic = false;
                     Vector3 dir = piece.position - blastPoint;
                     dir = dir.sqrMagnitude > 0.000001f ? dir.normalized : Vector3.up;
-                    body.linearVelocity = dir * (2.5f * Jitter())
-                        + Vector3.up * (1.5f * Jitter());
-                    body.angularVelocity = UnityEngine.Random.onUnitSphere * (6f * UnityEngine.Random.Range(0.4f, 1f));
+                    body.linearVelocity = dir * (FragmentSpeed * Jitter())
+                        + Vector3.up * (FragmentLift * Jitter());
+                    body.angularVelocity = UnityEngine.Random.onUnitSphere * (FragmentSpin * UnityEngine.Random.Range(0.4f, 1f));
                     OrientFragmentSeam(piece, dir);
                 }
                 _fragmentsFlying.Add(set);
@@ -281,13 +281,13 @@ namespace ALLATRO.Game
             }
         }
 
-        private static float Jitter() => 1f + UnityEngine.Random.Range(-0.2f, 0.2f);
+        private static float Jitter() => 1f + UnityEngine.Random.Range(-FragmentJitter, FragmentJitter);
 
         /// <summary>The fragment family for a vented cell: crates, glass cases,
         /// or solid collectible boxes.</summary>
         private VisualSlot FragmentSlotFor(SimEvent e)
         {
-            if (e.ModelId == 0 || e.ModelId == 2000) return VisualSlot.CrateFragments;
+            if (e.ModelId == MapDefinition.FillerModelId || e.ModelId == MapDefinition.TrapBoxModelId) return VisualSlot.CrateFragments;
             return Match.Map.Cells[e.Pos.X, e.Pos.Y].Transparent
                 ? VisualSlot.GlassCaseFragments
                 : VisualSlot.CollectibleBoxFragments;
@@ -299,9 +299,9 @@ namespace ALLATRO.Game
         {
             switch (slot)
             {
-                case VisualSlot.TargetCaseFragments: return 2;
-                case VisualSlot.GlassCaseFragments: return 1;
-                default: return 0;
+                case VisualSlot.TargetCaseFragments: return TargetPool;
+                case VisualSlot.GlassCaseFragments: return GlassPool;
+                default: return BoxPool;
             }
         }
 
@@ -310,8 +310,8 @@ namespace ALLATRO.Game
         {
             switch (pool)
             {
-                case 2: return 1;
-                case 1: return 4;
+                case TargetPool: return TargetFragmentPoolSize;
+                case GlassPool: return GlassFragmentPoolSize;
                 default: return FragmentPoolSize;
             }
         }
@@ -320,8 +320,8 @@ namespace ALLATRO.Game
         {
             switch (pool)
             {
-                case 1: return FragmentPoolSize; // parking: wreck 0-11, case 12-15, target 16
-                case 0: return 0;
+                case GlassPool: return FragmentPoolSize; // parking: wreck 0-11, case 12-15, target 16
+                case BoxPool: return 0;
                 default: return 16;
             }
         }
@@ -411,7 +411,7 @@ namespace ALLATRO.Game
             return set;
         }
 
-        private static Vector3 ParkingSpot(int slot) => FragmentParking + Vector3.right * (slot * 3f);
+        private static Vector3 ParkingSpot(int slot) => FragmentParking + Vector3.right * (slot * FragmentParkingSpacing);
 
         /// <summary>Tints each piece's opaque materials with the family's body
         /// colour; transparent materials keep their own. Target bits also take
@@ -419,8 +419,8 @@ namespace ALLATRO.Game
         private void TintFragmentSet(FragmentSet set)
         {
             int pool = PoolOf(set.Slot);
-            Color color = _style == null ? Color.white : pool == 0 ? _style.Box : _style.CaseTint;
-            bool glow = pool == 2 && CentreEnabled && Match != null;
+            Color color = _style == null ? Color.white : pool == BoxPool ? _style.Box : _style.CaseTint;
+            bool glow = pool == TargetPool && CentreEnabled && Match != null;
             MaterialGrade pieceGrade = glow ? TargetGrade() : MaterialGrade.Wood;
             for (int p = 0; p < set.Renderers.Length; p++)
             {
@@ -467,13 +467,13 @@ namespace ALLATRO.Game
                 FragmentSet set = _fragmentsFlying[i];
                 if (set.Root == null) { _fragmentsFlying.RemoveAt(i); continue; } // destroyed elsewhere
                 set.Time += dt;
-                if (set.Time < 1.6f) continue;
+                if (set.Time < FragmentSeconds) continue;
                 if (!set.Shrinking)
                 {
                     set.Shrinking = true;
                     for (int b = 0; b < set.Bodies.Length; b++) set.Bodies[b].isKinematic = true; // settles where it lands
                 }
-                float remaining = 1f - Mathf.Clamp01((set.Time - 1.6f) / 0.4f);
+                float remaining = 1f - Mathf.Clamp01((set.Time - FragmentSeconds) / FragmentShrinkSeconds);
                 if (remaining <= 0f)
                 {
                     ParkFragmentSet(set);
@@ -507,22 +507,22 @@ namespace ALLATRO.Game
         /// Returns whether the pool changed.</summary>
         private bool TopUpFragmentPool()
         {
-            if (CentreEnabled && PoolCount(2) < _fragmentTargetTarget
+            if (CentreEnabled && PoolCount(TargetPool) < _fragmentTargetTarget
                 && BuildFragmentSet(VisualSlot.TargetCaseFragments) is FragmentSet targetHold)
             {
                 _fragmentsFree.Add(targetHold);
                 return true;
             }
             if (!FragmentsEnabled) return false;
-            if (PoolCount(1) < _fragmentGlassTarget
+            if (PoolCount(GlassPool) < _fragmentGlassTarget
                 && BuildFragmentSet(VisualSlot.GlassCaseFragments) is FragmentSet span)
             {
                 _fragmentsFree.Add(span);
                 return true;
             }
             // Cube wreck: the four box kinds, compared against their targets.
-            var counts = new int[4];
-            var free = new int[4];
+            var counts = new int[BoxKinds];
+            var free = new int[BoxKinds];
             int boxTotal = 0;
             for (int i = 0; i < _fragmentsFlying.Count; i++)
                 { int k = BoxKind(_fragmentsFlying[i]); if (k >= 0) { counts[k]++; boxTotal++; } }
@@ -530,7 +530,7 @@ namespace ALLATRO.Game
                 { int k = BoxKind(_fragmentsFree[i]); if (k >= 0) { counts[k]++; free[k]++; boxTotal++; } }
             int need = -1;
             int surplus = -1;
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoxKinds; k++)
             {
                 int deficit = _fragmentBoxTargets[k] - counts[k];
                 if (deficit > 0 && (need < 0 || deficit > _fragmentBoxTargets[need] - counts[need])) need = k;
@@ -608,14 +608,14 @@ namespace ALLATRO.Game
                 _fragmentsFree.RemoveAt(i);
             }
             MapDefinition map = Match.Map;
-            var counts = new int[4]; // 0-1 crate variants, 2-3 solid collectible variants
+            var counts = new int[BoxKinds]; // 0-1 crate variants, 2-3 solid collectible variants
             int total = 0;
             for (int x = 0; x < map.Width; x++)
                 for (int y = 0; y < map.Height; y++)
                 {
                     Cell cell = map.Cells[x, y];
                     if (cell.Content != CellContent.Box) continue;
-                    if (cell.ModelId == 0 || cell.ModelId == 2000) counts[BoxVariant(VisualSlot.CrateFragments, x, y)]++;
+                    if (cell.ModelId == MapDefinition.FillerModelId || cell.ModelId == MapDefinition.TrapBoxModelId) counts[BoxVariant(VisualSlot.CrateFragments, x, y)]++;
                     else if (cell.ModelId != 1000)
                     {
                         if (cell.Transparent) total++;
@@ -623,16 +623,16 @@ namespace ALLATRO.Game
                     }
                 }
             // A kind with no fragment prefab gets no pool share.
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoxKinds; k++)
                 if (_visuals.Prefab(BoxKindSlot(k), k % 2) == null) counts[k] = 0;
-            if (_visuals.Has(VisualSlot.GlassCaseFragments)) _fragmentGlassTarget = Mathf.Min(4, total);
+            if (_visuals.Has(VisualSlot.GlassCaseFragments)) _fragmentGlassTarget = Mathf.Min(GlassFragmentPoolSize, total);
             int boxTotal = 0;
-            for (int k = 0; k < 4; k++) boxTotal += counts[k];
+            for (int k = 0; k < BoxKinds; k++) boxTotal += counts[k];
             int cast = Mathf.Min(FragmentPoolSize, boxTotal);
             if (cast == 0) return;
             int assigned = 0;
             int largest = 0;
-            for (int k = 0; k < 4; k++)
+            for (int k = 0; k < BoxKinds; k++)
                 if (counts[k] != 0)
                 {
                     _fragmentBoxTargets[k] = Mathf.Max(1, Mathf.RoundToInt((float)cast * counts[k] / boxTotal));
@@ -666,6 +666,6 @@ namespace ALLATRO.Game
         }
 
         private static float CrystalHue()
-            => Mathf.Repeat(Time.time * 0.08f, 1f);
+            => Mathf.Repeat(Time.time * CrystalHueHz, 1f);
     }
 }
