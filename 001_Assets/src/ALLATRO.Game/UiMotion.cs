@@ -571,8 +571,8 @@ namespace ALLATRO.Game
 			if (Mode == Kind.Pop)
 			{
 				RectTransform rt = Scaled;
-				float from1 = resumed ? rt.localScale.x : 0.92f;
-				_grow = LMotion.Create(new Vector3(from1, from1, 1f), Vector3.one, UiMotion.PopIn)
+				float scaleFrom = resumed ? rt.localScale.x : UiMotion.PopFrom;
+				_grow = LMotion.Create(new Vector3(scaleFrom, scaleFrom, 1f), Vector3.one, UiMotion.PopIn)
 					.WithEase(Ease.OutBack)
 					.WithScheduler(UiMotion.Clock)
 					.BindToLocalScale(rt);

@@ -236,7 +236,7 @@ namespace ALLATRO.Game
 
         private void NewFace(Door d)
         {
-            Card card = d.Pending ?? Card.FromIndex(Range(0, 54));
+            Card card = d.Pending ?? Card.FromIndex(Range(0, Card.DeckSize));
             if (d.Pending.HasValue) d.PendingShown = true;
             d.View.SetCard(card, CardLibrary.Face(card));
             var grade = MaterialGrade.Wood;

@@ -548,7 +548,7 @@ namespace ALLATRO.Game
             if (viewport == null || rows == null) return;
             float width = viewport.rect.width;
             if (width <= 1f) return;
-            int across = Mathf.Max(2, Mathf.FloorToInt((width + CardGap) / (MinCardWidth + 14f)));
+            int across = Mathf.Max(2, Mathf.FloorToInt((width + CardGap) / (MinCardWidth + CardGap)));
             float cardW = Mathf.Floor((width - CardGap * (across - 1)) / across);
             rows.Layout(across, cardW, cardW - 10f + CardTextH + 5f, CardGap);
         }
@@ -692,7 +692,7 @@ namespace ALLATRO.Game
             UiNodes.Set(_panelCounts, p == null ? Locale.L("social.loading")
                 : ok ? Locale.L("panel.counts", p.Followers, p.Following) : null);
 
-            Bar(_cardsFill, _cardsValue, ok ? p.Cards : 0, 54);
+            Bar(_cardsFill, _cardsValue, ok ? p.Cards : 0, ALLATRO.Sim.Card.DeckSize);
             Bar(_figuresFill, _figuresValue, ok ? p.Figurines : 0, 48);
 
             for (int i = 0; i < Metrics.Length; i++)

@@ -60,7 +60,7 @@ namespace ALLATRO.Game
             int face;
             if (ax >= ay && ax >= az) { face = dir.x >= 0f ? 0 : 1; }
             else if (ay >= az) { face = dir.y >= 0f ? 2 : 3; }
-            else { face = dir.z >= 0f ? 4 : 5; }
+            else { face = dir.z >= 0f ? FrontFace : BackFace; }
             Vector3 n = Normals[face], u = Ups[face], r = Vector3.Cross(n, u);
             float d = Mathf.Max(1e-6f, Vector3.Dot(dir, n));
             a = Mathf.Clamp(Vector3.Dot(dir, r) / d, -1f, 1f);

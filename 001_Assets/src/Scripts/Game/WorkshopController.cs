@@ -1285,7 +1285,7 @@ namespace ALLATRO.Game
 
         public void SetFinish(DyeFinish finish)
         {
-            CurrentFinish = DyeFinishes.Replacement((DyeFinish)Mathf.Clamp((int)finish, 0, 9));
+            CurrentFinish = DyeFinishes.Replacement((DyeFinish)Mathf.Clamp((int)finish, 0, DyeFinishes.Count - 1));
         }
 
         /// <summary>The picked finish becomes the current one for the next fill or stroke.</summary>

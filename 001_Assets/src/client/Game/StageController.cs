@@ -244,7 +244,7 @@ namespace ALLATRO.Game
                 case Phase.CloseUp:     // the hero alone for the close-up beat
                     break;
                 case Phase.Cheer:
-                    if (driver != null) { driver.SetMood(1); driver.Trigger("Victory"); }  // the stage's cheer, not a loss
+                    if (driver != null) { driver.SetMood(DraletroAnimatorDriver.MoodHappy); driver.Trigger("Victory"); }  // the stage's cheer, not a loss
                     _approach = Approach();
                     _cheerAt = Time.time;   // the camera pull-back rides the cheer's own length
                     break;
@@ -262,7 +262,7 @@ namespace ALLATRO.Game
                 case Phase.Spin:
                     break;
                 case Phase.Drop:
-                    if (driver != null) driver.SetMood(1);
+                    if (driver != null) driver.SetMood(DraletroAnimatorDriver.MoodHappy);
                     break;
                 case Phase.Through:
                     HoldCameraPose();           // the camera starts from here for the half turn
@@ -279,7 +279,7 @@ namespace ALLATRO.Game
             // The spin: the Draletro back on the table, standing, the table squared.
             if (phase == Phase.Spin)
             {
-                if (driver != null) driver.SetMood(0);
+                if (driver != null) driver.SetMood(DraletroAnimatorDriver.MoodNormal);
                 Title.Turntable.localRotation = Quaternion.identity;
                 ToTurntable(body);      // back on the table
                 SetRunner(false, Vector2.zero);
@@ -480,7 +480,7 @@ namespace ALLATRO.Game
             // Wherever the intro had the Draletro standing, it goes onto the table first
             // and stops cheering.
             var driver = Title.Body != null ? Title.Body.GetComponent<DraletroAnimatorDriver>() : null;
-            if (driver != null) driver.SetMood(0);
+            if (driver != null) driver.SetMood(DraletroAnimatorDriver.MoodNormal);
             ToTurntable(Title.Body);
             Title.Turntable.localRotation = Quaternion.identity;
             BeginWorkshop(_exit, true, 0f);
@@ -911,7 +911,7 @@ namespace ALLATRO.Game
             var driver = body.GetComponent<DraletroAnimatorDriver>();
             if (driver != null)
             {
-                driver.SetMood(0);
+                driver.SetMood(DraletroAnimatorDriver.MoodNormal);
                 driver.MovingSpeed = 2f;
             }
             SetBrain(false);    // the workshop's own camera takes over without a cut

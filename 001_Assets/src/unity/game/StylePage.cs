@@ -40,7 +40,7 @@ namespace ALLATRO.Game
         /// <summary>The discovered packs, in the order <see cref="MapStyles.Listed"/> gives them.</summary>
         private readonly List<MapStyles.Entry> _listed;
 
-        private readonly bool[] _selected = new bool[54];
+        private readonly bool[] _selected = new bool[ALLATRO.Sim.Card.DeckSize];
         private readonly List<int> _order = new List<int>();
         private int _focus;
 

@@ -1141,7 +1141,7 @@ namespace ALLATRO.Game
                 if (cam != null && !cameraBehindOnSpawn) CameraRig.SetYaw(cam, 0f);
                 else if (_view != null) _view.OrientBehindLocalPlayer();
             }
-            float reveal = cameraEdgeReveal ? 1f : 0f;
+            float reveal = cameraEdgeReveal ? CameraRig.DefaultEdgeReveal : 0f;
             if (Mathf.Approximately(CameraRig.Damping, followDamping)
                 && Mathf.Approximately(CameraRig.DeadZone, followDeadZone)
                 && Mathf.Approximately(CameraRig.LookaheadTime, followLookahead)

@@ -400,7 +400,7 @@ namespace ALLATRO.Game
         static void EnsureDefaults()
         {
             if (_defaults != null) return;
-            _defaults = new string[54];
+            _defaults = new string[Card.DeckSize];
             // Assets/Resources/Styles/defaults.txt
             TextAsset asset = Resources.Load<TextAsset>(DefaultsResource);
             if (asset == null)

@@ -112,7 +112,7 @@ namespace ALLATRO.Game
         private readonly Decoration[] _decorations = new Decoration[4];
         private readonly TMP_Text[] _shelfTitles = new TMP_Text[4];
         private int _titlesRevision = -1;
-        private readonly Place[] _cards = new Place[54];
+        private readonly Place[] _cards = new Place[Card.DeckSize];
         private readonly Place[] _figurines = new Place[48];
         private readonly System.Collections.Generic.Dictionary<Collider, Place> _byCollider
             = new System.Collections.Generic.Dictionary<Collider, Place>();
@@ -238,8 +238,8 @@ namespace ALLATRO.Game
             float jx = WallLeft + 6 * CardPitch;
             Visuals.Primitive(PrimitiveType.Cube, _content, new Vector3(jx, JokerRowY / 2, jz),
                               new Vector3(1.94f, JokerRowY, 1f), stepColor, "Step jokers");
-            AddCard(new Card(Suit.Joker, 1), new Vector3(jx - 0.4f, JokerRowY, jz));
-            AddCard(new Card(Suit.Joker, 2), new Vector3(jx + 0.4f, JokerRowY, jz));
+            AddCard(new Card(Suit.Joker, Card.JokerLittle), new Vector3(jx - 0.4f, JokerRowY, jz));
+            AddCard(new Card(Suit.Joker, Card.JokerBig), new Vector3(jx + 0.4f, JokerRowY, jz));
         }
 
         private void AddCard(Card card, Vector3 at)
@@ -335,8 +335,7 @@ namespace ALLATRO.Game
             float centreX = x + PlacePitchX;
             float shelfFront = z - 0.45f;
             float shelfBack = shelfFront + depth;
-            const float leanAngle = 10f;
-            float lean = Mathf.Tan(leanAngle * Mathf.Deg2Rad);
+            float lean = Mathf.Tan(BackdropLean * Mathf.Deg2Rad);
             float leanZ = shelfBack + 0.62f * lean;
 
             var tile = Resources.Load<Texture2D>("Collection/shelves/" + EcosystemKeys[e] + "_tile");

@@ -16,7 +16,7 @@ namespace ALLATRO.Game
         public const float DefaultVolume = 0.25f; // 0.25 fits the gameplay mix better than 0.8
         public const float CrossfadeSeconds = 1f;
         public bool Muted;
-        public float Volume = 0.25f;
+        public float Volume = DefaultVolume;
         // Multiplier on Volume, for lowering the music under menus.
         public float Duck = 1f;
 

@@ -22,7 +22,7 @@ namespace ALLATRO.Game
         private static GameObject _prefab;
         private static VisualLibrary _library;
         private static bool _libraryLoaded;
-        private static readonly Texture2D[] _faces = new Texture2D[54];
+        private static readonly Texture2D[] _faces = new Texture2D[Card.DeckSize];
 
         public static GameObject Prefab
         {

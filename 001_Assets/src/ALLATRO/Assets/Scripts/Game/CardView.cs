@@ -61,7 +61,7 @@ namespace ALLATRO.Game
         [SerializeField] private MaterialGrade _grade;
 
         /// <summary>Is a deck face assigned?</summary>
-        public bool HasCard => _cardIndex >= 0 && _cardIndex < 54;
+        public bool HasCard => _cardIndex >= 0 && _cardIndex < Card.DeckSize;
 
         public Card Card => Card.FromIndex(Mathf.Clamp(_cardIndex, 0, 53));
 

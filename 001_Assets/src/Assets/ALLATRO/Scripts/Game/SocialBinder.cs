@@ -381,7 +381,7 @@ namespace ALLATRO.Game
             }
             var friends = c.Friends;
             var count = friends != null ? friends.Entries.Count : 0;
-            UiNodes.Set(_count, Locale.L("social.follow_count", count, 50));
+            UiNodes.Set(_count, Locale.L("social.follow_count", count, FriendsList.MaxFollows));
 
             _friendNames.Clear();
             if (_friendTemplate != null)

@@ -45,7 +45,7 @@ namespace ALLATRO.Game.Dye
 
 		/// The two retired zones: band and logoStem still exist in code for old projects,
 		/// but the map paints neither.
-		public static bool IsRetired(int zoneId) => zoneId == 2 || zoneId == 17;
+		public static bool IsRetired(int zoneId) => zoneId == BandId || zoneId == LogoStemId;
 
 		public static bool TryParse(string key, out DyeZone zone)
 		{

@@ -398,7 +398,7 @@ namespace ALLATRO.Game
 
                 // Wind scales the sway and the wobble, clamped to 0..1.5. While a piece is
                 // flying its sway shakes instead.
-                float wind = Mathf.Clamp(Wind, 0f, 1.5f);
+                float wind = Mathf.Clamp(Wind, 0f, SceneryLayout.MaxWind);
                 bool fled = t - mv.FlyAt < FlyOut + FlyAway + FlyBack;
                 if (mv.Sway != null && p.SwayPeriod > 0f)
                 {

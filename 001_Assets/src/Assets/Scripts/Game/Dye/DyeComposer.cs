@@ -402,7 +402,7 @@ namespace ALLATRO.Game.Dye
                 if (tile != null && SourceTile(tile, out Color32[] source, out int sourceSize))
                 {
                     int period = Mathf.Clamp(
-                        Mathf.RoundToInt(DyeLayout.AtlasTexelsPerMetre(region) * 0.25f), 4, Size);
+                        Mathf.RoundToInt(DyeLayout.AtlasTexelsPerMetre(region) * DyeFinishes.TileWorldMetres), 4, Size);
                     _regionTiles[slot] = ResampleNormalTile(source, sourceSize, period);
                     _regionPeriods[slot] = period;
                 }

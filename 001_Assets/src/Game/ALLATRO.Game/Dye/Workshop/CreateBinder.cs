@@ -101,7 +101,7 @@ namespace ALLATRO.Game.Dye
 
             if (write)
             {
-                UiNodes.SetText(_count, Locale.L("create.count", (d.Description ?? "").Length, 60));
+                UiNodes.SetText(_count, Locale.L("create.count", (d.Description ?? "").Length, CreateDraft.MaxChars));
                 if (_placeholder != null)
                 {
                     int n = 1 + (int)(Time.unscaledTime / ExampleSeconds) % 3;
