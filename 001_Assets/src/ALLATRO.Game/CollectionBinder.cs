@@ -154,7 +154,7 @@ namespace ALLATRO.Game
         {
             if (_root == null || Controller == null) return;
             _keyLabels.Refresh();
-            // US-033: a sideways phone after the board is already showing.
+            // A sideways phone after the board is already showing.
             if (Screen.width != _layoutW || Screen.height != _layoutH) ApplyLayout();
             var c = Controller;
             var p = c.Progress;
@@ -166,7 +166,7 @@ namespace ALLATRO.Game
                 : "");
             UiNodes.Set(_banner, hud != null && hud.Banner != null
                 ? hud.Banner + (hud.BannerNote != null ? "   " + hud.BannerNote : "") : "");
-            // US-125: the sync line.
+            // The sync line.
             if (_syncText != null && hud != null)
             {
                 UiNodes.Set(_syncText, HudBinder.SyncText(hud));
@@ -212,7 +212,7 @@ namespace ALLATRO.Game
             UiNodes.Set(_achTitle, "<b>" + L("collection.achievements", earnedCount, 14) + "</b>");
             UiNodes.Set(_achLine, c.AchievementLine(hovered >= 0 ? hovered : c.PinnedAchievement));
 
-            // Fusions (spec US-18 / §6): one row per fusable copy, fuse buttons
+            // Fusions (spec §6): one row per fusable copy, fuse buttons
             // for the selected one.
             var fuses = c.Fusable;
             UiNodes.Show(_fuseNone, fuses.Count == 0);
@@ -286,7 +286,7 @@ namespace ALLATRO.Game
         }
 
         /// <summary>
-        /// Sits the board clear of the phone HUD (US-125). In portrait the panel
+        /// Sits the board clear of the phone HUD. In portrait the panel
         /// fills the screen width below the bars; in landscape it takes the
         /// right-hand column and the bars end where it begins.
         /// </summary>

@@ -232,7 +232,7 @@ namespace ALLATRO.Game
             return config ?? WorldConfig.Default();
         }
 
-        /// <summary>Level -> card: 0..12 are A..K of clubs, 13 the * joker, 14 the ** joker (DP-7).</summary>
+        /// <summary>Level -> card: 0..12 are A..K of clubs, 13 the * joker, 14 the ** joker.</summary>
         public static Card CardOfLevel(int levelIndex)
         {
             levelIndex = (levelIndex % 15 + 15) % 15;
