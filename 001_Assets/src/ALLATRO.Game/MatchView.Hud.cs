@@ -109,14 +109,14 @@ namespace ALLATRO.Game
             float railW = (1f - boardW) * 0.5f * Screen.width - 16f;
 
             // The follow rig's seat rows sit in a band above the footer.
-            int frk = 0;
+            int frRows = 0;
             float frFooterY = _showKeys ? Screen.height - 54 : Screen.height - 6;
 
             if (CameraRig.Following)
             {
                 int cols = Mathf.Clamp((Screen.width - 24) / 230, 1, Mathf.Max(1, m.Players.Count));
-                frk = (m.Players.Count + cols - 1) / cols;
-                float bandTop = frFooterY - 4f - frk * 20;
+                frRows = (m.Players.Count + cols - 1) / cols;
+                float bandTop = frFooterY - 4f - frRows * 20;
                 for (int i = 0; i < m.Players.Count; i++)
                     Label(new Rect(12 + (i % cols) * 230, bandTop + (i / cols) * 20, 222, 22),
                           SeatLine(hud.Seats[i], true), _hudSmall);
@@ -141,19 +141,19 @@ namespace ALLATRO.Game
                 else
                 {
                     int cols = m.Players.Count > 4 ? 2 : 1;
-                    int rk = (m.Players.Count + cols - 1) / cols;
+                    int rows = (m.Players.Count + cols - 1) / cols;
 
                     float colW = (Screen.width - 24f) / cols;
                     for (int i = 0; i < m.Players.Count; i++)
-                        Label(new Rect(12 + (i / rk) * colW, 32 + (i % rk) * 22, colW, 24),
+                        Label(new Rect(12 + (i / rows) * colW, 32 + (i % rows) * 22, colW, 24),
                               SeatLine(hud.Seats[i], cols > 1), _hud);
 
-                    if (DrawDebug) CameraRig.TopInsetPx = 32 + rk * 22 + 6;
+                    if (DrawDebug) CameraRig.TopInsetPx = 32 + rows * 22 + 6;
                 }
             }
 
             bool promptInBand = DrawDebug && _host == null;
-            float promptY = frFooterY - (frk > 0 ? 4 + frk * 20 + 2 : 0) - 24 - (promptInBand ? 22 : 0);
+            float promptY = frFooterY - (frRows > 0 ? 4 + frRows * 20 + 2 : 0) - 24 - (promptInBand ? 22 : 0);
             int frBottomPx = Mathf.RoundToInt(Screen.height - promptY) + 6;
             if (DrawDebug) CameraRig.BottomInsetPx = frBottomPx;
 

@@ -679,12 +679,12 @@ namespace ALLATRO.Game.Dye
                     Color32 c = WorkshopController.RewardColour(rewards[i]);
 
                     // A locked reward shows a neutral chip; a wrong finish dims it.
-                    Color blown = state == WorkshopController.RewardState.Locked
+                    Color chipColour = state == WorkshopController.RewardState.Locked
                         ? LockedChip
                         : (Color)c;
                     if (state == WorkshopController.RewardState.WrongFinish)
-                        blown.a = 0.35f;
-                    Tint(cell.Colour, blown);
+                        chipColour.a = 0.35f;
+                    Tint(cell.Colour, chipColour);
 
                     UiNodes.SetText(cell.Name, WorkshopController.RewardName(rewards[i]));
                     Tint(cell.Name,

@@ -195,18 +195,18 @@ namespace ALLATRO.Game
             {
                 // Outward normal, the edge's centre and how many panels run along it.
                 Vector3 n, start;
-                int along_n;
+                int panels;
                 switch (s)
                 {
-                    case 0:  n = Vector3.back;    start = new Vector3(cx, 0, -0.5f);    along_n = w; break;
-                    case 1:  n = Vector3.right;   start = new Vector3(w - 0.5f, 0, cz); along_n = h; break;
-                    case 2:  n = Vector3.forward; start = new Vector3(cx, 0, h - 0.5f); along_n = w; break;
-                    default: n = Vector3.left;    start = new Vector3(-0.5f, 0, cz);    along_n = h; break;
+                    case 0:  n = Vector3.back;    start = new Vector3(cx, 0, -0.5f);    panels = w; break;
+                    case 1:  n = Vector3.right;   start = new Vector3(w - 0.5f, 0, cz); panels = h; break;
+                    case 2:  n = Vector3.forward; start = new Vector3(cx, 0, h - 0.5f); panels = w; break;
+                    default: n = Vector3.left;    start = new Vector3(-0.5f, 0, cz);    panels = h; break;
                 }
                 var rot = Quaternion.LookRotation(n);
                 var step = rot * Vector3.right;
-                var p0 = start - step * (along_n * 0.5f);
-                for (int i = 0; i < along_n; i++)
+                var p0 = start - step * (panels * 0.5f);
+                for (int i = 0; i < panels; i++)
                     Place(pack.FrameEdge, t, p0 + step * i, rot, scale, $"edge_{s}_{i}");
                 if (pack.FrameCorner != null)
                     Place(pack.FrameCorner, t, p0, rot, scale, $"corner_{s}");
@@ -285,32 +285,32 @@ namespace ALLATRO.Game
                     parent = parents[pl.Host];
                     scale /= Mathf.Max(0.01f, Layout[pl.Host].Scale);
                 }
-                var go2 = Object.Instantiate(p.Prefab, parent, false);
-                go2.name = $"{p.Name}_{i}";
-                go2.transform.localScale = Vector3.one * scale;
-                Quiet(go2);
+                var instance = Object.Instantiate(p.Prefab, parent, false);
+                instance.name = $"{p.Name}_{i}";
+                instance.transform.localScale = Vector3.one * scale;
+                Quiet(instance);
 
                 var m = new Mover
                 {
-                    Piece = p, At = pl, Root = go2.transform,
-                    ScaleBase = go2.transform.localScale,
+                    Piece = p, At = pl, Root = instance.transform,
+                    ScaleBase = instance.transform.localScale,
                     Host = pl.Host >= 0 ? move[pl.Host] : -1,
                 };
-                m.Spin = Find(go2.transform, "Spin");
-                m.Sway = Find(go2.transform, "Sway");
-                m.Bob = Find(go2.transform, "Bob");
+                m.Spin = Find(instance.transform, "Spin");
+                m.Sway = Find(instance.transform, "Sway");
+                m.Bob = Find(instance.transform, "Bob");
                 if (m.Spin) m.SpinBase = m.Spin.localRotation;
                 if (m.Sway) m.SwayBase = m.Sway.localRotation;
                 if (m.Bob) m.BobBase = m.Bob.localPosition;
                 if (p.Shuttles) m.Shuttle = Vector3.Distance(pl.ShuttleA, pl.ShuttleB);
-                parents[i] = go2.transform;
+                parents[i] = instance.transform;
                 move[i] = _movers.Count;
                 _movers.Add(m);
 
                 if (p.GlowMax > 0f)
                 {
-                    bool split = Find(go2.transform, "Glow") != null;
-                    var rends = go2.GetComponentsInChildren<Renderer>(true);
+                    bool split = Find(instance.transform, "Glow") != null;
+                    var rends = instance.GetComponentsInChildren<Renderer>(true);
                     for (int ri = 0; ri < rends.Length; ri++)
                     {
                         var r = rends[ri];
@@ -614,8 +614,8 @@ namespace ALLATRO.Game
                 float k = p.GlowPeriod > 0f
                     ? 0.5f - 0.5f * Mathf.Cos(2f * Mathf.PI * (t / p.GlowPeriod + g.Phase))
                     : 1f;
-                float il = Mathf.Min(0.8f, Mathf.Lerp(p.GlowMin, p.GlowMax, k));
-                g.Material.SetColor(EmissionId, p.GlowColor * il);
+                float intensity = Mathf.Min(0.8f, Mathf.Lerp(p.GlowMin, p.GlowMax, k));
+                g.Material.SetColor(EmissionId, p.GlowColor * intensity);
             }
         }
 
