@@ -6,9 +6,9 @@ namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
 
-    public interface IPlayable { PlayableNode Node { get; } }
+    public interface IPlayable { PlayableHandle GetHandle(); }
 
-    public partial class PlayableNode
+    public partial class PlayableHandle
     {
         internal PlayableGraph.GraphData Graph;
         internal bool Destroyed;
@@ -24,14 +24,14 @@ namespace UnityEngine.Playables
         internal partial class GraphData { public string Name; public bool Destroyed, Playing; public DirectorUpdateMode Mode; }
         GraphData _d;
         public static PlayableGraph Create(string name) => new PlayableGraph { _d = new GraphData { Name = name } };
-        internal PlayableNode NewNode() => new PlayableNode { Graph = _d };
+        internal PlayableHandle NewHandle() => new PlayableHandle { Graph = _d };
         public bool IsValid() => _d != null && !_d.Destroyed;
         public void SetTimeUpdateMode(DirectorUpdateMode mode) { if (_d != null) _d.Mode = mode; }
         public void Play() { if (_d != null) _d.Playing = true; }
         public void Evaluate() { }
         public void Destroy() { if (_d != null) _d.Destroyed = true; }
         public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort) where U : struct, IPlayable where V : struct, IPlayable
-            => source.Node != null && destination.Node != null;
+            => source.GetHandle() != null && destination.GetHandle() != null;
         public void Disconnect<U>(U input, int inputPort) where U : struct, IPlayable { }
     }
 }
@@ -40,9 +40,9 @@ namespace UnityEngine.Animations
 {
     public partial struct AnimationClipPlayable : IPlayable
     {
-        PlayableNode _n;
-        public PlayableNode Node => _n;
-        public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { _n = graph.NewNode() };
+        PlayableHandle _n;
+        public PlayableHandle GetHandle() => _n;
+        public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { _n = graph.NewHandle() };
         public bool IsValid() => _n != null && _n.Valid;
         public void SetApplyFootIK(bool value) { }
         public double GetTime() => _n?.Time ?? 0;
@@ -53,9 +53,9 @@ namespace UnityEngine.Animations
 
     public partial struct AnimationMixerPlayable : IPlayable
     {
-        PlayableNode _n;
-        public PlayableNode Node => _n;
-        public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationMixerPlayable { _n = graph.NewNode() };
+        PlayableHandle _n;
+        public PlayableHandle GetHandle() => _n;
+        public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationMixerPlayable { _n = graph.NewHandle() };
         public bool IsValid() => _n != null && _n.Valid;
         public void SetInputWeight(int input, float weight) { if (_n != null) _n.Weights[input] = weight; }
         public float GetInputWeight(int input) => _n != null && _n.Weights.TryGetValue(input, out var w) ? w : 0f;
@@ -63,9 +63,9 @@ namespace UnityEngine.Animations
 
     public partial struct AnimatorControllerPlayable : IPlayable
     {
-        PlayableNode _n;
-        public PlayableNode Node => _n;
-        public static AnimatorControllerPlayable Create(PlayableGraph graph, RuntimeAnimatorController controller) => new AnimatorControllerPlayable { _n = graph.NewNode() };
+        PlayableHandle _n;
+        public PlayableHandle GetHandle() => _n;
+        public static AnimatorControllerPlayable Create(PlayableGraph graph, RuntimeAnimatorController controller) => new AnimatorControllerPlayable { _n = graph.NewHandle() };
         public bool IsValid() => _n != null && _n.Valid;
         public bool IsInTransition(int layer) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => default;
