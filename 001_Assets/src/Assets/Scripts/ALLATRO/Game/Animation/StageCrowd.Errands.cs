@@ -250,6 +250,7 @@ using UnityEngine.Playables;
         b.BestDistance = (target - b.Pos).magnitude;
         b.StuckTimer = 0f;
         b.Mode = Mode.Moving;
+        b.Sidestep = false;
         b.OnErrand = true;        // so it stops there, and nothing wanders off until it is handed back
         b.Arrived = arrived;
         return true;
